@@ -1,0 +1,85 @@
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using ServiceLib.Enums;
+using ServiceLib.Models.Entities;
+
+namespace v2rayN.ViewModels;
+
+/// <summary>
+/// One policy-group member node: its alias, type and latency.
+/// </summary>
+public class PolicyMemberItem : ReactiveUI.ReactiveObject
+{
+    public string IndexId { get; init; } = string.Empty;
+    public string? Name { get; init; }
+    public string Tag { get; init; } = string.Empty;
+    public string TypeText { get; init; } = string.Empty;
+
+    /// <summary>Last latency (ms).</summary>
+    [Reactive]
+    public int Delay
+    {
+        // [Reactive] sits next to a hand-written RaiseAndSetIfChanged setter on the backing field,
+        // so the change notification comes from this setter.
+        get;
+        set => this.RaiseAndSetIfChanged(ref field, value);
+    }
+
+    /// <summary>Latency text shown under the member name.</summary>
+    [Reactive]
+    public string DelayText
+    {
+        get;
+        set => this.RaiseAndSetIfChanged(ref field, value);
+    } = string.Empty;
+
+    /// <summary>True while this member is the group's current member.</summary>
+    [Reactive]
+    public bool IsCurrent
+    {
+        get;
+        set => this.RaiseAndSetIfChanged(ref field, value);
+    }
+}
+
+/// <summary>
+/// A policy group as shown on the main window.
+/// </summary>
+public class PolicyGroupCard : ReactiveUI.ReactiveObject
+{
+    public string IndexId { get; init; } = string.Empty;
+    public string? Name { get; init; }
+    public EMultipleLoad Load { get; init; }
+    public string TypeText { get; init; } = string.Empty;
+    /// <summary>
+    /// Derived from an init-only Load, so the value never changes after construction and raises no
+    /// notification.
+    /// </summary>
+    public bool IsManual => Load == EMultipleLoad.Manual;
+
+    [Reactive]
+    public bool IsDefault
+    {
+        get;
+        set => this.RaiseAndSetIfChanged(ref field, value);
+    }
+
+    [Reactive]
+    public bool IsExpanded
+    {
+        get;
+        set => this.RaiseAndSetIfChanged(ref field, value);
+    }
+
+    [Reactive]
+    public string CurrentText { get;  set => this.RaiseAndSetIfChanged(ref field, value); } = string.Empty;
+
+    /// <summary>
+    /// Defaults to an empty ProfileItem, so Item is never null even when not supplied.
+    /// </summary>
+    public ProfileItem Item { get; init; } = new();
+
+    /// <summary>Member rows of the group.</summary>
+    public DynamicData.Binding.IObservableCollection<PolicyMemberItem> Members { get; } =
+        new DynamicData.Binding.ObservableCollectionExtended<PolicyMemberItem>();
+}
