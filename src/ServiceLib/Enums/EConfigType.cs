@@ -1,0 +1,8 @@
+namespace ServiceLib.Enums;
+
+public enum EConfigType
+{
+    VLESS,
+    PolicyGroup,
+    ProxyChain,
+}

@@ -1,0 +1,7 @@
+namespace ServiceLib.Enums;
+
+public enum ECoreType
+{
+    Xray,
+    Velo,
+}

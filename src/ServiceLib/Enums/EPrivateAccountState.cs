@@ -1,0 +1,13 @@
+namespace ServiceLib.Enums;
+
+public enum EPrivateAccountState
+{
+    NotLoggedIn,
+    Valid,
+    Expired,
+    TrafficExceeded,
+    Disabled,
+    NotActivated,
+    Unauthorized,
+    ApiError,
+}

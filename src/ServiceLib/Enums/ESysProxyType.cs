@@ -1,0 +1,9 @@
+namespace ServiceLib.Enums;
+
+public enum ESysProxyType
+{
+    ForcedClear,
+    ForcedChange,
+    Unchanged,
+    Pac,
+}
