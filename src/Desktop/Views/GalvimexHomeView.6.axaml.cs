@@ -13,11 +13,6 @@ namespace v2rayN.Desktop.Views;
 
 public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewModel>
 {
-    public GalvimexHomeView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Binding ItemsControlViewModelBinding(string commandName)
     {
         // Rows take the item as their DataContext, so the command is read from the nearest

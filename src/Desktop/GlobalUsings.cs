@@ -1,0 +1,11 @@
+global using Avalonia;
+global using Avalonia.Controls;
+global using Avalonia.Controls.Primitives;
+global using Avalonia.Input;
+global using Avalonia.Interactivity;
+global using Avalonia.Platform;
+global using Avalonia.Threading;
+global using ReactiveUI.Avalonia;
+global using ServiceLib.Common;
+global using ServiceLib.Services;
+global using ServiceLib.ViewModels;
