@@ -15,6 +15,9 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+
+    /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
+    public GalvimexItem Galvimex { get; set; } = new();
 }
 
 public class CoreBasicItem
@@ -61,4 +64,29 @@ public class PrivateApiItem
 {
     public bool IsLoggedIn { get; set; }
     public string? Username { get; set; }
+}
+
+/// <summary>What the Galvimex shell keeps: its service address, this device and the signed-in session.</summary>
+public class GalvimexItem
+{
+    /// <summary>Base address of the TER service; tests and local runs point it at the stand-in.</summary>
+    public string TerUrl { get; set; } = "https://ter.service.example/ter";
+
+    /// <summary>The self-test tour script; it runs only on a test instance.</summary>
+    public string? Tour { get; set; }
+
+    /// <summary>This device's id at the TER service, made once.</summary>
+    public string? DeviceId { get; set; }
+
+    /// <summary>The TER session token; empty when signed out.</summary>
+    public string? Token { get; set; }
+
+    /// <summary>The last account the service returned, as JSON, shown while the service is unreachable.</summary>
+    public string? SavedAccount { get; set; }
+
+    /// <summary>The location is picked by the shortest ping at each connect.</summary>
+    public bool AutoLocation { get; set; } = true;
+
+    /// <summary>A newer release is downloaded and installed without asking.</summary>
+    public bool AutoUpdate { get; set; }
 }

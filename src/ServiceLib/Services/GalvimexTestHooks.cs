@@ -1,0 +1,28 @@
+using ServiceLib.Common;
+using ServiceLib.Manager;
+
+namespace ServiceLib.Services;
+
+/// <summary>
+/// The knobs of a test instance. Each TER_TEST_* value and the tour are read only when the process
+/// runs with TER_TEST_INSTANCE=1; elsewhere they are as if unset.
+/// </summary>
+public static class GalvimexTestHooks
+{
+    public static bool IsTestInstance => Environment.GetEnvironmentVariable("TER_TEST_INSTANCE") == "1";
+
+    /// <summary>The tour script: the "Galvimex:Tour" setting, from the environment (Galvimex__Tour) or the config.</summary>
+    public static string? Tour
+    {
+        get
+        {
+            var tour = Environment.GetEnvironmentVariable("Galvimex__Tour");
+            return tour.IsNotEmpty() ? tour : AppManager.Instance.Config.Galvimex.Tour;
+        }
+    }
+
+    public static string? Env(string name)
+    {
+        return IsTestInstance ? Environment.GetEnvironmentVariable(name) : null;
+    }
+}
