@@ -155,6 +155,197 @@ public static class TerRoutes
             }
         });
         ter.MapGet("/account", (HttpContext ctx) => WithAccount(ctx, a => AccountJson(ctx, a)));
+        ter.MapPost("/account/rotate", (HttpContext ctx) => WithAccount(ctx, a =>
+        {
+            a.SubToken = Guid.NewGuid().ToString("N");
+            return AccountJson(ctx, a);
+        }));
+        ter.MapPost("/reward", (HttpContext ctx) => WithAccount(ctx, a =>
+        {
+            if (a.Reward <= 0)
+            {
+                return Error(409, "Бонусов пока нет.");
+            }
+            a.Balance += a.Reward;
+            a.Reward = 0;
+            return AccountJson(ctx, a);
+        }));
+
+        ter.MapGet("/devices", (HttpContext ctx) => WithAccount(ctx, a => DevicesJson(ctx, a)));
+        ter.MapPut("/devices/{id}", (HttpContext ctx, string id, NameBody body) => WithAccount(ctx, a =>
+        {
+            if (!a.Devices.ContainsKey(id))
+            {
+                return Error(404, "Устройство не найдено.");
+            }
+            if (string.IsNullOrWhiteSpace(body.Name))
+            {
+                return Error(400, "Название не может быть пустым.");
+            }
+            a.Devices[id] = body.Name.Trim();
+            return DevicesJson(ctx, a);
+        }));
+        ter.MapDelete("/devices/{id}", (HttpContext ctx, string id) => WithAccount(ctx, a =>
+        {
+            if (!a.Devices.Remove(id))
+            {
+                return Error(404, "Устройство не найдено.");
+            }
+            // A removed device loses its sessions.
+            foreach (var token in _sessions.Where(t => t.Value.AccountId == a.Id && t.Value.DeviceId == id).Select(t => t.Key).ToList())
+            {
+                _sessions.Remove(token);
+            }
+            return DevicesJson(ctx, a);
+        }));
+
+        ter.MapGet("/support", (HttpContext ctx) => WithAccount(ctx, a => Results.Json(a.Chat)));
+        ter.MapPost("/support", (HttpContext ctx, TextBody body) => WithAccount(ctx, a => AddChat(a, body.Text, false)));
+        // The support team's answer: a test's or a person's own call, with the user's token.
+        ter.MapPost("/support/reply", (HttpContext ctx, TextBody body) => WithAccount(ctx, a => AddChat(a, body.Text, true)));
+
+        ter.MapGet("/pay/plans", (HttpContext ctx) => WithAccount(ctx, a => Results.Json(new
+        {
+            plans = Plans,
+            methods = Methods,
+            offer = a.Reward > 0 ? $"Бонус {a.Reward} ₽ можно перевести на баланс и оплатить им." : null,
+        })));
+        ter.MapPost("/pay", (HttpContext ctx, PayBody body) => WithAccount(ctx, a =>
+        {
+            var plan = Plans.FirstOrDefault(t => t.Id == body.PlanId);
+            if (plan == null || Methods.All(t => t.Id != body.MethodId))
+            {
+                return Error(400, "Такого тарифа или способа оплаты нет.");
+            }
+            var payment = new Payment { AccountId = a.Id, Title = plan.Title, Amount = plan.Price, Days = plan.Days };
+            if (body.MethodId == "balance")
+            {
+                if (a.Balance < plan.Price)
+                {
+                    return Error(402, "Недостаточно средств на балансе.");
+                }
+                a.Balance -= plan.Price;
+                MarkPaid(payment);
+            }
+            else
+            {
+                payment.Url = $"{Base(ctx)}/ter/pay/{payment.Id}/page";
+            }
+            _payments[payment.Id] = payment;
+            a.Payments.Insert(0, payment);
+            return Results.Json(payment);
+        }));
+        ter.MapGet("/pay/{id}", (HttpContext ctx, string id) => WithAccount(ctx, a =>
+            a.Payments.FirstOrDefault(t => t.Id == id) is { } p ? Results.Json(p) : Error(404, "Платёж не найден.")));
+        // The payment page a person is sent to: it only shows the payment, it cannot pay.
+        ter.MapGet("/pay/{id}/page", (string id) =>
+        {
+            lock (_lock)
+            {
+                return _payments.TryGetValue(id, out var p)
+                    ? Results.Text($"Платёж «{p.Title}» на {p.Amount} ₽: {(p.Status == "paid" ? "оплачен" : "ожидает оплаты")}.")
+                    : Results.NotFound();
+            }
+        });
+        // Marks a payment paid: only ever a test's or a person's own call.
+        ter.MapPost("/pay/{id}/paid", (string id) =>
+        {
+            lock (_lock)
+            {
+                if (!_payments.TryGetValue(id, out var p))
+                {
+                    return Error(404, "Платёж не найден.");
+                }
+                MarkPaid(p);
+                return Results.NoContent();
+            }
+        });
+        ter.MapGet("/payments", (HttpContext ctx) => WithAccount(ctx, a => Results.Json(a.Payments)));
+
+        ter.MapPost("/report", (ReportBody body) =>
+        {
+            lock (_lock)
+            {
+                if (string.IsNullOrWhiteSpace(body.Topics) && string.IsNullOrWhiteSpace(body.Text))
+                {
+                    return Error(400, "Пустой отчёт.");
+                }
+                _reports.Add(body);
+                return Results.Json(new { id = _reports.Count });
+            }
+        });
+        ter.MapGet("/reports", () =>
+        {
+            lock (_lock)
+            {
+                return Results.Json(_reports.ToList());
+            }
+        });
+
+        // A release is what was published here (POST, package as base64); its download is served here too.
+        ter.MapPost("/release", (ReleaseBody body) =>
+        {
+            lock (_lock)
+            {
+                _release = (body, Convert.FromBase64String(body.Package ?? string.Empty));
+                return Results.NoContent();
+            }
+        });
+        ter.MapGet("/release", (HttpContext ctx) =>
+        {
+            lock (_lock)
+            {
+                return _release is { } r
+                    ? Results.Json(new { version = r.Info.Version, notes = r.Info.Notes, url = $"{Base(ctx)}/ter/release/download/ter-{r.Info.Version}.zip", page = $"{Base(ctx)}/ter/release" })
+                    : Error(404, "Выпусков пока нет.");
+            }
+        });
+        ter.MapGet("/release/download/{name}", () =>
+        {
+            lock (_lock)
+            {
+                return _release is { } r ? Results.Bytes(r.Package, "application/zip") : Results.NotFound();
+            }
+        });
+
+        // Traffic for the client's live figures: bytes to download, and an upload that is read and dropped.
+        ter.MapGet("/speed", (int? bytes) => Results.Bytes(new byte[Math.Clamp(bytes ?? 65536, 0, 1 << 20)], "application/octet-stream"));
+        ter.MapPost("/speed", async (HttpContext ctx) =>
+        {
+            await ctx.Request.Body.CopyToAsync(Stream.Null);
+            return Results.NoContent();
+        });
+    }
+
+    private static IResult DevicesJson(HttpContext ctx, Account a)
+    {
+        var current = Auth(ctx)?.DeviceId;
+        return Results.Json(a.Devices.Select(t => new { id = t.Key, name = t.Value, current = t.Key == current }));
+    }
+
+    private static IResult AddChat(Account a, string? text, bool fromSupport)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return Error(400, "Пустое сообщение.");
+        }
+        a.Chat.Add(new { text = text.Trim(), fromSupport, time = DateTime.UtcNow });
+        return Results.Json(a.Chat);
+    }
+
+    /// <summary>A paid payment extends the account from today or its paid date, and gives 5% back as a bonus.</summary>
+    private static void MarkPaid(Payment p)
+    {
+        if (p.Status == "paid")
+        {
+            return;
+        }
+        p.Status = "paid";
+        var a = _accounts[p.AccountId];
+        var from = a.PaidUntil > DateTime.UtcNow ? a.PaidUntil.Value : DateTime.UtcNow;
+        a.PaidUntil = from.AddDays(p.Days);
+        a.Trial = false;
+        a.Reward += Math.Round(p.Amount * 0.05m, 2);
     }
 
     private static Account NewAccount()

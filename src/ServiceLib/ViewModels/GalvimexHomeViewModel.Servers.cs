@@ -68,6 +68,10 @@ public partial class GalvimexHomeViewModel
         if (target != null && target != _config.IndexId)
         {
             AppEvents.SetDefaultServerRequested.Publish(target);
+            if (IsConnected && AppManager.Instance.Profiles.FirstOrDefault(t => t.IndexId == target) is { } server)
+            {
+                StartLive(server);
+            }
         }
         MarkSelection(target ?? _config.IndexId);
     }

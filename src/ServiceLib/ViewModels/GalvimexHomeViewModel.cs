@@ -33,6 +33,13 @@ public partial class GalvimexHomeViewModel : GalvimexPopoverViewModel
         InitSignIn();
         InitServers();
         InitConnection();
+        InitAccount();
+        InitSupport();
+        InitPay();
+        InitReport();
+        InitCheck();
+        InitUpdate();
+        _ = StartAsync();
     }
 
     /// <summary>Raised when a downloaded update is ready and the program should quit for it.</summary>
@@ -102,7 +109,26 @@ public partial class GalvimexHomeViewModel : GalvimexPopoverViewModel
         {
             this.RaisePropertyChanged(name);
         }
-        await Task.CompletedTask;
+        // Pages that show the service's data fetch it when they open.
+        switch (page)
+        {
+            case "account":
+                await RefreshAccountAsync();
+                break;
+            case "support":
+                await OpenSupportAsync();
+                break;
+            case "check":
+                await RunCheckAsync();
+                break;
+        }
+    }
+
+    /// <summary>At start: the account's current state and whether a newer release is out.</summary>
+    private async Task StartAsync()
+    {
+        await RefreshAccountAsync();
+        await CheckUpdateAsync();
     }
 
     private async Task SetThemeAsync(string theme)

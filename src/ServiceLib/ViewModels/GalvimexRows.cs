@@ -1,0 +1,54 @@
+using ReactiveUI;
+using ReactiveUI.Primitives;
+
+namespace ServiceLib.ViewModels;
+
+/// <summary>A pickable entry: a plan, a payment method or a report topic.</summary>
+public class GalvimexChoiceRow : ReactiveObject
+{
+    private bool _isSelected;
+
+    public GalvimexChoiceRow(string id, string title, string caption, Func<string, Task> select)
+    {
+        Id = id;
+        Title = title;
+        Caption = caption;
+        SelectCommand = ReactiveCommand.CreateFromTask(() => select(id));
+    }
+
+    public string Id { get; }
+    public string Title { get; }
+    public string Caption { get; }
+
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set => this.RaiseAndSetIfChanged(ref _isSelected, value);
+    }
+
+    public ReactiveCommand<RxVoid, RxVoid> SelectCommand { get; }
+}
+
+/// <summary>A device of the account; its menu opens the account sheet for it.</summary>
+public class GalvimexDeviceRow(string id, string name, bool isCurrent, Func<string, Task> openMenu)
+{
+    public string Id { get; } = id;
+    public string Name { get; } = name;
+
+    /// <summary>The device this program runs on.</summary>
+    public bool IsCurrent { get; } = isCurrent;
+
+    public ReactiveCommand<RxVoid, RxVoid> MenuCommand { get; } = ReactiveCommand.CreateFromTask(() => openMenu(id));
+}
+
+/// <summary>A payment of the account as the list shows it.</summary>
+public record GalvimexPaymentRow(string Title, string AmountText, string StatusText, string DateText);
+
+/// <summary>A support chat message; IsMine for the user's own.</summary>
+public record GalvimexChatMessage(string Text, bool IsMine, string TimeText);
+
+/// <summary>One server's result on the check page.</summary>
+public record GalvimexCheckRow(string Id, string Mark, string Title, string Protocol, string MsText, string Explain, bool IsOk, bool IsSlow, bool IsFail);
+
+/// <summary>A hint on the check page with the action its button runs (CheckAdviceCmd's argument).</summary>
+public record GalvimexAdvice(string ActionId, string Text, string ActionText);
