@@ -1,0 +1,76 @@
+// Stand-in for the subscription service: GET /sub/{token} serves that token's subscription (base64 list of
+// vless:// share links built from servers.json) with the subscription-userinfo header. Tokens live in memory.
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json;
+
+namespace ServiceStub;
+
+/// <summary>Routes under /sub, and the helper other route groups issue subscriptions through.</summary>
+public static class SubscriptionRoutes
+{
+    /// <summary>One issued subscription: the user id its links carry, traffic used and allowed, expiry.</summary>
+    private sealed record Subscription(Guid UserId, long Upload, long Download, long Total, DateTimeOffset Expire);
+
+    /// <summary>A server of servers.json; port 0 stands for the stub's own port.</summary>
+    private sealed record Server(string Remarks, string Address, int Port);
+
+    private sealed record IssueBody(string? Token, long Total, long Expire);
+
+    private sealed record UsageBody(long Upload, long Download);
+
+    private static readonly ConcurrentDictionary<string, Subscription> _subscriptions = new();
+    private static readonly Lazy<List<Server>> _servers = new(() =>
+    {
+        using var stream = typeof(SubscriptionRoutes).Assembly.GetManifestResourceStream("servers.json")!;
+        return JsonSerializer.Deserialize<List<Server>>(stream, JsonSerializerOptions.Web)!;
+    });
+
+    /// <summary>Issues a subscription, or renews the given token's limit and expiry (its usage stays).
+    /// Returns the token and the path its content is served at.</summary>
+    public static (string Token, string Path) Issue(string? token, long total, DateTimeOffset expire)
+    {
+        token ??= Guid.NewGuid().ToString("N");
+        _subscriptions.AddOrUpdate(token, _ => new Subscription(Guid.NewGuid(), 0, 0, total, expire),
+            (_, old) => old with { Total = total, Expire = expire });
+        return (token, "/sub/" + token);
+    }
+
+    public static void MapSubscriptionRoutes(this WebApplication app)
+    {
+        var group = app.MapGroup("/sub");
+
+        // Body (all optional): {"token": "...", "total": bytes, "expire": unix seconds}.
+        group.MapPost("/tokens", (IssueBody? body) =>
+        {
+            var (token, path) = Issue(body?.Token, body?.Total ?? 0, DateTimeOffset.FromUnixTimeSeconds(body?.Expire ?? 0));
+            return Results.Json(new { token, path });
+        });
+
+        group.MapGet("/{token}", (string token, HttpContext context) =>
+        {
+            if (!_subscriptions.TryGetValue(token, out var sub))
+            {
+                return Results.NotFound();
+            }
+            // Port 0 servers point at this stub itself, so a connect check through them meets a live listener.
+            var links = _servers.Value.Select(s => $"vless://{sub.UserId}@{s.Address}:"
+                + $"{(s.Port == 0 ? context.Connection.LocalPort : s.Port)}?encryption=none&security=none&type=tcp"
+                + $"#{Uri.EscapeDataString(s.Remarks)}");
+            context.Response.Headers["subscription-userinfo"] = $"upload={sub.Upload}; download={sub.Download}; "
+                + $"total={sub.Total}; expire={sub.Expire.ToUnixTimeSeconds()}";
+            return Results.Text(Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", links))), "text/plain");
+        });
+
+        // Body: {"upload": bytes, "download": bytes}; a test's own way to show traffic used.
+        group.MapPost("/{token}/usage", (string token, UsageBody body) =>
+        {
+            if (!_subscriptions.TryGetValue(token, out var sub))
+            {
+                return Results.NotFound();
+            }
+            _subscriptions[token] = sub with { Upload = body.Upload, Download = body.Download };
+            return Results.NoContent();
+        });
+    }
+}
