@@ -1,10 +1,10 @@
-using System.Reactive;
-using System.Reactive.Concurrency;
-using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.Primitives.Concurrency;
+using ReactiveUI.SourceGenerators;
+using static ReactiveUI.Primitives.LinqExtensions;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -18,7 +18,7 @@ using ServiceLib.Services.CoreConfig;
 
 namespace v2rayN.ViewModels;
 
-public class ModernGroupsViewModel : MyReactiveObject
+public partial class ModernGroupsViewModel : MyReactiveObject
 {
     /// <summary>
     /// Guards against overlapping refreshes; a request that arrives while one is running is
@@ -28,9 +28,9 @@ public class ModernGroupsViewModel : MyReactiveObject
 
     public IObservableCollection<PolicyGroupCard> Groups { get; } = new ObservableCollectionExtended<PolicyGroupCard>();
 
-    [Reactive] public bool HasGroups { get; set; }
+    [Reactive] public partial bool HasGroups { get; set; }
 
-    [Reactive] public string DefaultExitText { get; set; } = string.Empty;
+    [Reactive] public partial string DefaultExitText { get; set; } = string.Empty;
 
     public ReactiveCommand<PolicyGroupCard, Unit> SetDefaultCmd { get; }
     public ReactiveCommand<PolicyGroupCard, Unit> ToggleExpandCmd { get; }
@@ -60,11 +60,10 @@ public class ModernGroupsViewModel : MyReactiveObject
             case EMultipleLoad.Fallback:
                 return "故障转移";
 
-            case EMultipleLoad.RoundRobin:
-            case EMultipleLoad.ConsistentHashing:
+            case EMultipleLoad.LoadBalance:
                 return "负载均衡";
 
-            case EMultipleLoad.Manual:
+            case EMultipleLoad.ManualSelect:
                 return "手动";
 
             default:
@@ -253,7 +252,7 @@ public class ModernGroupsViewModel : MyReactiveObject
             if (dict != null && dict.TryGetValue("delay", out var value)
                 && int.TryParse(value?.ToString(), out var parsed))
             {
-                delay = parsed > 0 ? parsed / 9 : 0;
+                delay = parsed > 0 ? parsed : 0;
             }
             // The callback may run off the UI thread, so member updates are marshalled to the main
             // scheduler.

@@ -1,14 +1,16 @@
 using System.Collections.Specialized;
 using System.Diagnostics;
-using System.Reactive;
-using System.Reactive.Linq;
+using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.Primitives.Signals;
+using ReactiveUI.SourceGenerators;
+using static ReactiveUI.Primitives.LinqExtensions;
+using Unit = ReactiveUI.Primitives.RxVoid;
 
 namespace v2rayN.ViewModels;
 
-public class ModernMainViewModel : MyReactiveObject
+public partial class ModernMainViewModel : MyReactiveObject
 {
     private static readonly TimeSpan AccountRefreshInterval = TimeSpan.FromMinutes(10);
 
@@ -22,39 +24,39 @@ public class ModernMainViewModel : MyReactiveObject
     public IObservableCollection<ProfileItemModel> NodeItems { get; } = new ObservableCollectionExtended<ProfileItemModel>();
     public IObservableCollection<RoutingItem> RoutingModes { get; } = new ObservableCollectionExtended<RoutingItem>();
 
-    [Reactive] public RoutingItem? SelectedRoutingMode { get; set; }
-    [Reactive] public EModernPage Page { get; set; }
-    [Reactive] public string NodeSearchText { get; set; } = string.Empty;
-    [Reactive] public string NodesEmptyText { get; set; } = "暂无节点，请先登录或更新订阅";
+    [Reactive] public partial RoutingItem? SelectedRoutingMode { get; set; }
+    [Reactive] public partial EModernPage Page { get; set; }
+    [Reactive] public partial string NodeSearchText { get; set; } = string.Empty;
+    [Reactive] public partial string NodesEmptyText { get; set; } = "暂无节点，请先登录或更新订阅";
 
-    [Reactive] public bool IsLoggedIn { get; set; }
-    [Reactive] public bool ShowLoginButton { get; set; } = true;
-    [Reactive] public string AccountInitial { get; set; } = "?";
-    [Reactive] public string AccountTitle { get; set; } = "未登录";
-    [Reactive] public string AccountSubtitle { get; set; } = "点击登录账号";
-    [Reactive] public string AccountBadge { get; set; } = "未登录";
-    [Reactive] public int AccountBadgeLevel { get; set; } = 3;
-    [Reactive] public bool HasTraffic { get; set; }
-    [Reactive] public double UsedPercent { get; set; }
-    [Reactive] public string UsedText { get; set; } = string.Empty;
-    [Reactive] public string TotalText { get; set; } = string.Empty;
-    [Reactive] public bool IsAccountRefreshing { get; set; }
+    [Reactive] public partial bool IsLoggedIn { get; set; }
+    [Reactive] public partial bool ShowLoginButton { get; set; } = true;
+    [Reactive] public partial string AccountInitial { get; set; } = "?";
+    [Reactive] public partial string AccountTitle { get; set; } = "未登录";
+    [Reactive] public partial string AccountSubtitle { get; set; } = "点击登录账号";
+    [Reactive] public partial string AccountBadge { get; set; } = "未登录";
+    [Reactive] public partial int AccountBadgeLevel { get; set; } = 3;
+    [Reactive] public partial bool HasTraffic { get; set; }
+    [Reactive] public partial double UsedPercent { get; set; }
+    [Reactive] public partial string UsedText { get; set; } = string.Empty;
+    [Reactive] public partial string TotalText { get; set; } = string.Empty;
+    [Reactive] public partial bool IsAccountRefreshing { get; set; }
 
-    [Reactive] public bool IsConnected { get; set; }
-    [Reactive] public string ConnectTitle { get; set; } = "未连接";
-    [Reactive] public string ConnectSubtitle { get; set; } = "点击连接";
-    [Reactive] public bool SystemProxyOn { get; set; }
-    [Reactive] public string CurrentServerName { get; set; } = "-";
-    [Reactive] public string CurrentServerDetail { get; set; } = string.Empty;
+    [Reactive] public partial bool IsConnected { get; set; }
+    [Reactive] public partial string ConnectTitle { get; set; } = "未连接";
+    [Reactive] public partial string ConnectSubtitle { get; set; } = "点击连接";
+    [Reactive] public partial bool SystemProxyOn { get; set; }
+    [Reactive] public partial string CurrentServerName { get; set; } = "-";
+    [Reactive] public partial string CurrentServerDetail { get; set; } = string.Empty;
 
-    [Reactive] public string UploadTodayText { get; set; } = "0 B";
-    [Reactive] public string DownloadTodayText { get; set; } = "0 B";
-    [Reactive] public string UploadSpeedText { get; set; } = "0 B/s";
-    [Reactive] public string DownloadSpeedText { get; set; } = "0 B/s";
+    [Reactive] public partial string UploadTodayText { get; set; } = "0 B";
+    [Reactive] public partial string DownloadTodayText { get; set; } = "0 B";
+    [Reactive] public partial string UploadSpeedText { get; set; } = "0 B/s";
+    [Reactive] public partial string DownloadSpeedText { get; set; } = "0 B/s";
 
     public string VersionText { get; } = $"v{Utils.GetDisplayVersion()}";
-    [Reactive] public bool HasNewVersion { get; set; }
-    [Reactive] public string NewVersionText { get; set; } = string.Empty;
+    [Reactive] public partial bool HasNewVersion { get; set; }
+    [Reactive] public partial string NewVersionText { get; set; } = string.Empty;
 
     public ReactiveCommand<Unit, Unit> OpenDownloadCmd { get; }
     public ReactiveCommand<Unit, Unit> ToggleConnectCmd { get; }
@@ -102,7 +104,7 @@ public class ModernMainViewModel : MyReactiveObject
         //connection state
         this.WhenAnyValue(x => x.StatusBar.SystemProxySelected, x => x.StatusBar.EnableTun)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Subscribe(t => UpdateConnectionState(t.Item1, t.Item2));
+            .Subscribe(t => UpdateConnectionState(t.Property1, t.Property2));
         // Skip(1) drops the initial value so constructing the view model never writes
         // SystemProxySelected; only later user changes of the toggle push back to the status bar.
         this.WhenAnyValue(x => x.SystemProxyOn)
@@ -177,7 +179,7 @@ public class ModernMainViewModel : MyReactiveObject
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(async _ => await RefreshAccountAsync());
         // Polls every ten minutes, skipped while the window is not shown in the taskbar.
-        Observable.Interval(AccountRefreshInterval)
+        Signal.Interval(AccountRefreshInterval)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(async _ =>
             {

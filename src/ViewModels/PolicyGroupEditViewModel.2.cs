@@ -1,16 +1,16 @@
-using System.Reactive;
-using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
+using static ReactiveUI.Primitives.LinqExtensions;
+using Unit = ReactiveUI.Primitives.RxVoid;
 
 namespace v2rayN.ViewModels;
 
 /// <summary>
 /// Node selection entry shown in the custom group editor.
 /// </summary>
-public class PolicyNodeOption : ReactiveObject
+public partial class PolicyNodeOption : ReactiveObject
 {
     public bool IsLocal { get; init; }
 
@@ -24,7 +24,7 @@ public class PolicyNodeOption : ReactiveObject
     public string TypeText { get; init; } = string.Empty;
 
     [Reactive]
-    public bool IsChecked { get; set; }
+    public partial bool IsChecked { get; set; }
 }
 
 /// <summary>
@@ -41,7 +41,7 @@ public enum EPolicyNodeFilter
 /// Dialog state for creating or editing one custom group (policy group):
 /// name, strategy type and the member nodes.
 /// </summary>
-public class PolicyGroupEditViewModel : MyReactiveObject
+public partial class PolicyGroupEditViewModel : MyReactiveObject
 {
     private readonly ProfileItem _item;
     private readonly List<PolicyNodeOption> _allNodes = [];
@@ -49,26 +49,26 @@ public class PolicyGroupEditViewModel : MyReactiveObject
     public string Title { get; }
 
     [Reactive]
-    public string GroupName { get; set; }
+    public partial string GroupName { get; set; }
 
     [Reactive]
-    public EMultipleLoad GroupType { get; set; }
+    public partial EMultipleLoad GroupType { get; set; }
 
     /// <summary>Chinese blurb for the selected strategy type.</summary>
     [Reactive]
-    public string TypeDescription { get; set; }
+    public partial string TypeDescription { get; set; }
 
     [Reactive]
-    public string SearchText { get; set; }
+    public partial string SearchText { get; set; }
 
     [Reactive]
-    public EPolicyNodeFilter NodeFilter { get; set; }
+    public partial EPolicyNodeFilter NodeFilter { get; set; }
 
     [Reactive]
-    public int SelectedCount { get; set; }
+    public partial int SelectedCount { get; set; }
 
     [Reactive]
-    public bool CanSave { get; set; }
+    public partial bool CanSave { get; set; }
 
     /// <summary>Nodes currently matching the filter and search box.</summary>
     public IObservableCollection<PolicyNodeOption> VisibleNodes { get; } =
@@ -128,7 +128,7 @@ public class PolicyGroupEditViewModel : MyReactiveObject
 
         // Save stays disabled until there is a non-empty name and at least one checked member.
         this.WhenAnyValue(x => x.GroupName, x => x.SelectedCount)
-            .Subscribe(t => CanSave = t.Item1.IsNotEmpty() && t.Item2 > 0);
+            .Subscribe(t => CanSave = t.Property1.IsNotEmpty() && t.Property2 > 0);
     }
 
     public async Task LoadAsync()

@@ -1,5 +1,4 @@
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Enums;
 using ServiceLib.Models.Entities;
 
@@ -16,17 +15,14 @@ public class PolicyMemberItem : ReactiveUI.ReactiveObject
     public string TypeText { get; init; } = string.Empty;
 
     /// <summary>Last latency (ms).</summary>
-    [Reactive]
     public int Delay
     {
-        // [Reactive] sits next to a hand-written RaiseAndSetIfChanged setter on the backing field,
-        // so the change notification comes from this setter.
+        // The change notification comes from this RaiseAndSetIfChanged setter on the backing field.
         get;
         set => this.RaiseAndSetIfChanged(ref field, value);
     }
 
     /// <summary>Latency text shown under the member name.</summary>
-    [Reactive]
     public string DelayText
     {
         get;
@@ -34,7 +30,6 @@ public class PolicyMemberItem : ReactiveUI.ReactiveObject
     } = string.Empty;
 
     /// <summary>True while this member is the group's current member.</summary>
-    [Reactive]
     public bool IsCurrent
     {
         get;
@@ -55,23 +50,20 @@ public class PolicyGroupCard : ReactiveUI.ReactiveObject
     /// Derived from an init-only Load, so the value never changes after construction and raises no
     /// notification.
     /// </summary>
-    public bool IsManual => Load == EMultipleLoad.Manual;
+    public bool IsManual => Load == EMultipleLoad.ManualSelect;
 
-    [Reactive]
     public bool IsDefault
     {
         get;
         set => this.RaiseAndSetIfChanged(ref field, value);
     }
 
-    [Reactive]
     public bool IsExpanded
     {
         get;
         set => this.RaiseAndSetIfChanged(ref field, value);
     }
 
-    [Reactive]
     public string CurrentText { get;  set => this.RaiseAndSetIfChanged(ref field, value); } = string.Empty;
 
     /// <summary>

@@ -1,4 +1,4 @@
-using System.Reactive.Disposables.Fluent;
+using ReactiveUI.Primitives;
 using System.Threading.Tasks;
 using System.Windows;
 using ReactiveUI;
