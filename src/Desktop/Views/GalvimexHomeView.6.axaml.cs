@@ -94,7 +94,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         return button;
     });
 
-    internal static ITemplate<Panel?> ChipsPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
+    public static ITemplate<Panel?> ChipsPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
 
     internal static IDataTemplate ChipTemplate { get; } = new FuncDataTemplate<object>((item, scope) =>
     {
