@@ -135,6 +135,7 @@ public static class TerRoutes
                 var account = NewAccount();
                 account.Trial = true;
                 account.PaidUntil = DateTime.UtcNow.AddDays(3);
+                IssueSubscription(account, false);
                 return Results.Json(new { token = NewSession(account, body.DeviceId, body.DeviceName ?? "") });
             }
         });
@@ -157,7 +158,7 @@ public static class TerRoutes
         ter.MapGet("/account", (HttpContext ctx) => WithAccount(ctx, a => AccountJson(ctx, a)));
         ter.MapPost("/account/rotate", (HttpContext ctx) => WithAccount(ctx, a =>
         {
-            a.SubToken = Guid.NewGuid().ToString("N");
+            IssueSubscription(a, true);
             return AccountJson(ctx, a);
         }));
         ter.MapPost("/reward", (HttpContext ctx) => WithAccount(ctx, a =>
@@ -345,14 +346,22 @@ public static class TerRoutes
         var from = a.PaidUntil > DateTime.UtcNow ? a.PaidUntil.Value : DateTime.UtcNow;
         a.PaidUntil = from.AddDays(p.Days);
         a.Trial = false;
+        IssueSubscription(a, false);
         a.Reward += Math.Round(p.Amount * 0.05m, 2);
     }
 
     private static Account NewAccount()
     {
-        var account = new Account { SubToken = Guid.NewGuid().ToString("N") };
+        var account = new Account();
         _accounts[account.Id] = account;
+        IssueSubscription(account, true);
         return account;
+    }
+
+    /// <summary>The account's subscription through the subscription route, expiring with the account; fresh for a new link.</summary>
+    private static void IssueSubscription(Account a, bool fresh)
+    {
+        a.SubToken = SubscriptionRoutes.Issue(fresh ? null : a.SubToken, 0, a.PaidUntil ?? DateTimeOffset.UtcNow).Token;
     }
 
     private static string NewSession(Account account, string deviceId, string deviceName)

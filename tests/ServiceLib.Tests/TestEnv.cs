@@ -10,8 +10,8 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        var dir = Path.GetDirectoryName(Utils.GetConfigPath())!;
-        Directory.Delete(dir, true);
+        // GetConfigPath() is the config folder itself; its parent is the program's (here the tests') folder.
+        Directory.Delete(Utils.GetConfigPath(), true);
         AppManager.Instance.InitApp();
     }
 }

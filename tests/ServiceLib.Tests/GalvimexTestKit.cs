@@ -1,0 +1,45 @@
+using System.Net.Http.Json;
+using ServiceLib.Manager;
+using ServiceLib.Services;
+using ServiceLib.ViewModels;
+
+namespace ServiceLib.Tests;
+
+/// <summary>A Galvimex view model on a fresh config pointed at the TER stand-in, and the stand-in's own calls.</summary>
+public static class GalvimexTestKit
+{
+    private static readonly HttpClient _http = new();
+
+    public static GalvimexHomeViewModel NewVm()
+    {
+        TestEnv.Fresh();
+        AppManager.Instance.Config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
+        return new GalvimexHomeViewModel();
+    }
+
+    /// <summary>Polls a condition every 20 ms; fails after the timeout.</summary>
+    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "condition not met in time");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>A call to the stand-in as the signed-in user of this config, like a test's or a person's own.</summary>
+    public static async Task<HttpResponseMessage> Ter(HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, $"{StubServer.BaseUrl}/ter/{path}");
+        request.Headers.Authorization = new("Bearer", AppManager.Instance.Config.Galvimex.Token);
+        request.Content = body == null ? null : JsonContent.Create(body);
+        return await _http.SendAsync(request);
+    }
+
+    /// <summary>Approves this device's pending Telegram login at the stand-in.</summary>
+    public static Task<HttpResponseMessage> ApproveLogin(string telegram = "@tester")
+    {
+        return Ter(HttpMethod.Post, "login/approve", new { deviceId = TerService.DeviceId, telegram });
+    }
+}
