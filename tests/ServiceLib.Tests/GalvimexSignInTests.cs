@@ -40,4 +40,46 @@ public class GalvimexSignInTests
             GalvimexTrayMenu.IconState(false, false, false),
         });
     }
+
+    [Fact]
+    public async Task TelegramLoginWaitsForTheBotAndCanBeCancelled()
+    {
+        var vm = NewVm();
+        var login = vm.LoginTelegramCmd.Execute().ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        await vm.CancelLoginCmd.Execute().ToTask();
+        await login;
+        Assert.True(vm.ShowLoginChoice);
+        Assert.Equal("Вход отменён.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+
+        login = vm.LoginTelegramCmd.Execute().ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        (await ApproveLogin()).EnsureSuccessStatusCode();
+        await login;
+
+        Assert.True(TerService.SignedIn);
+        Assert.Equal("@tester", vm.AccountTelegram);
+    }
+
+    [Fact]
+    public async Task TrialNeedsConsentAndIsGivenOncePerDevice()
+    {
+        var vm = NewVm();
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.Equal("Чтобы начать пробный период, примите условия.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+
+        vm.TrialConsent = true;
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.True(TerService.SignedIn);
+        Assert.StartsWith("Пробный период до", vm.AccountStatusTitle);
+
+        await vm.LogoutConfirmCmd.Execute().ToTask();
+        Assert.False(TerService.SignedIn);
+        Assert.True(vm.ShowFirstRun);
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.Equal("Пробный период на этом устройстве уже использован.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+    }
 }

@@ -1,4 +1,7 @@
 using System.Net.Http.Json;
+using ReactiveUI.Primitives;
+using ServiceLib.Handler;
+using ServiceLib.Models.Entities;
 using ServiceLib.Manager;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;
@@ -10,11 +13,38 @@ public static class GalvimexTestKit
 {
     private static readonly HttpClient _http = new();
 
-    public static GalvimexHomeViewModel NewVm()
+    /// <summary>A fresh config with the given servers stored, then the view model.</summary>
+    public static GalvimexHomeViewModel NewVm(params ProfileItem[] servers)
     {
         TestEnv.Fresh();
-        AppManager.Instance.Config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
+        var config = AppManager.Instance.Config;
+        config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
+        if (servers.Length > 0)
+        {
+            var sub = new SubItem { Remarks = "TER", Url = StubServer.BaseUrl + "/sub/none" };
+            ConfigHandler.AddSubItem(config, sub).GetAwaiter().GetResult();
+            foreach (var server in servers)
+            {
+                server.Subid = sub.Id;
+                ConfigHandler.AddServerCommon(config, server).GetAwaiter().GetResult();
+            }
+        }
         return new GalvimexHomeViewModel();
+    }
+
+    /// <summary>A new view model signed in with a fresh trial.</summary>
+    public static async Task<GalvimexHomeViewModel> TrialVm()
+    {
+        var vm = NewVm();
+        vm.TrialConsent = true;
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.True(TerService.SignedIn);
+        return vm;
+    }
+
+    public static async Task<string> Text(HttpMethod method, string path, object? body = null)
+    {
+        return await (await Ter(method, path, body)).Content.ReadAsStringAsync();
     }
 
     /// <summary>Polls a condition every 20 ms; fails after the timeout.</summary>
