@@ -5,7 +5,6 @@ using ReactiveUI;
 using ReactiveUI.Primitives;
 using ServiceLib.Common;
 using ServiceLib.Events;
-using ServiceLib.Models.Configs;
 using ServiceLib.Services;
 
 namespace ServiceLib.ViewModels;
