@@ -1,0 +1,85 @@
+using ReactiveUI.Primitives;
+using ServiceLib.Services;
+using static ServiceLib.Tests.GalvimexTestKit;
+
+namespace ServiceLib.Tests;
+
+public class GalvimexSignInTests
+{
+    [Fact]
+    public async Task WrongOrEmptyLinkLeavesAStatus()
+    {
+        var vm = NewVm();
+
+        vm.SubscriptionInput = "";
+        await vm.ImportSubscriptionCmd.Execute().ToTask();
+        Assert.Equal("Вставьте ссылку на подписку.", vm.FirstRunStatus);
+
+        vm.SubscriptionInput = "not a link";
+        await vm.ImportSubscriptionCmd.Execute().ToTask();
+        Assert.Equal("Это не похоже на ссылку на подписку.", vm.FirstRunStatus);
+        Assert.True(vm.ShowFirstRun);
+        Assert.False(vm.HasSubscription);
+    }
+
+    [Fact]
+    public void TrayMenuCarriesEveryCommandIdAndIconFollowsState()
+    {
+        var state = new GalvimexTrayState(false, false, true, false, [("a", "Германия", true), ("b", "Финляндия", false)], true, false, false);
+        var items = GalvimexTrayMenu.Build(state, GalvimexLocale.Current);
+        var ids = items.SelectMany(t => t.Children ?? [t]).Select(t => t.Id).OfType<string>().ToList();
+
+        Assert.Equal(["connect", "country:", "country:a", "country:b", "open", "report", "adv:proxy-clear", "adv:proxy-set", "adv:proxy-none", "adv:copy-proxy", "adv:sub-update", "adv:sub-update-proxy", "quit"], ids);
+        Assert.True(items.SelectMany(t => t.Children ?? []).Single(t => t.Id == "country:a").Checked);
+        Assert.Equal("Подключить", items[0].Title);
+        Assert.Equal(["busy", "warn", "on", "off"], new[]
+        {
+            GalvimexTrayMenu.IconState(true, true, false),
+            GalvimexTrayMenu.IconState(false, true, false),
+            GalvimexTrayMenu.IconState(false, false, true),
+            GalvimexTrayMenu.IconState(false, false, false),
+        });
+    }
+
+    [Fact]
+    public async Task TelegramLoginWaitsForTheBotAndCanBeCancelled()
+    {
+        var vm = NewVm();
+        var login = vm.LoginTelegramCmd.Execute().ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        await vm.CancelLoginCmd.Execute().ToTask();
+        await login;
+        Assert.True(vm.ShowLoginChoice);
+        Assert.Equal("Вход отменён.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+
+        login = vm.LoginTelegramCmd.Execute().ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        (await ApproveLogin()).EnsureSuccessStatusCode();
+        await login;
+
+        Assert.True(TerService.SignedIn);
+        Assert.Equal("@tester", vm.AccountTelegram);
+    }
+
+    [Fact]
+    public async Task TrialNeedsConsentAndIsGivenOncePerDevice()
+    {
+        var vm = NewVm();
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.Equal("Чтобы начать пробный период, примите условия.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+
+        vm.TrialConsent = true;
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.True(TerService.SignedIn);
+        Assert.StartsWith("Пробный период до", vm.AccountStatusTitle);
+
+        await vm.LogoutConfirmCmd.Execute().ToTask();
+        Assert.False(TerService.SignedIn);
+        Assert.True(vm.ShowFirstRun);
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.Equal("Пробный период на этом устройстве уже использован.", vm.FirstRunStatus);
+        Assert.False(TerService.SignedIn);
+    }
+}
