@@ -1,4 +1,5 @@
 using ServiceLib.Enums;
+using ServiceLib.Yak;
 
 namespace ServiceLib.Models.Configs;
 
@@ -15,6 +16,7 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public YakSettings YakItem { get; set; } = new();
 }
 
 public class CoreBasicItem

@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using ServiceLib.Common;
+using ServiceLib.Models.Dto;
+
+namespace ServiceLib.Yak;
+
+/// <summary>The Yak view of the servers and of the subscription's traffic and expiry.</summary>
+public static class YakSub
+{
+    private const int PingTimeoutMs = 3000;
+
+    // Russian figures use a decimal comma, whatever the machine's culture.
+    private static readonly System.Globalization.NumberFormatInfo _ruNumbers = new() { NumberDecimalSeparator = "," };
+
+    /// <summary>Traffic and expiry of a subscription, as its server announced them.</summary>
+    public class UserInfo
+    {
+        /// <summary>Bytes used, up and down together.</summary>
+        public long Used { get; set; }
+        public long Total { get; set; }
+        public bool Unlimited { get; set; }
+
+        /// <summary>UTC; null when the subscription has no end.</summary>
+        public DateTime? ExpireAt { get; set; }
+    }
+
+    /// <summary>
+    /// Milliseconds to open a TCP connection to the server; -1 when it does not answer or the
+    /// service reports it out of order.
+    /// </summary>
+    public static async Task<int> PingAsync(ProfileItemModel m, YakPay.ServerStatus status)
+    {
+        if (IsSeparator(m) || m.Address.IsNullOrEmpty()
+            || status.Offline.Contains(m.Address, StringComparer.OrdinalIgnoreCase))
+        {
+            return -1;
+        }
+        try
+        {
+            using var client = new TcpClient();
+            using var cts = new CancellationTokenSource(PingTimeoutMs);
+            var watch = Stopwatch.StartNew();
+            await client.ConnectAsync(m.Address, m.Port, cts.Token);
+            // A connection on loopback may take under a millisecond; 0 would read as "no answer".
+            return Math.Max(1, (int)watch.ElapsedMilliseconds);
+        }
+        catch (Exception)
+        {
+            return -1;
+        }
+    }
+
+    /// <summary>Bytes as a short Russian figure, e.g. "1,5 ГБ".</summary>
+    public static string FormatBytes(long bytes)
+    {
+        string[] units = ["Б", "КБ", "МБ", "ГБ", "ТБ"];
+        double value = bytes;
+        var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+        return $"{value.ToString(unit == 0 ? "0" : "0.#", _ruNumbers)} {units[unit]}";
+    }
+
+    /// <summary>
+    /// A subscription line that only heads or divides the list: it names no server to connect to
+    /// (groups, which hold other profiles, are not separators).
+    /// </summary>
+    public static bool IsSeparator(ProfileItemModel m)
+    {
+        return !m.ConfigType.IsComplexType() && (m.Address.IsNullOrEmpty() || m.Address == "0.0.0.0" || m.Port <= 0);
+    }
+}
