@@ -198,7 +198,7 @@ public static class YakPay
         {
             Logging.SaveLog("YakPay sign-out", ex);
         }
-        ForgetSession();
+        await KeepSessionAsync(null);
     }
 
     /// <summary>False when the service no longer knows the session; null without a session or an answer.</summary>
@@ -247,7 +247,7 @@ public static class YakPay
     public static async Task PasswordLoginAsync(string email, string password)
     {
         var reply = await SendAsync<SessionReply>(HttpMethod.Post, "/auth/login", new { email, password, Device = ThisDevice() });
-        KeepSession(reply.Token);
+        await KeepSessionAsync(reply.Token);
     }
 
     /// <summary>Mails a code: for "register" or "reset", or, with link, to bind the e-mail to the account.</summary>
@@ -265,7 +265,7 @@ public static class YakPay
     public static async Task<bool> VerifyCodeAsync(string email, string code, string flow, string password)
     {
         var reply = await SendAsync<SessionReply>(HttpMethod.Post, "/auth/verify", new { email, code, flow, password, Device = ThisDevice() });
-        KeepSession(reply.Token);
+        await KeepSessionAsync(reply.Token);
         return reply.Registered;
     }
 
@@ -334,14 +334,14 @@ public static class YakPay
     {
         var created = await SendAsync<Created>(HttpMethod.Post, "/payments",
             new { who.SubUrl, who.Hwid, TariffId = t.Id, devices, provider });
-        return Remember(created, who);
+        return await RememberAsync(created, who);
     }
 
     public static async Task<Created> CreateDevicesPaymentAsync(Caller who, int totalDevices, string provider)
     {
         var created = await SendAsync<Created>(HttpMethod.Post, "/payments/devices",
             new { who.SubUrl, who.Hwid, Total = totalDevices, provider });
-        return Remember(created, who);
+        return await RememberAsync(created, who);
     }
 
     public static Task<PaymentStatus> CheckStatusAsync(Caller who, string paymentId)
@@ -378,21 +378,21 @@ public static class YakPay
 
     // ----------------------------------------------------------------- transport
 
-    private static Created Remember(Created created, Caller who)
+    private static async Task<Created> RememberAsync(Created created, Caller who)
     {
         // A payment paid in the browser is settled later: the view polls it through
         // YakSettings.Pending, also after a restart.
         if (!created.Applied)
         {
-            Settings.SetPending(created.Id, who);
+            await Settings.SetPendingAsync(created.Id, who);
         }
         return created;
     }
 
-    private static void KeepSession(string token)
+    private static Task KeepSessionAsync(string? token)
     {
         Settings.Session = token;
-        Settings.Save();
+        return Settings.SaveAsync();
     }
 
     private static object ThisDevice()

@@ -43,8 +43,10 @@ public class YakSettings
     {
         // Saving writes the whole config; the write is serialized by ConfigHandler and logs its
         // own failures, so callers on the UI thread need not wait for it.
-        _ = ConfigHandler.SaveConfig(AppManager.Instance.Config);
+        _ = SaveAsync();
     }
+
+    internal Task SaveAsync() => ConfigHandler.SaveConfig(AppManager.Instance.Config);
 
     /// <summary>Id of the payment opened in the browser and not yet settled.</summary>
     public string? Pending() => PendingId;
@@ -52,12 +54,12 @@ public class YakSettings
     /// <summary>The payer the pending payment was created for.</summary>
     public YakPay.Caller PendingCaller() => new(PendingSubUrl, PendingHwid ?? YakIdentity.Hwid);
 
-    internal void SetPending(string id, YakPay.Caller who)
+    internal Task SetPendingAsync(string id, YakPay.Caller who)
     {
         PendingId = id;
         PendingSubUrl = who.SubUrl;
         PendingHwid = who.Hwid;
-        Save();
+        return SaveAsync();
     }
 
     public void ClearPending()
