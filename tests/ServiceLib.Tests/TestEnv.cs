@@ -10,7 +10,7 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        // GetConfigPath() is the config folder itself; its parent is the program's (here the tests') folder.
+        // GetConfigPath() is the config folder itself (it creates it), not a path inside it.
         Directory.Delete(Utils.GetConfigPath(), true);
         AppManager.Instance.InitApp();
     }
