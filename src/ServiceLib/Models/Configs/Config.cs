@@ -16,13 +16,10 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
-<<<<<<< HEAD
 
     /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
     public GalvimexItem Galvimex { get; set; } = new();
-=======
     public YakSettings YakItem { get; set; } = new();
->>>>>>> yak
 }
 
 public class CoreBasicItem
