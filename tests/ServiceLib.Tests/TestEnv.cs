@@ -10,8 +10,8 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        var dir = Path.GetDirectoryName(Utils.GetConfigPath())!;
-        Directory.Delete(dir, true);
+        // GetConfigPath() is the config folder itself (it creates it), not a path inside it.
+        Directory.Delete(Utils.GetConfigPath(), true);
         AppManager.Instance.InitApp();
     }
 }
