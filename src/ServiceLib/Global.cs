@@ -9,4 +9,10 @@ public static class Global
     public const string Loopback = "127.0.0.1";
     public const string HttpProtocol = "http://";
     public const string Socks5Protocol = "socks5://";
+    public const string CoreConfigFileName = "config.json";
+
+    // Routing modes: everything through the proxy, private addresses direct, or everything direct.
+    public const string RoutingGlobalId = "lannovik:global";
+    public const string RoutingBypassLanId = "lannovik:bypass_lan";
+    public const string RoutingDirectId = "lannovik:direct";
 }

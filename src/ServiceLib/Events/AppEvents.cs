@@ -1,5 +1,6 @@
 using ServiceLib.Enums;
 using ServiceLib.Models;
+using ServiceLib.Models.Entities;
 
 namespace ServiceLib.Events;
 
@@ -29,4 +30,16 @@ public static class AppEvents
 
     /// <summary>A short notice for the user, raised by NoticeManager.</summary>
     public static readonly EventChannel<string> SendSnackMsgRequested = new();
+
+    /// <summary>Update every subscription; true fetches through the local proxy.</summary>
+    public static readonly EventChannel<bool> SubscriptionsUpdateRequested = new();
+
+    /// <summary>The system proxy state was applied to the OS (where it can be) and saved.</summary>
+    public static readonly EventChannel<ESysProxyType> SysProxyChanged = new();
+
+    /// <summary>The core started and listens with this profile, or is stopped (null).</summary>
+    public static readonly EventChannel<ProfileItem?> CoreStateChanged = new();
+
+    /// <summary>Put this text on the clipboard: ServiceLib has none, each shell does it.</summary>
+    public static readonly EventChannel<string> CopyToClipboardRequested = new();
 }

@@ -14,6 +14,7 @@ public sealed class AppManager
     public static AppManager Instance => _instance.Value;
 
     private Config? _config;
+    private bool _handlersStarted;
 
     /// <summary>The config, loaded on first use.</summary>
     public Config Config => _config ??= ConfigHandler.LoadConfig();
@@ -33,7 +34,31 @@ public sealed class AppManager
         Subs = ConfigHandler.LoadSubs();
         ProfileExs = ConfigHandler.LoadProfileExs();
         Logging.SaveLog($"{Utils.GetVersion()} started");
+        StartHandlers();
         return true;
+    }
+
+    /// <summary>
+    /// Starts what answers the program's requests (subscriptions, system proxy, core), once, and brings
+    /// back the state the program left: the core for the default server, the system proxy if it was set.
+    /// </summary>
+    private void StartHandlers()
+    {
+        if (!_handlersStarted)
+        {
+            _handlersStarted = true;
+            SubscriptionHandler.Start();
+            SysProxyHandler.Start();
+            CoreManager.Instance.Start();
+        }
+        if (Config.IndexId.IsNotEmpty())
+        {
+            _ = CoreManager.Instance.LoadCore();
+        }
+        if (Config.SystemProxyItem.SysProxyType == ESysProxyType.ForcedChange)
+        {
+            _ = SysProxyHandler.UpdateSysProxy(ESysProxyType.ForcedChange);
+        }
     }
 
     public Task<List<SubItem>?> SubItems()
@@ -77,11 +102,17 @@ public sealed class AppManager
         return Config.InItem.LocalPort + (int)protocol;
     }
 
-    /// <summary>The exit sequence: saves the config before the process goes.</summary>
+    /// <summary>The exit sequence: saves the config and stops the core before the process goes.</summary>
     public async Task AppExitAsync(bool needShutdown)
     {
         Logging.SaveLog("AppExitAsync begin");
         await ConfigHandler.SaveConfig(Config);
+        await CoreManager.Instance.CoreStop();
+        // The OS proxy would point at the stopped core; the saved state sets it again at the next start.
+        if (Config.SystemProxyItem.SysProxyType == ESysProxyType.ForcedChange)
+        {
+            await SysProxyHandler.UpdateSysProxy(ESysProxyType.ForcedClear);
+        }
         Logging.SaveLog("AppExitAsync end");
         if (needShutdown)
         {

@@ -15,11 +15,15 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public RoutingBasicItem RoutingBasicItem { get; set; } = new();
 }
 
 public class CoreBasicItem
 {
     public bool PreferVelo { get; set; }
+
+    /// <summary>The core program; empty means bin/core in the program's folder. A .dll runs through dotnet.</summary>
+    public string? CorePath { get; set; }
 }
 
 public class InItem
@@ -61,4 +65,10 @@ public class PrivateApiItem
 {
     public bool IsLoggedIn { get; set; }
     public string? Username { get; set; }
+}
+
+public class RoutingBasicItem
+{
+    /// <summary>Id of the chosen routing mode (one of Global's Routing*Id).</summary>
+    public string RoutingIndexId { get; set; } = Global.RoutingGlobalId;
 }

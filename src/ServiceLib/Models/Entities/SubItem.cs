@@ -9,4 +9,7 @@ public class SubItem
 
     /// <summary>Minutes between automatic updates; 0 updates only on request.</summary>
     public int AutoUpdateInterval { get; set; }
+
+    /// <summary>The account figures the last update brought; null when its server sent none.</summary>
+    public SubUserInfo? UserInfo { get; set; }
 }
