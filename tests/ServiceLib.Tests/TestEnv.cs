@@ -1,3 +1,5 @@
+using ReactiveUI;
+using ReactiveUI.Primitives.Concurrency;
 using ServiceLib.Common;
 using ServiceLib.Manager;
 
@@ -10,8 +12,9 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        var dir = Path.GetDirectoryName(Utils.GetConfigPath())!;
-        Directory.Delete(dir, true);
+        // No UI thread here: what the views would see on it happens at once.
+        RxSchedulers.MainThreadScheduler = Sequencer.Immediate;
+        Directory.Delete(Utils.GetConfigPath(), true);
         AppManager.Instance.InitApp();
     }
 }
