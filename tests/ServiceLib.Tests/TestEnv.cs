@@ -1,3 +1,5 @@
+using ReactiveUI;
+using ReactiveUI.Primitives.Concurrency;
 using ServiceLib.Common;
 using ServiceLib.Manager;
 
@@ -10,7 +12,8 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        // GetConfigPath() is the config folder itself (it creates it), not a path inside it.
+        // No UI thread here: what the views would see on it happens at once.
+        RxSchedulers.MainThreadScheduler = Sequencer.Immediate;
         Directory.Delete(Utils.GetConfigPath(), true);
         AppManager.Instance.InitApp();
     }
