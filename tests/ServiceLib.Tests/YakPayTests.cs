@@ -1,4 +1,7 @@
 using System.Net.Http.Json;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
 using ServiceLib.Yak;
 using ServiceStub;
 
@@ -66,6 +69,13 @@ public class YakPayTests
 
         Assert.True(YakPay.IsYakSub(url));
         Assert.Equal(url, (await YakPay.DeviceAsync()).SubscriptionUrl);
+        var sub = new SubItem { Remarks = "Nimbus Secure", Url = url };
+        await ConfigHandler.AddSubItem(AppManager.Instance.Config, sub);
+        Assert.True(await SubscriptionHandler.UpdateSubscription(sub.Id));
+        Assert.Equal(url, await YakPay.SubscriptionUrlAsync());
+        var info = YakSub.LoadUserInfo(url)!;
+        Assert.True(info.Unlimited);
+        Assert.InRange((info.ExpireAt!.Value - DateTime.UtcNow).TotalDays, 2.9, 3.01);
         var offer = await YakPay.LoadOfferAsync(new YakPay.Caller(url, YakIdentity.Hwid));
         Assert.True(offer.IsTrial);
         Assert.Equal("trial", (await YakPay.DevicesOfferAsync()).Reason);

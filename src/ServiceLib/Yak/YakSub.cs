@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using ServiceLib.Common;
+using ServiceLib.Manager;
 using ServiceLib.Models.Dto;
 
 namespace ServiceLib.Yak;
@@ -23,6 +24,30 @@ public static class YakSub
 
         /// <summary>UTC; null when the subscription has no end.</summary>
         public DateTime? ExpireAt { get; set; }
+    }
+
+    /// <summary>
+    /// Traffic and expiry of the stored subscription with this URL, as its last update brought them
+    /// in the subscription-userinfo header; null when there is none.
+    /// </summary>
+    public static UserInfo? LoadUserInfo(string? subUrl)
+    {
+        if (subUrl.IsNullOrEmpty())
+        {
+            return null;
+        }
+        var info = AppManager.Instance.Subs.FirstOrDefault(s => s.Url.TrimEx() == subUrl.Trim())?.UserInfo;
+        if (info == null)
+        {
+            return null;
+        }
+        return new UserInfo
+        {
+            Used = info.Upload + info.Download,
+            Total = info.Total,
+            Unlimited = info.Total <= 0,
+            ExpireAt = info.Expire > 0 ? DateTimeOffset.FromUnixTimeSeconds(info.Expire).UtcDateTime : null,
+        };
     }
 
     /// <summary>
