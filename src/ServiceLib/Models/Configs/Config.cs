@@ -19,12 +19,16 @@ public class Config
 
     /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
     public GalvimexItem Galvimex { get; set; } = new();
+    public RoutingBasicItem RoutingBasicItem { get; set; } = new();
     public YakSettings YakItem { get; set; } = new();
 }
 
 public class CoreBasicItem
 {
     public bool PreferVelo { get; set; }
+
+    /// <summary>The core program; empty means bin/core in the program's folder. A .dll runs through dotnet.</summary>
+    public string? CorePath { get; set; }
 }
 
 public class InItem
@@ -91,4 +95,10 @@ public class GalvimexItem
 
     /// <summary>A newer release is downloaded and installed without asking.</summary>
     public bool AutoUpdate { get; set; }
+}
+
+public class RoutingBasicItem
+{
+    /// <summary>Id of the chosen routing mode (one of Global's Routing*Id).</summary>
+    public string RoutingIndexId { get; set; } = Global.RoutingGlobalId;
 }
