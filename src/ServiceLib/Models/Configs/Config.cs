@@ -15,6 +15,8 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public VeloDnsItem VeloDnsItem { get; set; } = new();
+    public MatomoItem MatomoItem { get; set; } = new();
 }
 
 public class CoreBasicItem
@@ -61,4 +63,42 @@ public class PrivateApiItem
 {
     public bool IsLoggedIn { get; set; }
     public string? Username { get; set; }
+
+    /// <summary>Base address of the private account API (also serves the release info).</summary>
+    public string ApiUrl { get; set; } = "https://api.service.example";
+
+    /// <summary>Session token from the last sign-in.</summary>
+    public string? Token { get; set; }
+
+    /// <summary>Id of the subscription that holds the account's servers.</summary>
+    public string? SubId { get; set; }
+}
+
+/// <summary>The DNS settings the core config is written with.</summary>
+public class VeloDnsItem
+{
+    /// <summary>Upstream servers inside the tunnel; the first answers what no rule picks.</summary>
+    public List<string> Servers { get; set; } = ["1.1.1.1", "8.8.8.8"];
+
+    /// <summary>Resolves the proxy servers' own names, which cannot go through the tunnel.</summary>
+    public string BootstrapDNS { get; set; } = "223.5.5.5";
+
+    /// <summary>Adds this machine's DNS servers to <see cref="Servers"/>.</summary>
+    public bool IncludeSystemDNS { get; set; }
+
+    /// <summary>Network interface the DNS queries go out on; empty lets the system choose.</summary>
+    public string BindInterface { get; set; } = string.Empty;
+
+    public bool SplitDnsEnabled { get; set; }
+    public List<string> DomesticServers { get; set; } = ["223.5.5.5", "119.29.29.29"];
+    public List<string> ForeignServers { get; set; } = ["1.1.1.1", "8.8.8.8"];
+
+    /// <summary>Lines of "domain server": names under the domain are asked of that server.</summary>
+    public List<string> CustomDnsRules { get; set; } = [];
+}
+
+public class MatomoItem
+{
+    /// <summary>Base address of the analytics service.</summary>
+    public string Url { get; set; } = "https://matomo.service.example";
 }
