@@ -10,7 +10,7 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        var dir = Path.GetDirectoryName(Utils.GetConfigPath())!;
+        var dir = Utils.GetConfigPath();
         Directory.Delete(dir, true);
         AppManager.Instance.InitApp();
     }
