@@ -1,7 +1,8 @@
 // Stand-in for the private account API that ServiceLib's PrivateApiService calls (prefix /private):
 // sign-in, the account, and the program's release info. Everything lives in memory. A new account
 // is unpaid ("inactive"); only a call to /private/accounts/{name} (a test's own, or a person's with
-// curl) marks it paid, sets its expiry and traffic, or disables it.
+// curl) marks it paid ("active"), sets its expiry and traffic, or disables it. An active account's
+// info carries a subscription link issued through SubscriptionRoutes.
 
 using System.Collections.Concurrent;
 
@@ -17,14 +18,14 @@ public static class PrivateApiRoutes
         public string? ExpiredAt { get; set; }
         public long TransferEnable { get; set; }
         public long Used { get; set; }
-        public string? SubscribeUrl { get; set; }
+        public string SubToken { get; } = Guid.NewGuid().ToString("N");
     }
 
     private record LoginRequest(string? Username, string? Password);
 
     /// <summary>Fields left null keep their value.</summary>
     private record AccountUpdate(string? Password, string? Nickname, string? Status, string? ExpiredAt,
-        long? TransferEnable, long? Used, string? SubscribeUrl);
+        long? TransferEnable, long? Used);
 
     private record ReleaseInfo(string? Version, string? Url);
 
@@ -60,6 +61,13 @@ public static class PrivateApiRoutes
             {
                 return Results.Json(new { message = "not signed in" }, statusCode: 401);
             }
+            string? subscribeUrl = null;
+            if (account.Status == "active")
+            {
+                var expire = DateTimeOffset.TryParse(account.ExpiredAt, out var date) ? date : DateTimeOffset.UnixEpoch;
+                var (_, path) = SubscriptionRoutes.Issue(account.SubToken, account.TransferEnable, expire);
+                subscribeUrl = $"{request.Scheme}://{request.Host}{path}";
+            }
             return Results.Ok(new
             {
                 nickname = account.Nickname,
@@ -67,7 +75,7 @@ public static class PrivateApiRoutes
                 expiredAt = account.ExpiredAt,
                 transferEnable = account.TransferEnable,
                 used = account.Used,
-                subscribeUrl = account.SubscribeUrl,
+                subscribeUrl,
             });
         });
 
@@ -80,7 +88,6 @@ public static class PrivateApiRoutes
             account.ExpiredAt = update.ExpiredAt ?? account.ExpiredAt;
             account.TransferEnable = update.TransferEnable ?? account.TransferEnable;
             account.Used = update.Used ?? account.Used;
-            account.SubscribeUrl = update.SubscribeUrl ?? account.SubscribeUrl;
             return Results.NoContent();
         });
 

@@ -1,4 +1,5 @@
 using ServiceLib.Base;
+using ServiceLib.Common;
 using ServiceLib.Events;
 using ServiceLib.Manager;
 
@@ -16,5 +17,12 @@ public class MainWindowViewModel : MyReactiveObject
     public void Reload()
     {
         AppEvents.ReloadRequested.Publish();
+    }
+
+    /// <summary>Opens the account service's support page in the browser.</summary>
+    public Task OpenCustomerServiceAsync()
+    {
+        ProcUtils.ProcessStart($"{_config!.PrivateApiItem.ApiUrl.TrimEnd('/')}/support");
+        return Task.CompletedTask;
     }
 }

@@ -17,6 +17,7 @@ namespace ServiceLib.ViewModels;
 public class ProfilesViewModel : MyReactiveObject
 {
     private string? _updateStatus;
+    private string? _appDownload;
 
     public ObservableCollection<ProfileItemModel> ProfileItems { get; } = [];
 
@@ -28,7 +29,11 @@ public class ProfilesViewModel : MyReactiveObject
     }
 
     /// <summary>Download address of a newer release; null when there is none.</summary>
-    public string? AppDownload { get; private set; }
+    public string? AppDownload
+    {
+        get => _appDownload;
+        private set => this.RaiseAndSetIfChanged(ref _appDownload, value);
+    }
 
     public ProfilesViewModel()
     {
