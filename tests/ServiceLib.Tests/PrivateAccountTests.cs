@@ -67,6 +67,7 @@ public class PrivateAccountTests
         var sub = Assert.Single((await AppManager.Instance.SubItems())!);
         Assert.Equal((name, AppManager.Instance.Config.PrivateApiItem.SubId), (sub.Remarks, sub.Id));
         Assert.StartsWith(StubServer.BaseUrl + "/sub/", sub.Url);
+        Assert.NotEmpty((await AppManager.Instance.ProfileModels(sub.Id, ""))!);
 
         await SetAccount(name, new { used = 1000 });
         Assert.Equal(EPrivateAccountState.TrafficExceeded, (await Info()).State);

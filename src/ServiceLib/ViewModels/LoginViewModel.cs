@@ -123,7 +123,7 @@ public class LoginViewModel : MyReactiveObject
         await _updateView(EViewAction.CloseWindow, null);
     }
 
-    /// <summary>Puts the account's subscription link in the chosen subscription and updates it.</summary>
+    /// <summary>Puts the account's subscription link in the chosen subscription and fetches its servers.</summary>
     private async Task FillSubscriptionAsync()
     {
         var info = (await PrivateApiService.Instance.GetUserInfo(_config!)).Info;
@@ -137,6 +137,6 @@ public class LoginViewModel : MyReactiveObject
         sub.Url = info.SubscribeUrl;
         await ConfigHandler.AddSubItem(_config!, sub);
         _config!.PrivateApiItem.SubId = sub.Id;
-        StatusBarViewModel.Instance.SubscriptionsUpdateRequested.Publish(false);
+        await SubscriptionHandler.UpdateSubscription(sub.Id);
     }
 }

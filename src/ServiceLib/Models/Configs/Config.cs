@@ -15,6 +15,7 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public RoutingBasicItem RoutingBasicItem { get; set; } = new();
     public VeloDnsItem VeloDnsItem { get; set; } = new();
     public MatomoItem MatomoItem { get; set; } = new();
 }
@@ -22,6 +23,9 @@ public class Config
 public class CoreBasicItem
 {
     public bool PreferVelo { get; set; }
+
+    /// <summary>The core program; empty means bin/core in the program's folder. A .dll runs through dotnet.</summary>
+    public string? CorePath { get; set; }
 }
 
 public class InItem
@@ -101,4 +105,10 @@ public class MatomoItem
 {
     /// <summary>Base address of the analytics service.</summary>
     public string Url { get; set; } = "https://matomo.service.example";
+}
+
+public class RoutingBasicItem
+{
+    /// <summary>Id of the chosen routing mode (one of Global's Routing*Id).</summary>
+    public string RoutingIndexId { get; set; } = Global.RoutingGlobalId;
 }

@@ -1,7 +1,7 @@
 using System.Net.NetworkInformation;
-using System.Text.Json.Nodes;
 using ServiceLib.Common;
 using ServiceLib.Models.Configs;
+using ServiceLib.Models.Core;
 
 namespace ServiceLib.Services.CoreConfig;
 
@@ -13,41 +13,35 @@ public static class VeloDnsConfig
     /// when a group has several. Each rule names the first server of its group; names no rule
     /// matches go to the first tunnel server.
     /// </summary>
-    public static JsonObject Build(VeloDnsItem item)
+    public static CoreDns Build(VeloDnsItem item)
     {
-        var servers = new JsonArray();
-        var rules = new JsonArray();
+        var dns = new CoreDns();
 
-        void AddGroup(string group, List<string> addresses, JsonObject? match)
+        void AddGroup(string group, List<string> addresses, CoreDnsRule? rule)
         {
             for (var i = 0; i < addresses.Count; i++)
             {
                 var tag = addresses.Count == 1 ? group : $"{group}-{i + 1}";
-                var server = new JsonObject { ["tag"] = tag, ["address"] = addresses[i] };
-                if (item.BindInterface.IsNotEmpty())
+                dns.servers.Add(new CoreDnsServer
                 {
-                    server["bind_interface"] = item.BindInterface;
-                }
-                servers.Add(server);
-                if (i == 0 && match != null)
+                    tag = tag,
+                    address = addresses[i],
+                    bind_interface = item.BindInterface.IsNotEmpty() ? item.BindInterface : null,
+                });
+                if (i == 0 && rule != null)
                 {
-                    match["server"] = tag;
-                    rules.Add(match);
+                    rule.server = tag;
+                    dns.rules.Add(rule);
                 }
             }
         }
 
         var tunnel = item.Servers.Concat(item.IncludeSystemDNS ? SystemDnsServers() : []).Distinct().ToList();
         AddGroup("dns", tunnel, null);
-        foreach (var rule in Rules(item))
+        dns.final = dns.servers.FirstOrDefault()?.tag;
+        foreach (var (group, addresses, rule, _) in Rules(item))
         {
-            AddGroup(rule.Group, rule.Addresses, rule.Match);
-        }
-
-        var dns = new JsonObject { ["servers"] = servers, ["rules"] = rules };
-        if (tunnel.Count > 0)
-        {
-            dns["final"] = servers[0]!["tag"]!.GetValue<string>();
+            AddGroup(group, addresses, rule);
         }
         return dns;
     }
@@ -84,32 +78,30 @@ public static class VeloDnsConfig
     /// Bootstrap first, so the proxy servers' own names never go into the tunnel they open; the
     /// user's custom rules (no label: they are shown as typed) before the split rules.
     /// </summary>
-    private static List<(string Group, List<string> Addresses, JsonObject Match, string? Label)> Rules(VeloDnsItem item)
+    private static List<(string Group, List<string> Addresses, CoreDnsRule Rule, string? Label)> Rules(VeloDnsItem item)
     {
-        var list = new List<(string, List<string>, JsonObject, string?)>();
+        var list = new List<(string, List<string>, CoreDnsRule, string?)>();
         if (item.BootstrapDNS.IsNotEmpty())
         {
-            list.Add(("bootstrap", [item.BootstrapDNS.Trim()], new JsonObject { ["outbound"] = "any" }, "代理服务器域名"));
+            list.Add(("bootstrap", [item.BootstrapDNS.Trim()], new CoreDnsRule { outbound = "any" }, "代理服务器域名"));
         }
 
-        var custom = 0;
         foreach (var line in item.CustomDnsRules)
         {
             var parts = line.Split([' ', '\t', ','], StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 2)
             {
-                custom++;
-                list.Add(($"custom-{custom}", [parts[1]], new JsonObject { ["domain_suffix"] = new JsonArray(parts[0]) }, null));
+                list.Add(($"custom-{list.Count(t => t.Item4 == null) + 1}", [parts[1]], new CoreDnsRule { domain_suffix = [parts[0]] }, null));
             }
         }
 
         if (item.SplitDnsEnabled && item.DomesticServers.Count > 0)
         {
-            list.Add(("domestic", item.DomesticServers, new JsonObject { ["geosite"] = new JsonArray("cn") }, "geosite:cn"));
+            list.Add(("domestic", item.DomesticServers, new CoreDnsRule { geosite = ["cn"] }, "geosite:cn"));
         }
         if (item.SplitDnsEnabled && item.ForeignServers.Count > 0)
         {
-            list.Add(("foreign", item.ForeignServers, new JsonObject { ["geosite"] = new JsonArray("geolocation-!cn") }, "geosite:geolocation-!cn"));
+            list.Add(("foreign", item.ForeignServers, new CoreDnsRule { geosite = ["geolocation-!cn"] }, "geosite:geolocation-!cn"));
         }
         return list;
     }
