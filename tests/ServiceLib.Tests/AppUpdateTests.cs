@@ -18,7 +18,7 @@ public class AppUpdateTests
     {
         TestEnv.Fresh();
         AppManager.Instance.Config.PrivateApiItem.ApiUrl = StubServer.BaseUrl + "/private";
-        await _http.PostAsJsonAsync($"{StubServer.BaseUrl}/private/release", new { version = "v99.1.0", url = "http://127.0.0.1/dl" });
+        await _http.PostAsJsonAsync($"{StubServer.BaseUrl}/private/release", new { version = "v99.1.0", url = "http://127.0.0.1/dl" }, TestContext.Current.CancellationToken);
         var notified = new List<bool>();
         using var watch = AppEvents.HasUpdateNotified.AsObservable().Subscribe(notified.Add);
 
@@ -26,12 +26,12 @@ public class AppUpdateTests
         var profiles = new ProfilesViewModel();
         for (var i = 0; i < 100 && profiles.UpdateStatus == null; i++)
         {
-            await Task.Delay(50);
+            await Task.Delay(50, TestContext.Current.CancellationToken);
         }
         Assert.Equal(("发现新版本 v99.1.0", "http://127.0.0.1/dl"), (profiles.UpdateStatus, profiles.AppDownload));
         Assert.Equal([true], notified);
 
-        await _http.PostAsJsonAsync($"{StubServer.BaseUrl}/private/release", new { version = "0.0.1", url = "http://127.0.0.1/dl" });
+        await _http.PostAsJsonAsync($"{StubServer.BaseUrl}/private/release", new { version = "0.0.1", url = "http://127.0.0.1/dl" }, TestContext.Current.CancellationToken);
         await profiles.CheckUpdateAsync();
         Assert.Equal(("已是最新版本", null), (profiles.UpdateStatus, profiles.AppDownload));
     }
@@ -44,7 +44,7 @@ public class AppUpdateTests
 
         await MatomoService.Track("更新提示 - 立即下载");
 
-        var events = await _http.GetFromJsonAsync<List<TrackedEvent>>($"{StubServer.BaseUrl}/matomo/events");
+        var events = await _http.GetFromJsonAsync<List<TrackedEvent>>($"{StubServer.BaseUrl}/matomo/events", TestContext.Current.CancellationToken);
         Assert.Contains(new TrackedEvent("app", "更新提示 - 立即下载"), events!);
     }
 }

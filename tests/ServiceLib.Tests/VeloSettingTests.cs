@@ -35,9 +35,9 @@ public class VeloSettingTests
         vm.Servers = "9.9.9.9\n\n 1.0.0.1 ";
         vm.BootstrapDNS = "114.114.114.114";
         vm.CustomDnsRules = "corp.lan 10.0.0.53\nbroken-line";
-        await vm.QuickSplitDnsCmd.Execute().ToTask();
+        await vm.QuickSplitDnsCmd.Execute().ToTask(TestContext.Current.CancellationToken);
         vm.SelectedBindInterface = vm.BindInterfaceChoices.Last();
-        await vm.SaveCmd.Execute().ToTask();
+        await vm.SaveCmd.Execute().ToTask(TestContext.Current.CancellationToken);
         Assert.Equal([EViewAction.CloseWindow], actions);
 
         var loaded = ConfigHandler.LoadConfig().VeloDnsItem;
