@@ -12,6 +12,7 @@ public static class StubApp
         app.MapSubscriptionRoutes();
         app.MapPrivateApi();
         app.MapMatomo();
+        app.MapYakPayRoutes();
         return app;
     }
 }

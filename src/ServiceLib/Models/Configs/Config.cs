@@ -1,4 +1,5 @@
 using ServiceLib.Enums;
+using ServiceLib.Yak;
 
 namespace ServiceLib.Models.Configs;
 
@@ -18,6 +19,7 @@ public class Config
     public RoutingBasicItem RoutingBasicItem { get; set; } = new();
     public VeloDnsItem VeloDnsItem { get; set; } = new();
     public MatomoItem MatomoItem { get; set; } = new();
+    public YakSettings YakItem { get; set; } = new();
 }
 
 public class CoreBasicItem
