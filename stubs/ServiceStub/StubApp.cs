@@ -11,6 +11,8 @@ public static class StubApp
         // One route group per service, each in its own file with its own in-memory store.
         app.MapSubscriptionRoutes();
         app.MapTerRoutes();
+        app.MapPrivateApi();
+        app.MapMatomo();
         app.MapYakPayRoutes();
         return app;
     }

@@ -10,6 +10,7 @@ public class CoreRootConfig
     public List<CoreOutbound> outbounds { get; set; } = [];
     public CoreRoute route { get; set; } = new();
     public CoreExperimental? experimental { get; set; }
+    public CoreDns? dns { get; set; }
 }
 
 public class CoreLog
@@ -61,4 +62,29 @@ public class CoreExperimental
 public class CoreClashApi
 {
     public string external_controller { get; set; } = string.Empty;
+}
+
+public class CoreDns
+{
+    public List<CoreDnsServer> servers { get; set; } = [];
+    public List<CoreDnsRule> rules { get; set; } = [];
+
+    /// <summary>Tag of the server for whatever no rule matches.</summary>
+    public string? final { get; set; }
+}
+
+public class CoreDnsServer
+{
+    public string tag { get; set; } = string.Empty;
+    public string address { get; set; } = string.Empty;
+    public string? bind_interface { get; set; }
+}
+
+/// <summary>One match field is set; queries it matches go to <see cref="server"/>.</summary>
+public class CoreDnsRule
+{
+    public string? outbound { get; set; }
+    public List<string>? domain_suffix { get; set; }
+    public List<string>? geosite { get; set; }
+    public string server { get; set; } = string.Empty;
 }

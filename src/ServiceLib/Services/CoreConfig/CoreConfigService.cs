@@ -31,6 +31,7 @@ public class CoreConfigService
         GenOutbounds(root, node);
         GenRouting(root);
         GenExperimental(root);
+        root.dns = VeloDnsConfig.Build(_config.VeloDnsItem);
         return root;
     }
 
