@@ -21,6 +21,21 @@ internal static class AvaUtils
         }
     }
 
+    /// <summary>The clipboard's text, or null when it holds none or cannot be read.</summary>
+    public static async Task<string?> GetClipboardData(Visual? owner)
+    {
+        try
+        {
+            var clipboard = TopLevel.GetTopLevel(owner)?.Clipboard;
+            return clipboard == null ? null : await clipboard.TryGetTextAsync();
+        }
+        catch (Exception ex)
+        {
+            Logging.SaveLog("AvaUtils.GetClipboardData", ex);
+            return null;
+        }
+    }
+
     /// <summary>The program's icon for a proxy state: the second icon while the system proxy is set.</summary>
     public static WindowIcon GetAppIcon(ESysProxyType sysProxyType)
     {

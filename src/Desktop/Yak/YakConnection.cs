@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using ServiceLib.Enums;
 using ServiceLib.Events;
 using ServiceLib.ViewModels;

@@ -10,7 +10,6 @@ using ServiceLib.Models.Configs;
 using ServiceLib.Resx;
 using ServiceLib.ViewModels;
 using ServiceLib.Yak;
-using System.Reactive.Disposables;
 using v2rayN.Desktop.Common;
 
 namespace v2rayN.Desktop.Yak;

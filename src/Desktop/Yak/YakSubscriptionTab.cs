@@ -61,7 +61,7 @@ public class YakSubscriptionTab : UserControl
             var profiles = await AppManager.Instance.ProfileModels("", "");
             // Separators and entries whose remark flags mark them as auto are not counted as
             // servers.
-            var servers = (profiles ?? new()).Count(m => !YakSub.IsSeparator(m) && !YakFlags.IsAuto(YakFlags.Split(m.Remarks).marks));
+            var servers = (profiles ?? new()).Count(m => !YakSub.IsSeparator(m) && !YakFlags.IsAuto(YakFlags.Split(m.Remarks).Name));
 
             var signedIn = YakPay.HasSession;
             YakPay.Offer? offer = null;

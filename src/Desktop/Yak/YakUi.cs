@@ -309,7 +309,7 @@ public static class YakUi
     }
 
     /// Server badge: the flag image in a ring, a phone tile for bypass entries, or a zap tile for the auto group.
-    public static Control ServerBadge(string remarks, bool selected)
+    public static Control ServerBadge(string remarks, bool selected = false)
     {
         // The auto group is tested first, on the second part of the split remarks. Next come
         // bypass entries, and only then the flag image.

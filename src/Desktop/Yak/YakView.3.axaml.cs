@@ -16,7 +16,7 @@ public partial class YakView : UserControl
         SignedIn = 2,
     }
 
-    private async Task RefreshOfferAsync()
+    private async Task LoadOfferAsync()
     {
         // The next reload is scheduled before any network call, so a failed or missing
         // subscription still waits ten minutes before retrying.

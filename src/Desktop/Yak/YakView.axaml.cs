@@ -84,7 +84,7 @@ namespace v2rayN.Desktop.Yak
 
             btnTrial.Click += async (_, _) => await ActivateTrialAsync();
 
-            txtSearch.TextChanged += (_, _) => RebuildServerList(remember: true);
+            txtSearch.TextChanged += (_, _) => RebuildServerList(force: true);
 
             btnPaste.Click += async (_, _) => await PasteLinkAsync();
             menuPaste.Click += async (_, _) => await PasteLinkAsync();
@@ -113,11 +113,11 @@ namespace v2rayN.Desktop.Yak
             {
                 if (await EmailFlowAsync(YakEmailWindow.Mode.SignIn))
                 {
-                    await SyncSubscriptionAsync(bumpDevice: false);
+                    await SyncSubscriptionAsync(forceUpdate: false);
                     await tabSub.RefreshAsync();
                 }
             };
-            tabSub.SubscriptionChanged += async () => await SyncSubscriptionAsync(bumpDevice: false);
+            tabSub.SubscriptionChanged += async () => await SyncSubscriptionAsync(forceUpdate: false);
 
             tabSettings.AdvancedRequested += () => AdvancedRequested?.Invoke();
 
@@ -280,8 +280,16 @@ namespace v2rayN.Desktop.Yak
             return true;
         }
 
-        private async Task RefreshServersAsync()
+        private async Task RefreshServersAsync(bool userRefresh = false)
         {
+            if (userRefresh)
+            {
+                // The user's refresh asks for a subscription update; the end-of-refresh notice below
+                // answers it.
+                _refreshing = true;
+                _refreshStarted = DateTime.Now;
+                StatusBarViewModel.Instance.SubscriptionsUpdateRequested.Publish(false);
+            }
             // Separator entries are dropped here, so every count, comparison and selection below
             // works on real servers only.
             var servers = (await AppManager.Instance.ProfileModels("", "") ?? new List<ProfileItemModel>())
@@ -314,7 +322,7 @@ namespace v2rayN.Desktop.Yak
             if (_refreshing && (changed || DateTime.Now - _refreshStarted > TimeSpan.FromSeconds(8)))
             {
                 _refreshing = false;
-                RebuildServerList(remember: true);
+                RebuildServerList(force: true);
                 ShowInfo(servers.Count > 0
                     ? "Список серверов обновлён"
                     : "Серверы не загрузились — проверьте интернет и попробуйте ещё раз");
@@ -337,6 +345,6 @@ namespace v2rayN.Desktop.Yak
             }
         }
 
-        private void UpdateServerRow() => RebuildServerList(remember: false);
+        private void UpdateServerRow() => RebuildServerList(force: false);
     }
 }

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using DialogHost.Avalonia;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -73,12 +72,14 @@ public partial class YakView
             return;
         }
 
-        var auto = _servers.Where(m => m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
-        var bypass = _servers.Where(m => YakFlags.IsBypass(m.Remarks)).ToList();
-        var mobile = _servers.Where(m => m.Remarks.Contains(ServerCatalog.MobileTag)).ToList();
+        // Only servers whose name or shown city contains the search text are listed.
+        var servers = _servers.Where(m => $"{m.Remarks} {YakFlags.Title(m.Remarks).Sub}".Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
+        var auto = servers.Where(m => m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
+        var bypass = servers.Where(m => YakFlags.IsBypass(m.Remarks)).ToList();
+        var mobile = servers.Where(m => m.Remarks.Contains(ServerCatalog.MobileTag)).ToList();
         // Auto servers are shown first above, bypass servers in their own grid, and all other
         // servers, including mobile ones, go under the restricted-internet heading.
-        var special = _servers.Except(bypass).Except(mobile).Where(m => !m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
+        var special = servers.Except(bypass).Except(mobile).Where(m => !m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
 
         // Auto servers that are also bypass servers are left to the bypass grid so they do not
         // appear twice.
