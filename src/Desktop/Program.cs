@@ -23,6 +23,8 @@ internal static class Program
     {
         return AppBuilder.Configure<App>()
             .UsePlatformDetect()
+            // Activation of the reactive views and the main-thread scheduler the view models observe on.
+            .UseReactiveUI(_ => { })
             .LogToTrace();
     }
 }
