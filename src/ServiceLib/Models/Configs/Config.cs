@@ -15,6 +15,7 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public RoutingBasicItem RoutingBasicItem { get; set; } = new();
 
     /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
     public GalvimexItem Galvimex { get; set; } = new();
@@ -23,6 +24,9 @@ public class Config
 public class CoreBasicItem
 {
     public bool PreferVelo { get; set; }
+
+    /// <summary>The core program; empty means bin/core in the program's folder. A .dll runs through dotnet.</summary>
+    public string? CorePath { get; set; }
 }
 
 public class InItem
@@ -89,4 +93,10 @@ public class GalvimexItem
 
     /// <summary>A newer release is downloaded and installed without asking.</summary>
     public bool AutoUpdate { get; set; }
+}
+
+public class RoutingBasicItem
+{
+    /// <summary>Id of the chosen routing mode (one of Global's Routing*Id).</summary>
+    public string RoutingIndexId { get; set; } = Global.RoutingGlobalId;
 }
