@@ -82,4 +82,67 @@ public class GalvimexSignInTests
         Assert.Equal("Пробный период на этом устройстве уже использован.", vm.FirstRunStatus);
         Assert.False(TerService.SignedIn);
     }
+
+    [Fact]
+    public async Task PickConnectSeeLiveFiguresDisconnectAndLogOut()
+    {
+        var vm = await TrialVm();
+        Assert.False(vm.ShowFirstRun);
+        Assert.Equal(4, vm.Locations.Count);
+        vm.SetUiActive(true);
+
+        var germany = vm.Locations.First(t => t.Name.Contains("Германия"));
+        await vm.SelectLocationCmd.Execute(germany.Id).ToTask();
+        Assert.True(germany.IsSelected);
+        Assert.Equal("DE", vm.CountryBadge);
+        await vm.ConnectToggleCmd.Execute().ToTask();
+        Assert.True(vm.IsConnected);
+        Assert.Equal("Подключено", vm.StatusText);
+        await Until(() => vm.LivePingText.EndsWith("мс") && vm.LiveDownText.EndsWith("/с") && vm.LiveUpText.EndsWith("/с"), 10000);
+        Assert.Equal("VLESS", vm.ProtocolChipText);
+
+        await vm.TogglePowerCommand.Execute().ToTask();
+        Assert.False(vm.IsConnected);
+        Assert.Equal("—", vm.LivePingText);
+
+        await vm.LogoutAskCmd.Execute().ToTask();
+        Assert.True(vm.ShowLogoutConfirm);
+        await vm.LogoutConfirmCmd.Execute().ToTask();
+        Assert.True(vm.ShowFirstRun);
+        Assert.False(vm.HasSubscription);
+        Assert.Empty(vm.Locations);
+    }
+
+    [Fact]
+    public async Task OtherVpnStopsTheConnectAndAFailedServerGetsAdvice()
+    {
+        var vm = await TrialVm();
+        Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:3128");
+        try
+        {
+            await vm.ConnectToggleCmd.Execute().ToTask();
+            Assert.True(vm.ShowOtherVpn);
+            Assert.True(vm.StatusWarn);
+            await vm.OtherVpnRetryCmd.Execute().ToTask();
+            Assert.True(vm.ShowOtherVpn);
+            Assert.False(vm.IsConnected);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", null);
+        }
+
+        // Forced onto a server that does not answer: the advice names one that does.
+        await vm.SelectLocationCmd.Execute(vm.Locations.First(t => t.Name.Contains("Швеция")).Id).ToTask();
+        await vm.OtherVpnForceCmd.Execute().ToTask();
+        Assert.False(vm.IsConnected);
+        Assert.True(vm.ShowConnError);
+        Assert.Equal("🇸🇪 Швеция", vm.ConnErrFailed);
+        Assert.NotEmpty(vm.ConnErrWorks);
+
+        await vm.ConnErrTryOtherCmd.Execute().ToTask();
+        Assert.True(vm.IsConnected);
+        Assert.False(vm.ShowConnError);
+        await vm.ConnectToggleCmd.Execute().ToTask();
+    }
 }

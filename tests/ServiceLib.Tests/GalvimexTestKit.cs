@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using ReactiveUI.Primitives;
 using ServiceLib.Handler;
 using ServiceLib.Models.Entities;
@@ -19,6 +21,12 @@ public static class GalvimexTestKit
         TestEnv.Fresh();
         var config = AppManager.Instance.Config;
         config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
+        // The stand-in core, on a free local port.
+        config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, "core.dll");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        config.InItem.LocalPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         if (servers.Length > 0)
         {
             var sub = new SubItem { Remarks = "TER", Url = StubServer.BaseUrl + "/sub/none" };

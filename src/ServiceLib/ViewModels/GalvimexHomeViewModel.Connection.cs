@@ -17,6 +17,7 @@ namespace ServiceLib.ViewModels;
 public partial class GalvimexHomeViewModel
 {
     private static readonly TimeSpan LiveEvery = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan CoreWait = TimeSpan.FromSeconds(15);
 
     private bool _isConnecting;
     private bool _statusWarn;
@@ -133,15 +134,16 @@ public partial class GalvimexHomeViewModel
         var id = IsAutoSelected ? await PickFastestAsync() ?? Locations[0].Id
             : Locations.Any(t => t.Id == _config!.IndexId) ? _config!.IndexId! : Locations[0].Id;
         var server = AppManager.Instance.Profiles.First(t => t.IndexId == id);
-        // Set (again) the default server, which also (re)starts the core, then route the system through it.
-        AppEvents.SetDefaultServerRequested.Publish(id);
-        AppEvents.SysProxyChangeRequested.Publish(ESysProxyType.ForcedChange);
-        var works = await WaitConnectedAsync(server);
+        // Set (again) the default server, which (re)starts the core, then route the system through it.
+        var works = await StartCoreAsync(server) && await GalvimexProbe.TcpPingAsync(server.Address, server.Port) >= 0;
+        if (works)
+        {
+            AppEvents.SysProxyChangeRequested.Publish(ESysProxyType.ForcedChange);
+        }
         IsConnecting = false;
         MarkSelection(id);
         if (!works)
         {
-            AppEvents.SysProxyChangeRequested.Publish(ESysProxyType.ForcedClear);
             await ShowConnErrorAsync(server);
             return;
         }
@@ -176,19 +178,20 @@ public partial class GalvimexHomeViewModel
         }
     }
 
-    /// <summary>Connected means the core's local port accepts and the server answers, within a few seconds.</summary>
-    private static async Task<bool> WaitConnectedAsync(ProfileItem server)
+    /// <summary>Asks for the server as default and waits until the core reports it running; false when it does not.</summary>
+    private static async Task<bool> StartCoreAsync(ProfileItem server)
     {
-        var port = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
-        for (var i = 0; i < 50; i++)
+        var started = new TaskCompletionSource<ProfileItem?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var watch = AppEvents.CoreStateChanged.AsObservable().Subscribe(t => started.TrySetResult(t));
+        AppEvents.SetDefaultServerRequested.Publish(server.IndexId);
+        try
         {
-            if (await GalvimexProbe.TcpPingAsync(Global.Loopback, port, 500) >= 0)
-            {
-                return await GalvimexProbe.TcpPingAsync(server.Address, server.Port) >= 0;
-            }
-            await Task.Delay(100);
+            return (await started.Task.WaitAsync(CoreWait))?.IndexId == server.IndexId;
         }
-        return false;
+        catch (TimeoutException)
+        {
+            return false;
+        }
     }
 
     /// <summary>Another VPN's interface (up, point-to-point or tunnel) or a proxy set in the environment.</summary>

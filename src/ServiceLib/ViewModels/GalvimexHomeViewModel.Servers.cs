@@ -4,6 +4,7 @@ using ReactiveUI;
 using ReactiveUI.Primitives;
 using ServiceLib.Common;
 using ServiceLib.Events;
+using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Services;
 
@@ -119,9 +120,13 @@ public partial class GalvimexHomeViewModel
     /// <summary>Fetches the subscription's servers again; the error's text, or null when it worked.</summary>
     private async Task<string?> UpdateSubscriptionAsync()
     {
-        StatusBarViewModel.Instance.SubscriptionsUpdateRequested.Publish(false);
+        var ok = true;
+        foreach (var sub in AppManager.Instance.Subs.ToList())
+        {
+            ok &= await SubscriptionHandler.UpdateSubscription(sub.Id);
+        }
         await ReloadLocationsAsync();
-        return null;
+        return ok ? null : "Не удалось загрузить серверы по ссылке. Проверьте ссылку и интернет.";
     }
 
     /// <summary>Two capitals for a location: the letters of a leading flag, else its first two letters.</summary>
