@@ -13,6 +13,7 @@ public static class StubApp
         app.MapPrivateApi();
         app.MapMatomo();
         app.MapYakPayRoutes();
+        app.MapTerRoutes();
         return app;
     }
 }
