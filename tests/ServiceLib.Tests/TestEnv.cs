@@ -14,7 +14,19 @@ public static class TestEnv
     {
         // No UI thread here: what the views would see on it happens at once.
         RxSchedulers.MainThreadScheduler = Sequencer.Immediate;
-        Directory.Delete(Utils.GetConfigPath(), true);
+        // A save still running from the test before may write into the folder while it goes.
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                Directory.Delete(Utils.GetConfigPath(), true);
+                break;
+            }
+            catch (IOException) when (i < 20)
+            {
+                Thread.Sleep(50);
+            }
+        }
         AppManager.Instance.InitApp();
     }
 }
