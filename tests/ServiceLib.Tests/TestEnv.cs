@@ -1,3 +1,5 @@
+using ReactiveUI;
+using ReactiveUI.Primitives.Concurrency;
 using ServiceLib.Common;
 using ServiceLib.Manager;
 
@@ -10,8 +12,21 @@ public static class TestEnv
 {
     public static void Fresh()
     {
-        // GetConfigPath() is the config folder itself; its parent is the program's (here the tests') folder.
-        Directory.Delete(Utils.GetConfigPath(), true);
+        // No UI thread here: what the views would see on it happens at once.
+        RxSchedulers.MainThreadScheduler = Sequencer.Immediate;
+        // A save still running from the test before may write into the folder while it goes.
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                Directory.Delete(Utils.GetConfigPath(), true);
+                break;
+            }
+            catch (IOException) when (i < 20)
+            {
+                Thread.Sleep(50);
+            }
+        }
         AppManager.Instance.InitApp();
     }
 }
