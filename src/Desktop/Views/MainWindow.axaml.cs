@@ -1,3 +1,6 @@
+using ReactiveUI;
+using ReactiveUI.Primitives;
+using ServiceLib.Events;
 using ServiceLib.Manager;
 using v2rayN.Desktop.Common;
 
@@ -17,6 +20,10 @@ public partial class MainWindow : Window
             e.Cancel = true;
             ShowHideWindow(false);
         };
+        // ServiceLib has no clipboard: the tray's "copy proxy command" lands here.
+        AppEvents.CopyToClipboardRequested.AsObservable()
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(text => _ = AvaUtils.SetClipboardData(this, text));
         GalvimexTray.Start(this, vm);
         GalvimexInstanceSignal.Listen(this);
         AppManager.Instance.ShowInTaskbar = true;
