@@ -16,13 +16,13 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
-
-    /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
-    public GalvimexItem Galvimex { get; set; } = new();
     public RoutingBasicItem RoutingBasicItem { get; set; } = new();
     public VeloDnsItem VeloDnsItem { get; set; } = new();
     public MatomoItem MatomoItem { get; set; } = new();
     public YakSettings YakItem { get; set; } = new();
+
+    /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
+    public GalvimexItem Galvimex { get; set; } = new();
 }
 
 public class CoreBasicItem
