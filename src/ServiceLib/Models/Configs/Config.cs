@@ -15,6 +15,7 @@ public class Config
     public SystemProxyItem SystemProxyItem { get; set; } = new();
     public TunModeItem TunModeItem { get; set; } = new();
     public PrivateApiItem PrivateApiItem { get; set; } = new();
+    public DiagnosticItem DiagnosticItem { get; set; } = new();
 }
 
 public class CoreBasicItem
@@ -61,4 +62,19 @@ public class PrivateApiItem
 {
     public bool IsLoggedIn { get; set; }
     public string? Username { get; set; }
+}
+
+/// <summary>The outside endpoints the node diagnostic reaches through the node.</summary>
+public class DiagnosticItem
+{
+    /// <summary>A page answering 204, fetched for the TCP relay latency.</summary>
+    public string PingUrl { get; set; } = "https://www.gstatic.com/generate_204";
+
+    public string DownloadUrl { get; set; } = "https://speed.cloudflare.com/__down?bytes=10000000";
+
+    /// <summary>Takes a POST body of any size.</summary>
+    public string UploadUrl { get; set; } = "https://speed.cloudflare.com/__up";
+
+    /// <summary>host:port of a STUN server (RFC 5780 OTHER-ADDRESS lets the NAT test tell the mapping).</summary>
+    public string StunServer { get; set; } = "stun.stunprotocol.org:3478";
 }
