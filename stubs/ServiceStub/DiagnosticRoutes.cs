@@ -86,7 +86,7 @@ public static class DiagnosticRoutes
                 }
                 byte[] answer =
                 [
-                    (byte)(BindingResponse >> 8), (byte)BindingResponse, 0, 24,
+                    BindingResponse >> 8, BindingResponse & 0xFF, 0, 24,
                     .. request.AsSpan(4, 16),
                     .. Attribute(XorMappedAddress, packet.RemoteEndPoint, true),
                     .. Attribute(OtherAddress, other, false),

@@ -10,6 +10,7 @@ public static class StubApp
         var app = WebApplication.CreateBuilder(args).Build();
         // One route group per service, each in its own file with its own in-memory store.
         app.MapSubscriptionRoutes();
+        app.MapDiagnosticRoutes();
         return app;
     }
 }
