@@ -26,10 +26,7 @@ var inbounds = config.Inbounds.Select(i => new MixedInbound(i)).ToList();
 WebApplication? api = null;
 try
 {
-    foreach (var inbound in inbounds)
-    {
-        inbound.Start();
-    }
+    // The control API comes up first: a caller that sees the inbound listening may use the API at once.
     if (config.Controller is { } controller)
     {
         var builder = WebApplication.CreateSlimBuilder();
@@ -38,6 +35,10 @@ try
         api = builder.Build();
         new ClashApi(config.Outbounds).Map(api);
         await api.StartAsync();
+    }
+    foreach (var inbound in inbounds)
+    {
+        inbound.Start();
     }
 }
 catch (Exception ex) when (ex is SocketException or IOException)

@@ -102,4 +102,14 @@ public static class Utils
             return null;
         }
     }
+
+    /// <summary>A loopback TCP port free at the moment of asking.</summary>
+    public static int GetFreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }

@@ -22,6 +22,9 @@ public sealed class AppManager
     /// <summary>Whether the main window is shown (in the taskbar) rather than hidden to the tray.</summary>
     public bool ShowInTaskbar { get; set; }
 
+    /// <summary>Whether a core with a control API is running (every core config this program writes has one).</summary>
+    public bool HasClashApi => CoreManager.Instance.RunningItem != null;
+
     internal List<ProfileItem> Profiles { get; private set; } = [];
     internal List<SubItem> Subs { get; private set; } = [];
     internal List<ProfileExItem> ProfileExs { get; private set; } = [];

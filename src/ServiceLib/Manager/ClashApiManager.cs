@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using ServiceLib.Common;
+using ServiceLib.Enums;
 using ServiceLib.Models.Dto;
 
 namespace ServiceLib.Manager;
@@ -16,8 +17,7 @@ public sealed class ClashApiManager
     /// <summary>Loopback calls never go through a proxy: the system proxy may point at the core itself.</summary>
     private readonly HttpClient _http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(10) };
 
-    // TODO from core config
-    private static string ApiUrl => $"http://{Global.Loopback}:0";
+    private static string ApiUrl => $"http://{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.api)}";
 
     /// <summary>The core's outbounds and groups, and its providers; null parts when the core does not answer.</summary>
     public async Task<Tuple<ClashProxies?, ClashProviders?>?> GetClashProxiesAsync()

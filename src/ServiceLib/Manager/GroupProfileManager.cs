@@ -12,21 +12,23 @@ public static class GroupProfileManager
     /// then the profiles of the listed subscriptions whose remarks match the filter. Ids that no longer
     /// exist are skipped, and groups and chains are left out so a group never holds another group.
     /// </summary>
-    public static async Task<(List<ProfileItem> Items, ProtocolExtraItem Extra)> GetChildProfileItems(ProfileItem group)
+    public static Task<(List<ProfileItem> Items, ProtocolExtraItem Extra)> GetChildProfileItems(ProfileItem group)
+    {
+        return Task.FromResult(ChildProfileItems(group));
+    }
+
+    /// <summary>The same, for the core config writer, which runs without awaiting.</summary>
+    internal static (List<ProfileItem> Items, ProtocolExtraItem Extra) ChildProfileItems(ProfileItem group)
     {
         var extra = group.GetProtocolExtra();
+        var profiles = AppManager.Instance.Profiles.Where(t => !t.ConfigType.IsComplexType()).ToList();
         var items = new List<ProfileItem>();
         foreach (var id in Utils.String2List(extra.ChildItems) ?? [])
         {
-            var item = await AppManager.Instance.GetProfileItem(id);
-            if (item != null && !item.ConfigType.IsComplexType())
-            {
-                items.Add(item);
-            }
+            items.AddRange(profiles.Where(t => t.IndexId == id).Take(1));
         }
         var subs = Utils.String2List(extra.SubChildItems) ?? [];
-        items.AddRange(AppManager.Instance.Profiles.Where(t => subs.Contains(t.Subid)
-            && !t.ConfigType.IsComplexType()
+        items.AddRange(profiles.Where(t => subs.Contains(t.Subid)
             && (extra.Filter.IsNullOrEmpty() || Regex.IsMatch(t.Remarks, extra.Filter))));
         return (items, extra);
     }

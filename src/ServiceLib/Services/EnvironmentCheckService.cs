@@ -6,6 +6,7 @@ using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
+using ServiceLib.Models.Entities;
 
 namespace ServiceLib.Services;
 
@@ -51,7 +52,7 @@ public static class EnvironmentCheckService
             {
                 result = item.Key switch
                 {
-                    "core" => await CheckCoreAsync(item, cfg, ct),
+                    "core" => await CheckCoreAsync(item, cfg),
                     "port" => CheckPort(item, cfg),
                     "config" => CheckConfig(item),
                     _ => await CheckSysProxyAsync(item, cfg, ct),
@@ -75,14 +76,14 @@ public static class EnvironmentCheckService
         switch (key)
         {
             case "port":
-                cfg.InItem.LocalPort = FreePort();
+                cfg.InItem.LocalPort = Utils.GetFreePort();
                 await ConfigHandler.SaveConfig(cfg);
                 // The running core still holds the old port until it is started again.
                 AppEvents.ReloadRequested.Publish();
                 return $"本地端口已改为 {cfg.InItem.LocalPort}";
 
             case "sysproxy":
-                // TODO
+                AppEvents.SysProxyChangeRequested.Publish(ESysProxyType.ForcedClear);
                 return "已关闭系统代理";
 
             default:
@@ -90,10 +91,23 @@ public static class EnvironmentCheckService
         }
     }
 
-    private static Task<CheckResult> CheckCoreAsync(CheckItem item, Config cfg, CancellationToken ct)
+    /// <summary>Starts a core of its own on a free port with the default server (or a stand-in node) and stops it.</summary>
+    private static async Task<CheckResult> CheckCoreAsync(CheckItem item, Config cfg)
     {
-        // TODO
-        return Task.FromResult(new CheckResult(item.Key, item.Title, CheckLevel.Ok, "", []));
+        var path = CoreManager.GetCorePath(cfg);
+        if (!File.Exists(path))
+        {
+            return new(item.Key, item.Title, CheckLevel.Fail, "找不到内核程序", [path, "请重新安装本程序，或在设置中指定内核路径"]);
+        }
+        var node = await AppManager.Instance.GetProfileItem(cfg.IndexId ?? string.Empty)
+            ?? new ProfileItem { Remarks = item.Title, Address = Global.Loopback, Port = 1 };
+        var process = await CoreManager.Instance.StartTestCore(cfg, node, Utils.GetFreePort());
+        if (process == null)
+        {
+            return new(item.Key, item.Title, CheckLevel.Fail, "内核无法启动", [path, "原因见日志（guiLogs 目录）"]);
+        }
+        CoreManager.Instance.StopTestCore(process);
+        return new(item.Key, item.Title, CheckLevel.Ok, "内核可以正常启动", [path]);
     }
 
     private static CheckResult CheckPort(CheckItem item, Config cfg)
@@ -103,7 +117,10 @@ public static class EnvironmentCheckService
         {
             return new(item.Key, item.Title, CheckLevel.Ok, $"端口 {port} 空闲", []);
         }
-        // TODO: ours?
+        if (CoreManager.Instance.RunningItem != null)
+        {
+            return new(item.Key, item.Title, CheckLevel.Ok, $"端口 {port} 由本程序的内核使用", []);
+        }
         return new(item.Key, item.Title, CheckLevel.Fail, $"端口 {port} 已被其他程序占用",
             ["内核无法在该端口监听，代理将不能使用"]) { FixLabel = "更换端口" };
     }
@@ -167,14 +184,5 @@ public static class EnvironmentCheckService
         {
             return false;
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using ServiceLib.Common;
+using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
 using ServiceLib.Models.Entities;
 
@@ -47,8 +48,14 @@ public static class NodeDiagnosticService
         {
             return await LatencyAsync(node, Log, ct);
         }
-        // TODO core start
-        var port = 0;
+        var port = Utils.GetFreePort();
+        var core = await CoreManager.Instance.StartTestCore(cfg, node, port);
+        if (core == null)
+        {
+            Log("error", "内核未能启动，原因见日志");
+            return new(false, "内核未能启动");
+        }
+        Log("info", $"已为该节点启动内核：{Global.Loopback}:{port}");
         var item = cfg.DiagnosticItem;
         try
         {
@@ -65,6 +72,10 @@ public static class NodeDiagnosticService
             || ex is OperationCanceledException && !ct.IsCancellationRequested)
         {
             return new(false, $"失败：{ex.Message}");
+        }
+        finally
+        {
+            CoreManager.Instance.StopTestCore(core);
         }
     }
 

@@ -38,6 +38,12 @@ public class CoreOutbound
     public string? server { get; set; }
     public int? server_port { get; set; }
     public string? uuid { get; set; }
+
+    /// <summary>A group's members, by tag.</summary>
+    public List<string>? outbounds { get; set; }
+
+    /// <summary>The member a selector starts with.</summary>
+    public string? @default { get; set; }
 }
 
 public class CoreRoute

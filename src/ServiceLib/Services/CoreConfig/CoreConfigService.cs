@@ -50,7 +50,7 @@ public class CoreConfigService
             type = "mixed",
             tag = "mixed-in",
             listen = Global.Loopback,
-            listen_port = AppManager.Instance.GetLocalPort(EInboundProtocol.socks),
+            listen_port = _config.InItem.LocalPort + (int)EInboundProtocol.socks,
         });
         if (_config.TunModeItem.EnableTun)
         {
@@ -66,15 +66,27 @@ public class CoreConfigService
 
     private static void GenOutbounds(CoreRootConfig root, ProfileItem node)
     {
-        root.outbounds.Add(new CoreOutbound
+        if (node.ConfigType == EConfigType.PolicyGroup)
+        {
+            root.outbounds.AddRange(VeloGroupConfig.GenGroupOutbounds(node, ProxyTag, GenServerOutbound));
+        }
+        else
+        {
+            root.outbounds.Add(GenServerOutbound(node, ProxyTag));
+        }
+        root.outbounds.Add(new CoreOutbound { type = "direct", tag = DirectTag });
+    }
+
+    private static CoreOutbound GenServerOutbound(ProfileItem node, string tag)
+    {
+        return new CoreOutbound
         {
             type = "vless",
-            tag = ProxyTag,
+            tag = tag,
             server = node.Address,
             server_port = node.Port,
             uuid = node.Id,
-        });
-        root.outbounds.Add(new CoreOutbound { type = "direct", tag = DirectTag });
+        };
     }
 
     private void GenRouting(CoreRootConfig root)
