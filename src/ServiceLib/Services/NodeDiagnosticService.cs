@@ -52,8 +52,7 @@ public static class NodeDiagnosticService
         var core = await CoreManager.Instance.StartTestCore(cfg, node, port);
         if (core == null)
         {
-            Log("error", "内核未能启动，原因见日志");
-            return new(false, "内核未能启动");
+            return new(false, "内核未能启动，原因见日志");
         }
         Log("info", $"已为该节点启动内核：{Global.Loopback}:{port}");
         var item = cfg.DiagnosticItem;
