@@ -12,6 +12,8 @@ public class EnvironmentCheckTests
     public async Task ChecksRunInOrderAndTheFixesRepairWhatFailed()
     {
         TestEnv.Fresh();
+        // A core another test left running would count the port as this program's own.
+        await CoreManager.Instance.CoreStop();
         var ct = TestContext.Current.CancellationToken;
         var config = AppManager.Instance.Config;
         config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, "missing-core");
