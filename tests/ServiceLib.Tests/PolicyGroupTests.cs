@@ -91,32 +91,12 @@ public class PolicyGroupTests
         TestEnv.Fresh();
         var config = AppManager.Instance.Config;
         config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "core.exe" : "core");
-        // The control API listens on the next port, which must be free too.
-        do
-        {
-            config.InItem.LocalPort = Utils.GetFreePort();
-        }
-        while (!IsFree(AppManager.Instance.GetLocalPort(EInboundProtocol.api)));
+        config.InItem.LocalPort = TestEnv.FreeLocalPort();
         var a = await Add(new ProfileItem { Remarks = "A", Address = Global.Loopback, Port = portA });
         var b = await Add(new ProfileItem { Remarks = "B", Address = Global.Loopback, Port = portB });
         config.IndexId = (await Add(Group(load, $"{a.IndexId},{b.IndexId}"))).IndexId;
         Assert.True(await CoreManager.Instance.LoadCore());
         Assert.True(AppManager.Instance.HasClashApi);
         return (a, b);
-    }
-
-    private static bool IsFree(int port)
-    {
-        try
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            listener.Stop();
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using ReactiveUI;
 using ReactiveUI.Primitives.Concurrency;
 using ServiceLib.Common;
@@ -28,5 +30,27 @@ public static class TestEnv
             }
         }
         AppManager.Instance.InitApp();
+    }
+
+    /// <summary>
+    /// A free port for Config.InItem.LocalPort whose next port, where the core's control API listens, is
+    /// free too: a port just freed may sit right below one in use.
+    /// </summary>
+    public static int FreeLocalPort()
+    {
+        while (true)
+        {
+            var port = Utils.GetFreePort();
+            try
+            {
+                var next = new TcpListener(IPAddress.Loopback, port + 1);
+                next.Start();
+                next.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 }
