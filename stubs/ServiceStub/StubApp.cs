@@ -14,6 +14,7 @@ public static class StubApp
         app.MapMatomo();
         app.MapYakPayRoutes();
         app.MapTerRoutes();
+        app.MapDiagnosticRoutes();
         return app;
     }
 }

@@ -23,6 +23,7 @@ public class Config
 
     /// <summary>The Galvimex shell's settings; the section is named as its keys are read ("Galvimex:Tour").</summary>
     public GalvimexItem Galvimex { get; set; } = new();
+    public DiagnosticItem DiagnosticItem { get; set; } = new();
 }
 
 public class CoreBasicItem
@@ -141,4 +142,19 @@ public class RoutingBasicItem
 {
     /// <summary>Id of the chosen routing mode (one of Global's Routing*Id).</summary>
     public string RoutingIndexId { get; set; } = Global.RoutingGlobalId;
+}
+
+/// <summary>The outside endpoints the node diagnostic reaches through the node.</summary>
+public class DiagnosticItem
+{
+    /// <summary>A page answering 204, fetched for the TCP relay latency.</summary>
+    public string PingUrl { get; set; } = "https://www.gstatic.com/generate_204";
+
+    public string DownloadUrl { get; set; } = "https://speed.cloudflare.com/__down?bytes=10000000";
+
+    /// <summary>Takes a POST body of any size.</summary>
+    public string UploadUrl { get; set; } = "https://speed.cloudflare.com/__up";
+
+    /// <summary>host:port of a STUN server (RFC 5780 OTHER-ADDRESS lets the NAT test tell the mapping).</summary>
+    public string StunServer { get; set; } = "stun.stunprotocol.org:3478";
 }
