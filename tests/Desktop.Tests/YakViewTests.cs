@@ -1,0 +1,67 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ServiceLib.Tests;
+using ServiceLib.Yak;
+using ServiceStub;
+using v2rayN.Desktop.Yak;
+using YakExample;
+
+namespace Desktop.Tests;
+
+/// <summary>The Yak controls in the example's host window against the VPN Pay stand-in, used as a new user does.</summary>
+public class YakViewTests
+{
+    [AvaloniaFact]
+    public async Task A_new_user_registers_with_the_mailed_code_gets_the_trial_servers_and_searches_them()
+    {
+        TestEnv.Fresh();
+        YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
+        YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
+        YakExampleApp.AddYakResources(Application.Current!);
+        var window = new YakHostWindow();
+        window.Show();
+        var auth = window.View.FindControl<YakAuthPanel>("authPanel")!;
+        await GalvimexTestKit.Until(() => auth.IsEffectivelyVisible);
+
+        // Registration: e-mail, the code the stand-in mailed (and wrote to its console), a password.
+        var email = $"u{Guid.NewGuid():N}@test.example";
+        Click(window, auth.FindControl<Button>("btnSwitch")!);
+        auth.FindControl<TextBox>("txtEmail")!.Text = email;
+        Click(window, auth.FindControl<Button>("btnGo")!);
+        await GalvimexTestKit.Until(() => YakPayRoutes.LastCode(email) != null);
+        auth.FindControl<TextBox>("txtCode")!.Text = YakPayRoutes.LastCode(email);
+        await GalvimexTestKit.Until(() => auth.FindControl<TextBox>("txtPassword2")!.IsVisible);
+        auth.FindControl<TextBox>("txtPassword")!.Text = "long enough pass";
+        auth.FindControl<TextBox>("txtPassword2")!.Text = "long enough pass";
+        Click(window, auth.FindControl<Button>("btnGo")!);
+
+        // The new account gets the trial; its subscription's servers are listed on the home screen.
+        var list = window.View.FindControl<StackPanel>("serverList")!;
+        await GalvimexTestKit.Until(() => Texts(list).Contains("Финляндия"), 20000);
+        Assert.True(window.View.FindControl<Control>("panelHome")!.IsVisible);
+        Assert.Contains("Германия", Texts(list));
+
+        window.View.FindControl<TextBox>("txtSearch")!.Text = "фин";
+        await GalvimexTestKit.Until(() => !Texts(list).Contains("Германия"));
+        Assert.Contains("Финляндия", Texts(list));
+    }
+
+    private static List<string?> Texts(Visual root)
+    {
+        return root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+    }
+
+    private static void Click(Window window, Button button)
+    {
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+    }
+}
