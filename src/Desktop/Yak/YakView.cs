@@ -170,7 +170,7 @@ public partial class YakView
             // A zero or negative value marks a server that did not answer.
             if (ms <= 0)
             {
-                label.Foreground = (IBrush)this.FindResource("YakBadBrush")!;
+                YakUi.Dyn(label, TextBlock.ForegroundProperty, "YakBadBrush");
             }
             sub.Children.Add(label);
         }
