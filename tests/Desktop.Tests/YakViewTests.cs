@@ -49,6 +49,8 @@ public class YakViewTests
         window.View.FindControl<TextBox>("txtSearch")!.Text = "фин";
         await GalvimexTestKit.Until(() => !Texts(list).Contains("Германия"));
         Assert.Contains("Финляндия", Texts(list));
+        // Closing stops the view's timers, which would otherwise keep polling during later tests.
+        window.Close();
     }
 
     private static List<string?> Texts(Visual root)
