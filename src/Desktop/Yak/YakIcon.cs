@@ -23,7 +23,6 @@ public class YakIcon : Control
         ["card"] = "M3,6 H21 V18 H3 Z M3,10 H21 M6,14.5 H10",
         ["settings"] = "M4,7 H20 M4,17 H20 M9,4 V10 M15,14 V20",
         ["plus"] = "M12,5 V19 M5,12 H19",
-        ["paste"] = "M9,3 H15 V6 H9 Z M7,4.5 H5 V21 H19 V4.5 H17",
         ["refresh"] = "M20,12 A8,8 0 1 1 17.7,6.3 M20,3.5 V8.5 H15",
         ["speed"] = "M4,17 A8,8 0 1 1 20,17 M12,15 L16.5,9.5",
         ["zap"] = "M13,2 L4,14 H12 L11,22 L20,10 H12 Z",
