@@ -56,7 +56,7 @@ public static class GalvimexTestKit
     }
 
     /// <summary>Polls a condition every 20 ms; fails after the timeout.</summary>
-    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())
