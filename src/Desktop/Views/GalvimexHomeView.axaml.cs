@@ -83,6 +83,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
     private void UnhookWindow()
     {
         _window?.RemoveHandler(KeyDownEvent, OnFullScreenKeyDown);
+        _window?.RemoveHandler(KeyDownEvent, OnPreviewKeyDown);
         if (OperatingSystem.IsWindows() && _window is not null)
         {
             _window.ScalingChanged -= OnWindowWorkAreaChanged;

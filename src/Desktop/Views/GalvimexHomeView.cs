@@ -337,6 +337,9 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         UnhookWindow();
         _window = TopLevel.GetTopLevel(this) as Window;
         _window?.AddHandler(KeyDownEvent, OnFullScreenKeyDown, RoutingStrategies.Tunnel);
+        // A key pressed while nothing inside the view has focus (its button just hid with its sheet)
+        // starts at the window, so Escape is also watched there; the first handler marks it handled.
+        _window?.AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
 
         // Scaling, position and screen-change tracking are wired on Windows only.
         if (OperatingSystem.IsWindows() && _window is not null)
