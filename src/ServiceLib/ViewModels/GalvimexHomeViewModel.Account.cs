@@ -228,7 +228,11 @@ public partial class GalvimexHomeViewModel
                 case "menu":
                 case "rename-ask":
                 case "remove-ask":
-                    _acctDevice = PickDevice(arg) ?? _acctDevice;
+                    // From a device's menu the -ask actions come without an argument and keep that device.
+                    if (action == "menu" || arg.IsNotEmpty() || _acctDevice == null)
+                    {
+                        _acctDevice = PickDevice(arg) ?? _acctDevice;
+                    }
                     if (_acctDevice != null)
                     {
                         AcctRenameText = _acctDevice.Name;

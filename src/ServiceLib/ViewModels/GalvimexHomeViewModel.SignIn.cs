@@ -231,6 +231,7 @@ public partial class GalvimexHomeViewModel
             return;
         }
         ShowAccountData(account.Value, false);
+        await SaveConfigAsync();
         await ImportAsync(account.Value.SubscriptionUrl);
     }
 
