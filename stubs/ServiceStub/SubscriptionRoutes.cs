@@ -53,8 +53,10 @@ public static class SubscriptionRoutes
             {
                 return Results.NotFound();
             }
+            // An expired subscription lists no servers: what it paid for has run out.
+            var expired = sub.Expire.ToUnixTimeSeconds() > 0 && sub.Expire < DateTimeOffset.UtcNow;
             // Port 0 servers point at this stub itself, so a connect check through them meets a live listener.
-            var links = _servers.Value.Select(s => $"vless://{sub.UserId}@{s.Address}:"
+            var links = _servers.Value.Where(_ => !expired).Select(s => $"vless://{sub.UserId}@{s.Address}:"
                 + $"{(s.Port == 0 ? context.Connection.LocalPort : s.Port)}?encryption=none&security=none&type=tcp"
                 + $"#{Uri.EscapeDataString(s.Remarks)}");
             context.Response.Headers["subscription-userinfo"] = $"upload={sub.Upload}; download={sub.Download}; "
