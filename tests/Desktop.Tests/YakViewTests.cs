@@ -34,6 +34,8 @@ public class YakViewTests
         auth.FindControl<TextBox>("txtEmail")!.Text = email;
         Click(window, auth.FindControl<Button>("btnGo")!);
         await GalvimexTestKit.Until(() => YakPayRoutes.LastCode(email) != null);
+        // The stand-in keeps the code before its answer reaches the panel; the code box opens with that answer.
+        await GalvimexTestKit.Until(() => auth.FindControl<TextBox>("txtCode")!.IsVisible);
         auth.FindControl<TextBox>("txtCode")!.Text = YakPayRoutes.LastCode(email);
         await GalvimexTestKit.Until(() => auth.FindControl<TextBox>("txtPassword2")!.IsVisible);
         auth.FindControl<TextBox>("txtPassword")!.Text = "long enough pass";
