@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using ReactiveUI.Primitives;
 using ServiceLib.Events;
 using ServiceLib.Handler;
@@ -20,7 +19,7 @@ public class CoreTests
         var ct = TestContext.Current.CancellationToken;
         var config = AppManager.Instance.Config;
         config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "core.exe" : "core");
-        config.InItem.LocalPort = FreePort();
+        config.InItem.LocalPort = TestEnv.FreeLocalPort();
         var item = new ProfileItem { Remarks = "Local", Address = "127.0.0.1", Port = new Uri(StubServer.BaseUrl).Port, Id = Guid.NewGuid().ToString() };
         await ConfigHandler.AddServerCommon(config, item);
         using var http = new HttpClient();
@@ -67,15 +66,6 @@ public class CoreTests
         bar.SelectedRouting = bar.RoutingItems.Single(t => t.Id == "lannovik:bypass_lan");
         core = new CoreConfigService(config).GenerateClientConfig(node);
         Assert.Equal(("proxy", true), (core.route.final, core.route.rules!.Single().ip_is_private));
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private record Issued(string Token, string Path);

@@ -25,7 +25,7 @@ public class GalvimexAccountTests
         var bind = vm.TrialBindCmd.Execute().ToTask();
         await Until(() => vm.ShowLoginWaiting);
         await ApproveLogin("@bound");
-        await bind;
+        await bind.WaitAsync(TimeSpan.FromSeconds(30));
         await vm.RetryAccountCmd.Execute().ToTask();
         Assert.Equal("@bound", vm.AccountTelegram);
 
@@ -105,7 +105,7 @@ public class GalvimexAccountTests
         Assert.False(vm.PayDone);
 
         (await Ter(HttpMethod.Post, $"pay/{payment.GetProperty("id").GetString()}/paid")).EnsureSuccessStatusCode();
-        await pay;
+        await pay.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(vm.PayDone);
         Assert.StartsWith("Подписка активна", vm.AccountStatusTitle);
     }

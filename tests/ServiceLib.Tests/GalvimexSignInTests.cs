@@ -48,7 +48,7 @@ public class GalvimexSignInTests
         var login = vm.LoginTelegramCmd.Execute().ToTask();
         await Until(() => vm.ShowLoginWaiting);
         await vm.CancelLoginCmd.Execute().ToTask();
-        await login;
+        await login.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(vm.ShowLoginChoice);
         Assert.Equal("Вход отменён.", vm.FirstRunStatus);
         Assert.False(TerService.SignedIn);
@@ -56,7 +56,7 @@ public class GalvimexSignInTests
         login = vm.LoginTelegramCmd.Execute().ToTask();
         await Until(() => vm.ShowLoginWaiting);
         (await ApproveLogin()).EnsureSuccessStatusCode();
-        await login;
+        await login.WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.True(TerService.SignedIn);
         Assert.Equal("@tester", vm.AccountTelegram);
@@ -93,7 +93,8 @@ public class GalvimexSignInTests
 
         var germany = vm.Locations.First(t => t.Name.Contains("Германия"));
         await vm.SelectLocationCmd.Execute(germany.Id).ToTask();
-        Assert.True(germany.IsSelected);
+        // The new default server refreshes the list, so the row is read again.
+        Assert.True(vm.Locations.Single(t => t.Id == germany.Id).IsSelected);
         Assert.Equal("DE", vm.CountryBadge);
         await vm.ConnectToggleCmd.Execute().ToTask();
         Assert.True(vm.IsConnected);

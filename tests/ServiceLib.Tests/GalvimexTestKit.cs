@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using ReactiveUI.Primitives;
 using ServiceLib.Handler;
 using ServiceLib.Models.Entities;
@@ -23,18 +21,16 @@ public static class GalvimexTestKit
         config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
         // The stand-in core, on a free local port.
         config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, "core.dll");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        config.InItem.LocalPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        config.InItem.LocalPort = TestEnv.FreeLocalPort();
         if (servers.Length > 0)
         {
             var sub = new SubItem { Remarks = "TER", Url = StubServer.BaseUrl + "/sub/none" };
-            ConfigHandler.AddSubItem(config, sub).GetAwaiter().GetResult();
+            // Off the test's context, which would wait for this blocked thread.
+            Task.Run(() => ConfigHandler.AddSubItem(config, sub)).GetAwaiter().GetResult();
             foreach (var server in servers)
             {
                 server.Subid = sub.Id;
-                ConfigHandler.AddServerCommon(config, server).GetAwaiter().GetResult();
+                Task.Run(() => ConfigHandler.AddServerCommon(config, server)).GetAwaiter().GetResult();
             }
         }
         return new GalvimexHomeViewModel();

@@ -8,7 +8,8 @@ public static class StubServer
     private static readonly Lazy<string> _baseUrl = new(() =>
     {
         var app = StubApp.Build(["--urls", "http://127.0.0.1:0"]);
-        app.StartAsync().GetAwaiter().GetResult();
+        // Off the test's context, which would wait for this blocked thread.
+        Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
         return app.Urls.First().TrimEnd('/');
     });
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ReactiveUI.Primitives;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -20,10 +18,7 @@ public class VeloSettingTests
         TestEnv.Fresh();
         var config = AppManager.Instance.Config;
         config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "core.exe" : "core");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        config.InItem.LocalPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        config.InItem.LocalPort = TestEnv.FreeLocalPort();
         var node = new ProfileItem { Remarks = "N", Address = "127.0.0.1", Port = 1 };
         await ConfigHandler.AddServerCommon(config, node);
         config.IndexId = node.IndexId;

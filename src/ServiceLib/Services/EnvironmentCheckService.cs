@@ -76,7 +76,13 @@ public static class EnvironmentCheckService
         switch (key)
         {
             case "port":
-                cfg.InItem.LocalPort = Utils.GetFreePort();
+                // The core's control API listens on the next port, so that one must be free too.
+                var port = Utils.GetFreePort();
+                while (!IsFree(port + (int)EInboundProtocol.api))
+                {
+                    port = Utils.GetFreePort();
+                }
+                cfg.InItem.LocalPort = port;
                 await ConfigHandler.SaveConfig(cfg);
                 // The running core still holds the old port until it is started again.
                 AppEvents.ReloadRequested.Publish();
