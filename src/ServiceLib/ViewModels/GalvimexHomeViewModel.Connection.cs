@@ -182,7 +182,14 @@ public partial class GalvimexHomeViewModel
     private static async Task<bool> StartCoreAsync(ProfileItem server)
     {
         var started = new TaskCompletionSource<ProfileItem?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var watch = AppEvents.CoreStateChanged.AsObservable().Subscribe(t => started.TrySetResult(t));
+        // A load asked for before this one (another pick) may still report its own server first.
+        using var watch = AppEvents.CoreStateChanged.AsObservable().Subscribe(t =>
+        {
+            if (t == null || t.IndexId == server.IndexId)
+            {
+                started.TrySetResult(t);
+            }
+        });
         AppEvents.SetDefaultServerRequested.Publish(server.IndexId);
         try
         {
