@@ -13,11 +13,6 @@ namespace v2rayN.Desktop.Views;
 
 public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewModel>
 {
-    public GalvimexHomeView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Binding ItemsControlViewModelBinding(string commandName)
     {
         // Rows take the item as their DataContext, so the command is read from the nearest
@@ -99,7 +94,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         return button;
     });
 
-    internal static ITemplate<Panel?> ChipsPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
+    public static ITemplate<Panel?> ChipsPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
 
     internal static IDataTemplate ChipTemplate { get; } = new FuncDataTemplate<object>((item, scope) =>
     {
