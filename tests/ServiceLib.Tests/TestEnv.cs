@@ -71,18 +71,22 @@ public static class TestEnv
 
     /// <summary>
     /// A free port for Config.InItem.LocalPort whose next port, where the core's control API listens, is
-    /// free too: a port just freed may sit right below one in use.
+    /// free too. Taken below the range the system gives outgoing connections (as the default 10808 is):
+    /// a port from that range, even checked free, may go to a connection before the core listens on it.
     /// </summary>
     public static int FreeLocalPort()
     {
         while (true)
         {
-            var port = Utils.GetFreePort();
+            var port = Random.Shared.Next(20000, 30000);
             try
             {
-                var next = new TcpListener(IPAddress.Loopback, port + 1);
-                next.Start();
-                next.Stop();
+                foreach (var p in new[] { port, port + 1 })
+                {
+                    var listener = new TcpListener(IPAddress.Loopback, p);
+                    listener.Start();
+                    listener.Stop();
+                }
                 return port;
             }
             catch (SocketException)
