@@ -1,7 +1,7 @@
 // Stand-in for the private account API that ServiceLib's PrivateApiService calls (prefix /private):
 // sign-in, the account, and the program's release info. Everything lives in memory. A new account
-// is unpaid ("inactive"); only a call to /private/accounts/{name} (a test's own, or a person's with
-// curl) marks it paid ("active"), sets its expiry and traffic, or disables it. An active account's
+// is unpaid ("inactive"); only PrivateApiRoutes.SetAccount, a test's own in-process call, marks it
+// paid ("active"), sets its expiry and traffic, or disables it. An active account's
 // info carries a subscription link issued through SubscriptionRoutes.
 
 using System.Collections.Concurrent;
@@ -24,7 +24,7 @@ public static class PrivateApiRoutes
     private record LoginRequest(string? Username, string? Password);
 
     /// <summary>Fields left null keep their value.</summary>
-    private record AccountUpdate(string? Password, string? Nickname, string? Status, string? ExpiredAt,
+    public record AccountUpdate(string? Password, string? Nickname, string? Status, string? ExpiredAt,
         long? TransferEnable, long? Used);
 
     private record ReleaseInfo(string? Version, string? Url);
@@ -79,18 +79,6 @@ public static class PrivateApiRoutes
             });
         });
 
-        group.MapPost("/accounts/{name}", (string name, AccountUpdate update) =>
-        {
-            var account = _accounts.GetOrAdd(name, _ => new Account());
-            account.Password = update.Password ?? account.Password;
-            account.Nickname = update.Nickname ?? account.Nickname;
-            account.Status = update.Status ?? account.Status;
-            account.ExpiredAt = update.ExpiredAt ?? account.ExpiredAt;
-            account.TransferEnable = update.TransferEnable ?? account.TransferEnable;
-            account.Used = update.Used ?? account.Used;
-            return Results.NoContent();
-        });
-
         // The latest release, as last posted; none until then.
         group.MapGet("/release", () => _release is null ? Results.NotFound() : Results.Ok(_release));
         group.MapPost("/release", (ReleaseInfo release) =>
@@ -98,5 +86,17 @@ public static class PrivateApiRoutes
             _release = release;
             return Results.NoContent();
         });
+    }
+
+    /// <summary>Sets an account's state, e.g. marks it paid: only ever a test's own call.</summary>
+    public static void SetAccount(string name, AccountUpdate update)
+    {
+        var account = _accounts.GetOrAdd(name, _ => new Account());
+        account.Password = update.Password ?? account.Password;
+        account.Nickname = update.Nickname ?? account.Nickname;
+        account.Status = update.Status ?? account.Status;
+        account.ExpiredAt = update.ExpiredAt ?? account.ExpiredAt;
+        account.TransferEnable = update.TransferEnable ?? account.TransferEnable;
+        account.Used = update.Used ?? account.Used;
     }
 }

@@ -1,8 +1,8 @@
 // Stands in for the TER service behind the Galvimex shell: Telegram login (approved by a plain
 // stand-in route instead of the bot), trial once per device, invite link, logout, account,
 // devices, support chat, plans and payments, reports and release info. Everything lives in memory
-// and is answered from what was sent. Billing stays unpaid: only POST /ter/pay/{id}/paid, a
-// test's or a person's own call, marks a payment paid.
+// and is answered from what was sent. Billing stays unpaid: only TerRoutes.MarkPaid, a test's own
+// in-process call, marks a payment paid.
 
 namespace ServiceStub;
 
@@ -248,19 +248,6 @@ public static class TerRoutes
                     : Results.NotFound();
             }
         });
-        // Marks a payment paid: only ever a test's or a person's own call.
-        ter.MapPost("/pay/{id}/paid", (string id) =>
-        {
-            lock (_lock)
-            {
-                if (!_payments.TryGetValue(id, out var p))
-                {
-                    return Error(404, "Платёж не найден.");
-                }
-                MarkPaid(p);
-                return Results.NoContent();
-            }
-        });
         ter.MapGet("/payments", (HttpContext ctx) => WithAccount(ctx, a => Results.Json(a.Payments)));
 
         ter.MapPost("/report", (ReportBody body) =>
@@ -335,6 +322,20 @@ public static class TerRoutes
     }
 
     /// <summary>A paid payment extends the account from today or its paid date, and gives 5% back as a bonus.</summary>
+    /// <summary>Marks a payment paid, as the payment provider would: only ever a test's own call.</summary>
+    public static bool MarkPaid(string id)
+    {
+        lock (_lock)
+        {
+            if (!_payments.TryGetValue(id, out var p))
+            {
+                return false;
+            }
+            MarkPaid(p);
+            return true;
+        }
+    }
+
     private static void MarkPaid(Payment p)
     {
         if (p.Status == "paid")

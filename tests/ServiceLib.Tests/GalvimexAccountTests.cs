@@ -104,7 +104,7 @@ public class GalvimexAccountTests
         Assert.Equal("pending", payment.GetProperty("status").GetString());
         Assert.False(vm.PayDone);
 
-        (await Ter(HttpMethod.Post, $"pay/{payment.GetProperty("id").GetString()}/paid")).EnsureSuccessStatusCode();
+        Assert.True(ServiceStub.TerRoutes.MarkPaid(payment.GetProperty("id").GetString()!));
         await pay.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(vm.PayDone);
         Assert.StartsWith("Подписка активна", vm.AccountStatusTitle);

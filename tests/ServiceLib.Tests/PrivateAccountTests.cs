@@ -1,25 +1,25 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text.Json;
 using ReactiveUI.Primitives;
 using ServiceLib.Enums;
 using ServiceLib.Events;
 using ServiceLib.Manager;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;
+using ServiceStub;
 
 namespace ServiceLib.Tests;
 
 public class PrivateAccountTests
 {
-    private static readonly HttpClient _http = new();
-
     /// <summary>The stub keeps its accounts for the whole run, so each test signs in under a new name.</summary>
     private static string NewName() => "u" + Guid.NewGuid().ToString("N")[..8];
 
-    private static async Task SetAccount(string name, object fields)
+    private static Task SetAccount(string name, object fields)
     {
-        (await _http.PostAsJsonAsync($"{StubServer.BaseUrl}/private/accounts/{name}", fields)).EnsureSuccessStatusCode();
+        PrivateApiRoutes.SetAccount(name, JsonSerializer.Deserialize<PrivateApiRoutes.AccountUpdate>(JsonSerializer.Serialize(fields), JsonSerializerOptions.Web)!);
+        return Task.CompletedTask;
     }
 
     private static async Task<(LoginViewModel Vm, List<(EViewAction, object?)> Actions)> Login(string name, string password)
