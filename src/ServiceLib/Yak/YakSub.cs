@@ -1,8 +1,7 @@
-using System.Diagnostics;
-using System.Net.Sockets;
 using ServiceLib.Common;
 using ServiceLib.Manager;
 using ServiceLib.Models.Dto;
+using ServiceLib.Services;
 
 namespace ServiceLib.Yak;
 
@@ -61,19 +60,7 @@ public static class YakSub
         {
             return -1;
         }
-        try
-        {
-            using var client = new TcpClient();
-            using var cts = new CancellationTokenSource(PingTimeoutMs);
-            var watch = Stopwatch.StartNew();
-            await client.ConnectAsync(m.Address, m.Port, cts.Token);
-            // A connection on loopback may take under a millisecond; 0 would read as "no answer".
-            return Math.Max(1, (int)watch.ElapsedMilliseconds);
-        }
-        catch (Exception)
-        {
-            return -1;
-        }
+        return await GalvimexProbe.TcpPingAsync(m.Address, m.Port, PingTimeoutMs);
     }
 
     /// <summary>Bytes as a short Russian figure, e.g. "1,5 ГБ".</summary>
