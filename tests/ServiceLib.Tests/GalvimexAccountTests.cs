@@ -91,7 +91,7 @@ public class GalvimexAccountTests
         Assert.True(vm.PayReady);
         Assert.Equal(3, vm.PayPlans.Count);
 
-        await vm.PayMethods.Single(t => t.Id == "balance").SelectCommand.Execute().ToTask();
+        await vm.PayMethods.Single(t => t.Key == "balance").SelectCommand.Execute().ToTask();
         await vm.PayStartCmd.Execute().ToTask();
         Assert.True(vm.PayProblem);
         Assert.Equal("Недостаточно средств на балансе.", vm.PayProblemText);
@@ -144,7 +144,7 @@ public class GalvimexAccountTests
         Assert.True(vm.CheckHasResults);
         Assert.True(vm.CheckRows.Single(t => t.Title == "Работает").IsOk);
         Assert.True(vm.CheckRows.Single(t => t.Title == "Молчит").IsFail);
-        Assert.Contains(vm.CheckAdvice, t => t.ActionId == "switch");
+        Assert.Contains(vm.CheckAdvice, t => t.ActionKey == "switch");
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -84,6 +85,11 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         }
 
         txtSupportInput.KeyDown += OnSupportInputKeyDown;
+
+        // The check rows, its advice banners and the report topics take the view's own item builders.
+        checkRows.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_8.Build_3(null!));
+        checkAdvice.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_8.Build_2(null!));
+        reportChips.ItemTemplate = ChipTemplate;
 
         // Escape inside an open sheet closes it; the tunnel stage sees the key
         // before the focused control does.

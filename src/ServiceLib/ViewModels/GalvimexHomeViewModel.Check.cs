@@ -24,6 +24,9 @@ public partial class GalvimexHomeViewModel
     /// <summary>Runs an advice's action: switch, refresh or report.</summary>
     public ReactiveCommand<string, RxVoid> CheckAdviceCmd { get; private set; } = null!;
 
+    /// <summary>CheckAdviceCmd under the name the advice banners bind.</summary>
+    public ReactiveCommand<string, RxVoid> BannerActionCommand => CheckAdviceCmd;
+
     /// <summary>Connects to the server the check found working.</summary>
     public ReactiveCommand<RxVoid, RxVoid> ConnErrTryOtherCmd { get; private set; } = null!;
 

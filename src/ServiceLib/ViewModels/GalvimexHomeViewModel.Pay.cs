@@ -102,8 +102,8 @@ public partial class GalvimexHomeViewModel
         {
             PayMethods.Add(new GalvimexChoiceRow(m.Id, m.Title, string.Empty, id => Pick(PayMethods, id)));
         }
-        await Pick(PayPlans, PayPlans.FirstOrDefault()?.Id);
-        await Pick(PayMethods, PayMethods.FirstOrDefault()?.Id);
+        await Pick(PayPlans, PayPlans.FirstOrDefault()?.Key);
+        await Pick(PayMethods, PayMethods.FirstOrDefault()?.Key);
         _payOfferText = result.Value.Offer ?? string.Empty;
         this.RaisePropertyChanged(nameof(PayHasOffer));
         this.RaisePropertyChanged(nameof(PayOfferText));
@@ -114,7 +114,7 @@ public partial class GalvimexHomeViewModel
     {
         foreach (var row in rows)
         {
-            row.IsSelected = row.Id == id;
+            row.IsSelected = row.Key == id;
         }
         return Task.CompletedTask;
     }
@@ -132,7 +132,7 @@ public partial class GalvimexHomeViewModel
         {
             return;
         }
-        var result = await TerService.StartPaymentAsync(plan.Id, method.Id);
+        var result = await TerService.StartPaymentAsync(plan.Key, method.Key);
         if (result.Value == null)
         {
             PayProblemText = result.Error ?? string.Empty;

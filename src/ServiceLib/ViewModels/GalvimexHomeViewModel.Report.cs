@@ -35,6 +35,9 @@ public partial class GalvimexHomeViewModel
     /// <summary>Selects or clears a topic by its id.</summary>
     public ReactiveCommand<string, RxVoid> ReportPickChipCmd { get; private set; } = null!;
 
+    /// <summary>ReportPickChipCmd under the name the topic chips bind.</summary>
+    public ReactiveCommand<string, RxVoid> SelectChipCommand => ReportPickChipCmd;
+
     /// <summary>Runs the check and adds its results to the report.</summary>
     public ReactiveCommand<RxVoid, RxVoid> ReportRunCheckCmd { get; private set; } = null!;
 
@@ -90,7 +93,7 @@ public partial class GalvimexHomeViewModel
         get
         {
             var sb = new StringBuilder();
-            sb.AppendLine($"Темы: {string.Join(", ", ReportChips.Where(t => t.IsSelected).Select(t => t.Title))}");
+            sb.AppendLine($"Темы: {string.Join(", ", ReportChips.Where(t => t.IsSelected).Select(t => t.Label))}");
             sb.AppendLine(ReportText.TrimEx());
             sb.AppendLine("—");
             sb.AppendLine($"TER {Utils.GetVersionInfo()}, {RuntimeInformation.OSDescription}");
@@ -100,7 +103,7 @@ public partial class GalvimexHomeViewModel
                 sb.AppendLine("Проверка:");
                 foreach (var row in CheckRows)
                 {
-                    sb.AppendLine($"{row.Mark} {row.Title} {row.Protocol} {row.MsText}");
+                    sb.AppendLine($"{row.Mark} {row.Title} {row.Subtitle} {row.PingText}");
                 }
             }
             if (ReportAttach)
@@ -149,7 +152,7 @@ public partial class GalvimexHomeViewModel
 
     private Task PickChipAsync(string id)
     {
-        if (ReportChips.FirstOrDefault(t => t.Id == id) is { } chip)
+        if (ReportChips.FirstOrDefault(t => t.Key == id) is { } chip)
         {
             chip.IsSelected = !chip.IsSelected;
             RaiseReport();
@@ -166,7 +169,7 @@ public partial class GalvimexHomeViewModel
         }
         ReportError = string.Empty;
         SetReportStage("sending");
-        var topics = string.Join(",", ReportChips.Where(t => t.IsSelected).Select(t => t.Id));
+        var topics = string.Join(",", ReportChips.Where(t => t.IsSelected).Select(t => t.Key));
         var result = await TerService.SendReportAsync(topics, ReportText.TrimEx(), ReportPreview);
         if (result.Error != null)
         {

@@ -8,16 +8,20 @@ public class GalvimexChoiceRow : ReactiveObject
 {
     private bool _isSelected;
 
-    public GalvimexChoiceRow(string id, string title, string caption, Func<string, Task> select)
+    public GalvimexChoiceRow(string key, string label, string caption, Func<string, Task> select)
     {
-        Id = id;
-        Title = title;
+        Key = key;
+        Label = label;
         Caption = caption;
-        SelectCommand = ReactiveCommand.CreateFromTask(() => select(id));
+        SelectCommand = ReactiveCommand.CreateFromTask(() => select(key));
     }
 
-    public string Id { get; }
-    public string Title { get; }
+    public string Key { get; }
+
+    /// <summary>Key under the name the self-test tour reads.</summary>
+    public string Id => Key;
+
+    public string Label { get; }
     public string Caption { get; }
 
     public bool IsSelected
@@ -48,7 +52,21 @@ public record GalvimexPaymentRow(string Title, string AmountText, string StatusT
 public record GalvimexChatMessage(string Text, bool IsMine, string TimeText);
 
 /// <summary>One server's result on the check page.</summary>
-public record GalvimexCheckRow(string Id, string Mark, string Title, string Protocol, string MsText, string Explain, bool IsOk, bool IsSlow, bool IsFail);
+public record GalvimexCheckRow(string Id, string Mark, string Title, string Subtitle, string PingText, string Hint, bool IsOk, bool IsSlow, bool IsFail)
+{
+    // The self-test tour reads the same fields under these names.
+    public string Protocol => Subtitle;
+    public string MsText => PingText;
+    public string Explain => Hint;
+}
 
 /// <summary>A hint on the check page with the action its button runs (CheckAdviceCmd's argument).</summary>
-public record GalvimexAdvice(string ActionId, string Text, string ActionText);
+public record GalvimexAdvice(string ActionKey, string Message, string ActionText)
+{
+    /// <summary>An advice without an action key shows its message alone.</summary>
+    public bool HasAction => ActionKey.Length > 0;
+
+    // The self-test tour reads the same fields under these names.
+    public string ActionId => ActionKey;
+    public string Text => Message;
+}
