@@ -1,3 +1,4 @@
+using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Entities;
@@ -76,5 +77,15 @@ public class ConfigHandlerTests
 
         Assert.Null(config.IndexId);
         Assert.Null(await AppManager.Instance.GetProfileItem(item.IndexId));
+    }
+
+    [Fact]
+    public async Task AFailedWriteIsReported()
+    {
+        TestEnv.Fresh();
+        // A folder where the file is first written makes the write fail.
+        Directory.CreateDirectory(Utils.GetConfigPath("profiles.json.tmp"));
+
+        Assert.NotEqual(0, await ConfigHandler.AddServerCommon(AppManager.Instance.Config, new ProfileItem { Remarks = "A" }));
     }
 }

@@ -23,10 +23,10 @@ public static class ConfigHandler
         return config ?? new Config();
     }
 
-    public static async Task<int> SaveConfig(Config config)
+    /// <summary>Writes the config file; 0 on success, -1 when the write failed.</summary>
+    public static Task<int> SaveConfig(Config config)
     {
-        await WriteAsync(Global.ConfigFileName, config);
-        return 0;
+        return WriteAsync(Global.ConfigFileName, config);
     }
 
     public static int SaveWindowSizeItem(Config config, string typeName, double width, double height)
@@ -54,11 +54,11 @@ public static class ConfigHandler
 
     internal static List<ProfileExItem> LoadProfileExs() => LoadList<ProfileExItem>(ProfileExsFileName);
 
-    internal static Task SaveProfiles() => WriteAsync(ProfilesFileName, AppManager.Instance.Profiles);
+    internal static Task<int> SaveProfiles() => WriteAsync(ProfilesFileName, AppManager.Instance.Profiles);
 
-    internal static Task SaveSubs() => WriteAsync(SubsFileName, AppManager.Instance.Subs);
+    internal static Task<int> SaveSubs() => WriteAsync(SubsFileName, AppManager.Instance.Subs);
 
-    internal static Task SaveProfileExs() => WriteAsync(ProfileExsFileName, AppManager.Instance.ProfileExs);
+    internal static Task<int> SaveProfileExs() => WriteAsync(ProfileExsFileName, AppManager.Instance.ProfileExs);
 
     /// <summary>Adds the subscription, or updates the one with the same Id.</summary>
     public static async Task<int> AddSubItem(Config config, SubItem subItem)
@@ -77,8 +77,7 @@ public static class ConfigHandler
         {
             subs.Add(subItem);
         }
-        await SaveSubs();
-        return 0;
+        return await SaveSubs();
     }
 
     /// <summary>Removes the subscription with its profiles.</summary>
@@ -86,9 +85,8 @@ public static class ConfigHandler
     {
         AppManager.Instance.Subs.RemoveAll(t => t.Id == id);
         AppManager.Instance.Profiles.RemoveAll(t => t.Subid == id);
-        await SaveSubs();
-        await SaveProfiles();
-        return 0;
+        // Both files are written; -1 when either failed.
+        return Math.Min(await SaveSubs(), await SaveProfiles());
     }
 
     /// <summary>Adds the profile, or replaces the one with the same IndexId; 0 on success.</summary>
@@ -112,11 +110,7 @@ public static class ConfigHandler
         {
             profiles.Add(profileItem);
         }
-        if (toFile)
-        {
-            await SaveProfiles();
-        }
-        return 0;
+        return toFile ? await SaveProfiles() : 0;
     }
 
     /// <summary>Removes the profiles; the default server is forgotten when it is one of them.</summary>
@@ -125,17 +119,18 @@ public static class ConfigHandler
         var ids = indexes.Select(t => t.IndexId).ToHashSet();
         AppManager.Instance.Profiles.RemoveAll(t => ids.Contains(t.IndexId));
         AppManager.Instance.ProfileExs.RemoveAll(t => ids.Contains(t.IndexId));
+        var ret = 0;
         if (config.IndexId != null && ids.Contains(config.IndexId))
         {
             config.IndexId = null;
-            await SaveConfig(config);
+            ret = await SaveConfig(config);
         }
-        await SaveProfiles();
-        await SaveProfileExs();
-        return 0;
+        // Every file is written; -1 when any failed.
+        return Math.Min(ret, Math.Min(await SaveProfiles(), await SaveProfileExs()));
     }
 
-    private static async Task WriteAsync(string fileName, object data)
+    /// <summary>Writes the file; 0 on success, -1 (logged) when it could not be written.</summary>
+    private static async Task<int> WriteAsync(string fileName, object data)
     {
         await _saveLock.WaitAsync();
         try
@@ -145,10 +140,12 @@ public static class ConfigHandler
             var temp = path + ".tmp";
             await File.WriteAllTextAsync(temp, JsonUtils.Serialize(data));
             File.Move(temp, path, true);
+            return 0;
         }
         catch (Exception ex)
         {
             Logging.SaveLog($"ConfigHandler.Write {fileName}", ex);
+            return -1;
         }
         finally
         {
