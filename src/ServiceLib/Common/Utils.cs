@@ -31,9 +31,10 @@ public static class Utils
         return blFull ? $"{asm.GetName().Name} - V{version}" : version;
     }
 
+    /// <summary>The version number alone, e.g. 1.0.0; callers put the "v" before it where they want one.</summary>
     public static string GetDisplayVersion()
     {
-        return $"v{GetVersion(false)}";
+        return GetVersion(false);
     }
 
     public static string GetVersionInfo()
