@@ -1,11 +1,13 @@
 // Stand-in for the proxy core program: its Clash-style control API. Groups keep their chosen member in
-// memory; delays are measured by really opening a TCP connection to an outbound's server.
+// memory; delays are measured by really opening a TCP connection to an outbound's server; the traffic
+// totals are the bytes the inbounds relayed.
 using System.Diagnostics;
 using System.Net.Sockets;
 
 namespace CoreStub;
 
-/// <summary>GET /proxies, PUT /proxies/{name}, GET /proxies/{name}/delay over the config's outbounds.</summary>
+/// <summary>GET /proxies, PUT /proxies/{name}, GET /proxies/{name}/delay over the config's outbounds, and the
+/// traffic totals on GET /connections.</summary>
 public sealed class ClashApi
 {
     private sealed record SelectBody(string? Name);
@@ -54,6 +56,11 @@ public sealed class ClashApi
             }
         });
         app.MapGet("/proxies/{name}/delay", DelayAsync);
+        app.MapGet("/connections", () =>
+        {
+            var (up, down) = MixedInbound.Totals;
+            return Results.Json(new { uploadTotal = up, downloadTotal = down });
+        });
     }
 
     private async Task<IResult> DelayAsync(string name, int? timeout)

@@ -10,7 +10,12 @@ namespace CoreStub;
 /// absolute-URI HTTP requests directly.</summary>
 public sealed class MixedInbound(Inbound inbound)
 {
+    private static long _up;
+    private static long _down;
     private readonly TcpListener _listener = new(inbound.Listen, inbound.Port);
+
+    /// <summary>Bytes relayed to destinations (up) and back to clients (down) by every inbound since the start.</summary>
+    public static (long Up, long Down) Totals => (Interlocked.Read(ref _up), Interlocked.Read(ref _down));
 
     public void Start() => _listener.Start();
 
@@ -126,7 +131,7 @@ public sealed class MixedInbound(Inbound inbound)
                 var (host, port) = await ReadAddressAsync(data, ct);
                 if (header[2] == 0)
                 {
-                    await udp.SendAsync(packet.Buffer[(int)data.Position..], host, port, ct);
+                    Interlocked.Add(ref _up, await udp.SendAsync(packet.Buffer[(int)data.Position..], host, port, ct));
                 }
             }
             else
@@ -134,6 +139,7 @@ public sealed class MixedInbound(Inbound inbound)
                 // RSV RSV FRAG, then the address the answer came from.
                 byte[] answer = [0, 0, 0, .. Address(packet.RemoteEndPoint), .. packet.Buffer];
                 await udp.SendAsync(answer.AsMemory(), owner, ct);
+                Interlocked.Add(ref _down, packet.Buffer.Length);
             }
         }
     }
@@ -193,7 +199,9 @@ public sealed class MixedInbound(Inbound inbound)
                     head.Append(line).Append("\r\n");
                 }
                 head.Append("Connection: close\r\n\r\n");
-                await remote.GetStream().WriteAsync(Encoding.Latin1.GetBytes(head.ToString()), ct);
+                var bytes = Encoding.Latin1.GetBytes(head.ToString());
+                await remote.GetStream().WriteAsync(bytes, ct);
+                Interlocked.Add(ref _up, bytes.Length);
             }
             await RelayAsync(client, remote);
         }
@@ -262,13 +270,19 @@ public sealed class MixedInbound(Inbound inbound)
         }
     }
 
-    private static Task RelayAsync(TcpClient a, TcpClient b) => Task.WhenAll(PipeAsync(a, b), PipeAsync(b, a));
+    private static Task RelayAsync(TcpClient a, TcpClient b) => Task.WhenAll(PipeAsync(a, b, true), PipeAsync(b, a, false));
 
-    private static async Task PipeAsync(TcpClient from, TcpClient to)
+    private static async Task PipeAsync(TcpClient from, TcpClient to, bool up)
     {
         try
         {
-            await from.GetStream().CopyToAsync(to.GetStream());
+            var buffer = new byte[81920];
+            int read;
+            while ((read = await from.GetStream().ReadAsync(buffer)) > 0)
+            {
+                await to.GetStream().WriteAsync(buffer.AsMemory(0, read));
+                Interlocked.Add(ref up ? ref _up : ref _down, read);
+            }
             // Pass the end of this direction on; the other direction may still be running.
             to.Client.Shutdown(SocketShutdown.Send);
         }

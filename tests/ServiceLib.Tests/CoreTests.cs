@@ -4,6 +4,7 @@ using ReactiveUI.Primitives;
 using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Models;
 using ServiceLib.Models.Entities;
 using ServiceLib.Services.CoreConfig;
 using ServiceLib.ViewModels;
@@ -15,13 +16,9 @@ public class CoreTests
     [Fact]
     public async Task ChoosingADefaultServerStartsTheCoreThatRelaysToTheStub()
     {
-        TestEnv.Fresh();
+        var item = await AddLocalServerAsync();
         var ct = TestContext.Current.CancellationToken;
         var config = AppManager.Instance.Config;
-        config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "core.exe" : "core");
-        config.InItem.LocalPort = TestEnv.FreeLocalPort();
-        var item = new ProfileItem { Remarks = "Local", Address = "127.0.0.1", Port = new Uri(StubServer.BaseUrl).Port, Id = Guid.NewGuid().ToString() };
-        await ConfigHandler.AddServerCommon(config, item);
         using var http = new HttpClient();
         var issued = await (await http.PostAsJsonAsync($"{StubServer.BaseUrl}/sub/tokens", new { total = 1 }, ct))
             .Content.ReadFromJsonAsync<Issued>(ct);
@@ -47,6 +44,57 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task TrafficThroughTheCoreShowsInThePublishedFigures()
+    {
+        var item = await AddLocalServerAsync();
+        var ct = TestContext.Current.CancellationToken;
+        var config = AppManager.Instance.Config;
+        config.IndexId = item.IndexId;
+        var figures = new List<ServerSpeedItem>();
+        using var subscription = AppEvents.DispatcherStatisticsRequested.AsObservable().Subscribe(t =>
+        {
+            lock (figures)
+            {
+                figures.Add(t);
+            }
+        });
+        async Task<ServerSpeedItem> NextAsync(Func<ServerSpeedItem, bool> match)
+        {
+            for (var i = 0; i < 100; i++, await Task.Delay(100, ct))
+            {
+                lock (figures)
+                {
+                    if (figures.LastOrDefault(match) is { } found)
+                    {
+                        return found;
+                    }
+                }
+            }
+            throw new TimeoutException();
+        }
+
+        Assert.True(await CoreManager.Instance.LoadCore());
+        // Today's totals go on across runs: what this run relays is what they grow by.
+        var before = await NextAsync(_ => true);
+        using var viaCore = new HttpClient(new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{config.InItem.LocalPort}") });
+        (await viaCore.PostAsync($"{StubServer.BaseUrl}/diag/up", new ByteArrayContent(new byte[300_000]), ct)).EnsureSuccessStatusCode();
+        Assert.Equal(500_000, (await viaCore.GetByteArrayAsync($"{StubServer.BaseUrl}/diag/down?bytes=500000", ct)).Length);
+
+        await NextAsync(t => t.TodayUp - before.TodayUp >= 300_000 && t.TodayDown - before.TodayDown >= 500_000);
+        lock (figures)
+        {
+            Assert.Contains(figures, t => t.ProxyUp > 0);
+            Assert.Contains(figures, t => t.ProxyDown > 0);
+        }
+        // Stopping the core takes the rates back to zero.
+        await CoreManager.Instance.CoreStop();
+        lock (figures)
+        {
+            Assert.Equal((0L, 0L), (figures[^1].ProxyUp, figures[^1].ProxyDown));
+        }
+    }
+
+    [Fact]
     public void RoutingModeAndTunAreKeptAndShapeTheCoreConfig()
     {
         TestEnv.Fresh();
@@ -66,6 +114,18 @@ public class CoreTests
         bar.SelectedRouting = bar.RoutingItems.Single(t => t.Id == "lannovik:bypass_lan");
         core = new CoreConfigService(config).GenerateClientConfig(node);
         Assert.Equal(("proxy", true), (core.route.final, core.route.rules!.Single().ip_is_private));
+    }
+
+    /// <summary>A fresh config whose core is the stand-in on free ports, with the stub server as a profile.</summary>
+    private static async Task<ProfileItem> AddLocalServerAsync()
+    {
+        TestEnv.Fresh();
+        var config = AppManager.Instance.Config;
+        config.CoreBasicItem.CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "core.exe" : "core");
+        config.InItem.LocalPort = TestEnv.FreeLocalPort();
+        var item = new ProfileItem { Remarks = "Local", Address = "127.0.0.1", Port = new Uri(StubServer.BaseUrl).Port, Id = Guid.NewGuid().ToString() };
+        await ConfigHandler.AddServerCommon(config, item);
+        return item;
     }
 
     private record Issued(string Token, string Path);

@@ -52,6 +52,7 @@ public sealed class AppManager
             _handlersStarted = true;
             SubscriptionHandler.Start();
             SysProxyHandler.Start();
+            StatisticsHandler.Start();
             CoreManager.Instance.Start();
         }
         if (Config.IndexId.IsNotEmpty())

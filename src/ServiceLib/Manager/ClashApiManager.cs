@@ -6,7 +6,7 @@ using ServiceLib.Models.Dto;
 
 namespace ServiceLib.Manager;
 
-/// <summary>Talks to the running core's Clash-style control API: its groups, their members and delays.</summary>
+/// <summary>Talks to the running core's Clash-style control API: its groups, their members and delays, its traffic.</summary>
 public sealed class ClashApiManager
 {
     private static readonly Lazy<ClashApiManager> _instance = new(() => new ClashApiManager());
@@ -25,6 +25,12 @@ public sealed class ClashApiManager
         var proxies = JsonUtils.Deserialize<ClashProxies>(await GetAsync("/proxies"));
         var providers = JsonUtils.Deserialize<ClashProviders>(await GetAsync("/providers/proxies"));
         return new(proxies, providers);
+    }
+
+    /// <summary>The core's traffic totals; null when the core does not answer.</summary>
+    public async Task<ClashConnections?> GetClashConnectionsAsync()
+    {
+        return JsonUtils.Deserialize<ClashConnections>(await GetAsync("/connections"));
     }
 
     /// <summary>Makes the member the one the selector uses; false when the core refuses or is not running.</summary>

@@ -16,6 +16,13 @@ public class ProxiesItem
     public string? now { get; set; }
 }
 
+/// <summary>The core's answer to GET /connections: the bytes it relayed each way since it started.</summary>
+public class ClashConnections
+{
+    public long uploadTotal { get; set; }
+    public long downloadTotal { get; set; }
+}
+
 /// <summary>The core's answer to GET /providers/proxies: outbounds that come from providers.</summary>
 public class ClashProviders
 {
