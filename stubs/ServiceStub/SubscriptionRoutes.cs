@@ -36,6 +36,12 @@ public static class SubscriptionRoutes
         return (token, "/sub/" + token);
     }
 
+    /// <summary>Stops a token's subscription: its link answers 404 from now on.</summary>
+    public static void Revoke(string token)
+    {
+        _subscriptions.TryRemove(token, out _);
+    }
+
     public static void MapSubscriptionRoutes(this WebApplication app)
     {
         var group = app.MapGroup("/sub");

@@ -124,7 +124,7 @@ public static class TerRoutes
                 return Results.NoContent();
             }
         });
-        ter.MapPost("/trial", (DeviceBody body) =>
+        ter.MapPost("/trial", (HttpContext ctx, DeviceBody body) =>
         {
             lock (_lock)
             {
@@ -132,7 +132,8 @@ public static class TerRoutes
                 {
                     return Error(409, "Пробный период на этом устройстве уже использован.");
                 }
-                var account = NewAccount();
+                // Signed in, the trial is the account's own; else it starts a new account.
+                var account = Auth(ctx) is { } session ? _accounts[session.AccountId] : NewAccount();
                 account.Trial = true;
                 account.PaidUntil = DateTime.UtcNow.AddDays(3);
                 IssueSubscription(account, false);
@@ -359,10 +360,15 @@ public static class TerRoutes
         return account;
     }
 
-    /// <summary>The account's subscription through the subscription route, expiring with the account; fresh for a new link.</summary>
+    /// <summary>The account's subscription through the subscription route, expiring with the account; fresh for a new link, which revokes the old one.</summary>
     private static void IssueSubscription(Account a, bool fresh)
     {
+        var old = a.SubToken;
         a.SubToken = SubscriptionRoutes.Issue(fresh ? null : a.SubToken, 0, a.PaidUntil ?? DateTimeOffset.UtcNow).Token;
+        if (fresh)
+        {
+            SubscriptionRoutes.Revoke(old);
+        }
     }
 
     private static string NewSession(Account account, string deviceId, string deviceName)
@@ -373,11 +379,18 @@ public static class TerRoutes
         return token;
     }
 
-    /// <summary>Confirms a login: to the account it was started from, else to the Telegram user's account.</summary>
+    /// <summary>
+    /// Confirms a login: to the account it was started from, else to the Telegram user's account. A
+    /// Telegram name belongs to one account at a time, so a bind takes it from any other.
+    /// </summary>
     private static void Approve(Login login, string telegram)
     {
         var account = login.BoundAccountId != null ? _accounts[login.BoundAccountId]
             : _accounts.Values.FirstOrDefault(t => t.Telegram == telegram) ?? NewAccount();
+        foreach (var other in _accounts.Values.Where(t => t.Telegram == telegram))
+        {
+            other.Telegram = null;
+        }
         account.Telegram = telegram;
         login.Token = NewSession(account, login.DeviceId, login.DeviceName);
     }

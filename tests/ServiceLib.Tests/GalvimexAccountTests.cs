@@ -29,6 +29,16 @@ public class GalvimexAccountTests
         await vm.RetryAccountCmd.Execute().ToTask();
         Assert.Equal("@bound", vm.AccountTelegram);
 
+        // A session the service dropped asks for a new sign-in, which clears the error.
+        await Ter(HttpMethod.Post, "logout");
+        await vm.RetryAccountCmd.Execute().ToTask();
+        Assert.Equal("Не удалось обновить: Войдите заново.", vm.AccountStatusTitle);
+        var relogin = vm.AcctActionCmd.Execute("relogin").ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        await ApproveLogin("@bound");
+        await relogin.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.StartsWith("Пробный период до", vm.AccountStatusTitle);
+
         // Unreachable: the kept account stays on screen, and a sign-in offers the pasted link instead.
         AppManager.Instance.Config.Galvimex.TerUrl = "http://127.0.0.1:9/ter";
         await vm.RetryAccountCmd.Execute().ToTask();
@@ -60,6 +70,23 @@ public class GalvimexAccountTests
         Assert.True(vm.AcctSheetConfirm);
         await vm.AcctActionCmd.Execute("remove").ToTask();
         Assert.Empty(vm.AcctDevices);
+    }
+
+    [Fact]
+    public async Task RotatedLinkKeepsTheChosenServer()
+    {
+        var vm = await TrialVm();
+        var germany = vm.Locations.First(t => t.Name.Contains("Германия")).Id;
+        await vm.SelectLocationCmd.Execute(germany).ToTask();
+        var old = vm.AccountSubUrl;
+
+        await vm.AcctActionCmd.Execute("rotate").ToTask();
+        Assert.NotEqual(old, (await AppManager.Instance.SubItems())!.Single().Url);
+        await vm.RefreshServersCmd.Execute().ToTask();
+
+        Assert.Equal("Готово: серверов 4.", vm.ServerRefreshStatus);
+        Assert.Equal(germany, AppManager.Instance.Config.IndexId);
+        Assert.True(vm.Locations.Single(t => t.Id == germany).IsSelected);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using ReactiveUI.Primitives;
+using ServiceLib.Manager;
 using ServiceLib.Services;
 using static ServiceLib.Tests.GalvimexTestKit;
 
@@ -60,6 +61,29 @@ public class GalvimexSignInTests
 
         Assert.True(TerService.SignedIn);
         Assert.Equal("@tester", vm.AccountTelegram);
+        // A new account has no plan: its subscription lists no servers, and the card offers the trial.
+        Assert.True(vm.ShowFirstRun);
+        Assert.Empty(vm.Locations);
+        Assert.Equal("На аккаунте пока нет подписки: начните пробный период.", vm.FirstRunStatus);
+        vm.TrialConsent = true;
+        await vm.TrialStartCmd.Execute().ToTask();
+        Assert.False(vm.ShowFirstRun);
+        Assert.Equal(4, vm.Locations.Count);
+        Assert.Equal("@tester", vm.AccountTelegram);
+    }
+
+    [Fact]
+    public async Task AFailedImportKeepsTheSubscriptionThatWorks()
+    {
+        var vm = await TrialVm();
+        var url = (await AppManager.Instance.SubItems())!.Single().Url;
+
+        vm.SubscriptionInput = StubServer.BaseUrl + "/sub/none";
+        await vm.ImportSubscriptionCmd.Execute().ToTask();
+
+        Assert.Equal("Не удалось загрузить серверы по ссылке. Проверьте ссылку и интернет.", vm.FirstRunStatus);
+        Assert.Equal(url, (await AppManager.Instance.SubItems())!.Single().Url);
+        Assert.Equal(4, vm.Locations.Count);
     }
 
     [Fact]
@@ -81,6 +105,14 @@ public class GalvimexSignInTests
         await vm.TrialStartCmd.Execute().ToTask();
         Assert.Equal("Пробный период на этом устройстве уже использован.", vm.FirstRunStatus);
         Assert.False(TerService.SignedIn);
+
+        // A new Telegram account on this device, whose trial is used, goes on to the plans.
+        var login = vm.LoginTelegramCmd.Execute().ToTask();
+        await Until(() => vm.ShowLoginWaiting);
+        (await ApproveLogin("@late")).EnsureSuccessStatusCode();
+        await login.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.False(vm.ShowFirstRun);
+        Assert.True(vm.PayReady);
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -17,6 +18,7 @@ using Avalonia.VisualTree;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Primitives;
+using ServiceLib.Services;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Common;
 
@@ -33,6 +35,9 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
 
     // Preferred on macOS; Windows uses Segoe UI, other platforms keep the default font.
     private const string SystemFontName = "Helvetica Neue";
+
+    /// <summary>A routing id's name in the shell's language, for the routing page.</summary>
+    public static FuncValueConverter<string, string> RoutingName { get; } = new(id => GalvimexLocale.Current.RoutingName(id));
 
     public GalvimexHomeView()
     {

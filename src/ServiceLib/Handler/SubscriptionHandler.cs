@@ -76,12 +76,14 @@ public static class SubscriptionHandler
                 return Fail(sub, ex.Message);
             }
 
-            var profiles = ShareLinkHandler.ParseSubscription(content);
+            // An empty subscription (e.g. an expired one) lists zero servers: no error.
+            var empty = content.IsNullOrEmpty();
+            var profiles = empty ? [] : ShareLinkHandler.ParseSubscription(content);
             if (profiles == null)
             {
                 return Fail(sub, ResUI.MsgSubNotBase64);
             }
-            if (profiles.Count == 0)
+            if (profiles.Count == 0 && !empty)
             {
                 return Fail(sub, ResUI.MsgSubNoServers);
             }
@@ -125,9 +127,9 @@ public static class SubscriptionHandler
         foreach (var item in profiles)
         {
             item.Subid = sub.Id;
-            // The same server keeps its IndexId, so the default server and its measured delay survive
-            // the update.
-            var same = old.FirstOrDefault(t => t.Address == item.Address && t.Port == item.Port && t.Id == item.Id);
+            // The same server (address, port, name) keeps its IndexId, so the default server and its
+            // measured delay survive the update, also of a new link with another user id.
+            var same = old.FirstOrDefault(t => t.Address == item.Address && t.Port == item.Port && t.Remarks == item.Remarks);
             item.IndexId = same?.IndexId ?? Utils.GetGuid();
             if (same != null)
             {

@@ -35,4 +35,12 @@ public sealed class GalvimexLocale
     public string TipOn => "TER — подключено";
     public string TipBusy => "TER — подключение…";
     public string TipWarn => "TER — нужна помощь";
+
+    /// <summary>A routing mode's name by its id (the shared routing items carry the WPF shell's names).</summary>
+    public string RoutingName(string? id) => id switch
+    {
+        Global.RoutingBypassLanId => "Кроме локальной сети",
+        Global.RoutingDirectId => "Всё напрямую",
+        _ => "Весь трафик",
+    };
 }

@@ -161,6 +161,8 @@ public partial class GalvimexHomeViewModel
         _account = account;
         if (!saved)
         {
+            // The service answered: an error of an earlier refresh is over.
+            _accountError = string.Empty;
             _config!.Galvimex.SavedAccount = JsonUtils.Serialize(account);
         }
         var days = account.PaidUntil is { } until ? (until - DateTime.UtcNow).TotalDays : -1;

@@ -73,7 +73,7 @@ public partial class GalvimexHomeViewModel
     public string LiveUpText => UploadText;
 
     /// <summary>The routing mode in use.</summary>
-    public string RouteChipText => StatusBarViewModel.Instance.SelectedRouting?.Remarks is { Length: > 0 } route ? route : "Весь трафик";
+    public string RouteChipText => Text.RoutingName(StatusBarViewModel.Instance.SelectedRouting?.Id);
 
     public string ProtocolChipText => GalvimexSettings.Protocol is { Length: > 0 } protocol ? protocol : "—";
 

@@ -180,5 +180,7 @@ public partial class GalvimexHomeViewModel
     {
         SetPayStage("done");
         await RefreshAccountAsync();
+        // The paid plan's subscription lists servers again.
+        await UpdateSubscriptionAsync();
     }
 }

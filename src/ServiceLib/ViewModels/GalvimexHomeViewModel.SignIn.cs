@@ -187,6 +187,10 @@ public partial class GalvimexHomeViewModel
         {
             _trialState = trial.Offline ? "offline" : "refused";
             FirstRunStatus = trial.Offline ? OfflineText : trial.Error!;
+            if (TerService.SignedIn && !trial.Offline)
+            {
+                await LeadOnAsync();
+            }
             return;
         }
         _trialState = "started";
@@ -232,12 +236,32 @@ public partial class GalvimexHomeViewModel
         }
         ShowAccountData(account.Value, false);
         await SaveConfigAsync();
-        await ImportAsync(account.Value.SubscriptionUrl);
+        if (await ImportAsync(account.Value.SubscriptionUrl) && Locations.Count == 0)
+        {
+            await LeadOnAsync();
+        }
+    }
+
+    /// <summary>
+    /// A signed-in account without servers: a new one (never on a plan) is offered the trial on the
+    /// first-run card, unless this device was refused it; else the plans to pay.
+    /// </summary>
+    private async Task LeadOnAsync()
+    {
+        if (_account?.PaidUntil == null && _trialState != "refused")
+        {
+            ShowFirstRun = true;
+            FirstRunStatus = "На аккаунте пока нет подписки: начните пробный период.";
+            return;
+        }
+        ShowFirstRun = false;
+        await OpenPayAsync();
     }
 
     /// <summary>
     /// Keeps the link as the shell's one subscription and fetches its servers; an empty or wrong
-    /// link, or one without servers, leaves a status and no subscription.
+    /// link, or one without servers (but the signed-in account's own), leaves a status and the
+    /// subscription kept before, if any.
     /// </summary>
     private async Task<bool> ImportAsync(string? input)
     {
@@ -252,9 +276,17 @@ public partial class GalvimexHomeViewModel
         var sub = new Models.Entities.SubItem { Id = existing?.Id ?? string.Empty, Remarks = "TER", Url = url };
         await ConfigHandler.AddSubItem(_config!, sub);
         var error = await UpdateSubscriptionAsync();
-        if (error != null || !AppManager.Instance.Profiles.Any(t => t.Subid == sub.Id))
+        if (error != null || (url != AccountSubUrl && !AppManager.Instance.Profiles.Any(t => t.Subid == sub.Id)))
         {
-            await ConfigHandler.DeleteSubItem(_config!, sub.Id);
+            // Only what this import added goes: the subscription kept before gets its link back.
+            if (existing == null)
+            {
+                await ConfigHandler.DeleteSubItem(_config!, sub.Id);
+            }
+            else
+            {
+                await ConfigHandler.AddSubItem(_config!, existing);
+            }
             await ReloadLocationsAsync();
             FirstRunStatus = error ?? "По этой ссылке не нашлось серверов.";
             return false;
