@@ -88,7 +88,7 @@ public class GalvimexSignInTests
     {
         var vm = await TrialVm();
         Assert.False(vm.ShowFirstRun);
-        Assert.Equal(4, vm.Locations.Count);
+        Assert.Equal(7, vm.Locations.Count);
         vm.SetUiActive(true);
 
         var germany = vm.Locations.First(t => t.Name.Contains("Германия"));

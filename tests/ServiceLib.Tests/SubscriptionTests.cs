@@ -27,7 +27,7 @@ public class SubscriptionTests
         await refreshed.Task.WaitAsync(TimeSpan.FromSeconds(20), ct);
 
         var profiles = (await AppManager.Instance.ProfileModels(sub.Id, ""))!;
-        Assert.Equal(4, profiles.Count);
+        Assert.Equal(7, profiles.Count);
         Assert.Contains(profiles, t => t.Remarks == "🇩🇪 Германия" && t.Address == "127.0.0.1");
         var info = (await AppManager.Instance.SubItems())!.Single().UserInfo!;
         Assert.Equal((5000, 1900000000), (info.Total, info.Expire));
