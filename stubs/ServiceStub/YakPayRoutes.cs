@@ -524,6 +524,12 @@ public static class YakPayRoutes
 
         group.MapGet("/release", (string? platform) => Locked(() =>
             _releases.TryGetValue(platform ?? "", out var release) ? Results.Json(release) : Results.NotFound()));
+        // Body: {"version": "9.9.9", "notes": "...", "url": "..."}; announces it for ?platform=, as Announce does.
+        group.MapPost("/release", (string platform, Release release) =>
+        {
+            Announce(platform, release.Version, release.Notes, release.Url);
+            return Results.NoContent();
+        });
     }
 
     // ----------------------------------------------------------------- rules

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ServiceLib.Tests;
@@ -52,6 +53,28 @@ public class YakViewTests
         await GalvimexTestKit.Until(() => !Texts(list).Contains("Германия"));
         Assert.Contains("Финляндия", Texts(list));
         // Closing stops the view's timers, which would otherwise keep polling during later tests.
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_pasted_link_under_the_configured_subscription_address_is_added()
+    {
+        TestEnv.Fresh();
+        YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
+        YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
+        YakExampleApp.AddYakResources(Application.Current!);
+        var window = new YakHostWindow();
+        window.Show();
+        await GalvimexTestKit.Until(() => window.View.FindControl<Control>("panelWelcome")!.IsVisible);
+
+        // The stand-in's link is http and under a path, unlike the service's own address form.
+        var (_, path) = SubscriptionRoutes.Issue(null, 0, DateTimeOffset.FromUnixTimeSeconds(0));
+        await window.Clipboard!.SetTextAsync(StubServer.BaseUrl + path);
+        Click(window, window.View.FindControl<Button>("btnPaste")!);
+
+        var list = window.View.FindControl<StackPanel>("serverList")!;
+        await GalvimexTestKit.Until(() => Texts(list).Contains("Германия"), 20000);
+        Assert.True(window.View.FindControl<Control>("panelHome")!.IsVisible);
         window.Close();
     }
 

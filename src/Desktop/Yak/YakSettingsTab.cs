@@ -64,6 +64,8 @@ public class YakSettingsTab : UserControl
             await AutoStartupHandler.UpdateTask(_config);
             await ConfigHandler.SaveConfig(_config);
         };
+        // The switch's own click stops here, so the row's button does not flip it back.
+        autorun.Click += (_, e) => e.Handled = true;
         _stack.Children.Add(YakUi.Group(
             YakUi.SettingsRow("power", "Запускать при входе в систему", "Yak VPN будет ждать в трее", () => autorun.IsChecked = !(autorun.IsChecked ?? false), trailing: autorun),
             YakUi.SettingsRow("refresh", "Обновить список серверов", "Обновляется и сам, раз в 12 часов", () =>

@@ -72,9 +72,9 @@ public partial class YakView : UserControl
     /// Возвращает true, если текст — ссылка на подписку сервиса.
     private bool IsYakLink(string text)
     {
-        // A link must pass both the service check and the pattern: https, a host, then one path
-        // segment of 8 to 64 letters, digits, '_' or '-', with an optional trailing slash.
-        return YakPay.IsYakSub(text) && Regex.IsMatch(text, @"^https://[A-Za-z0-9.-]+/[A-Za-z0-9_-]{8,64}/?$");
+        // A link must be under the service's configured address and then hold one path segment of
+        // 8 to 64 letters, digits, '_' or '-', with an optional trailing slash.
+        return YakPay.IsYakSub(text) && Regex.IsMatch(text[YakSettings.Instance.SubUrl.Length..], @"^[A-Za-z0-9_-]{8,64}/?$");
     }
 
     /// Активация пробного периода.

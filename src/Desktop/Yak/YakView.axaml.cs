@@ -77,7 +77,8 @@ namespace v2rayN.Desktop.Yak
             {
                 txtWelcomeError.IsVisible = false;
                 if (registered) await ActivateTrialAsync();
-                else await RefreshAsync(checkDevice: true);
+                // A refused trial still leaves the user signed in: the welcome shows that state beside the error.
+                if (!registered || txtWelcomeError.IsVisible) await RefreshAsync(checkDevice: true);
             };
 
             btnLinkEmail.Click += async (_, _) => await EmailFlowAsync(YakEmailWindow.Mode.Link);
