@@ -20,12 +20,7 @@ public class YakViewTests
     [AvaloniaFact]
     public async Task A_new_user_registers_with_the_mailed_code_gets_the_trial_servers_and_searches_them()
     {
-        TestEnv.Fresh();
-        YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
-        YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
-        YakExampleApp.AddYakResources(Application.Current!);
-        var window = new YakHostWindow();
-        window.Show();
+        var window = NewHostWindow();
         var auth = window.View.FindControl<YakAuthPanel>("authPanel")!;
         await GalvimexTestKit.Until(() => auth.IsEffectivelyVisible);
 
@@ -59,12 +54,7 @@ public class YakViewTests
     [AvaloniaFact]
     public async Task A_pasted_link_under_the_configured_subscription_address_is_added()
     {
-        TestEnv.Fresh();
-        YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
-        YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
-        YakExampleApp.AddYakResources(Application.Current!);
-        var window = new YakHostWindow();
-        window.Show();
+        var window = NewHostWindow();
         await GalvimexTestKit.Until(() => window.View.FindControl<Control>("panelWelcome")!.IsVisible);
 
         // The stand-in's link is http and under a path, unlike the service's own address form.
@@ -76,6 +66,18 @@ public class YakViewTests
         await GalvimexTestKit.Until(() => Texts(list).Contains("Германия"), 20000);
         Assert.True(window.View.FindControl<Control>("panelHome")!.IsVisible);
         window.Close();
+    }
+
+    /// <summary>A fresh config pointed at the stand-in, and the example's window holding the view, shown.</summary>
+    private static YakHostWindow NewHostWindow()
+    {
+        TestEnv.Fresh();
+        YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
+        YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
+        YakExampleApp.AddYakResources(Application.Current!);
+        var window = new YakHostWindow();
+        window.Show();
+        return window;
     }
 
     private static List<string?> Texts(Visual root)
