@@ -68,7 +68,7 @@ public class GalvimexSignInTests
         vm.TrialConsent = true;
         await vm.TrialStartCmd.Execute().ToTask();
         Assert.False(vm.ShowFirstRun);
-        Assert.Equal(4, vm.Locations.Count);
+        Assert.Equal(7, vm.Locations.Count);
         Assert.Equal("@tester", vm.AccountTelegram);
     }
 
@@ -83,7 +83,7 @@ public class GalvimexSignInTests
 
         Assert.Equal("Не удалось загрузить серверы по ссылке. Проверьте ссылку и интернет.", vm.FirstRunStatus);
         Assert.Equal(url, (await AppManager.Instance.SubItems())!.Single().Url);
-        Assert.Equal(4, vm.Locations.Count);
+        Assert.Equal(7, vm.Locations.Count);
     }
 
     [Fact]
