@@ -84,7 +84,7 @@ public class GalvimexAccountTests
         Assert.NotEqual(old, (await AppManager.Instance.SubItems())!.Single().Url);
         await vm.RefreshServersCmd.Execute().ToTask();
 
-        Assert.Equal("Готово: серверов 4.", vm.ServerRefreshStatus);
+        Assert.Equal("Готово: серверов 7.", vm.ServerRefreshStatus);
         Assert.Equal(germany, AppManager.Instance.Config.IndexId);
         Assert.True(vm.Locations.Single(t => t.Id == germany).IsSelected);
     }
