@@ -1,14 +1,13 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ServiceLib.Models.Entities;
 using ServiceLib.Tests;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Views;
+using static Desktop.Tests.ViewTestKit;
 
 namespace Desktop.Tests;
 
@@ -16,7 +15,7 @@ namespace Desktop.Tests;
 public class GalvimexViewTests
 {
     [AvaloniaFact]
-    public async Task Home_view_opens_and_a_location_is_picked_from_the_servers_page()
+    public async Task HomeViewOpensAndALocationIsPickedFromTheServersPage()
     {
         var vm = await NewVm(Server("Амстердам"), Server("Франкфурт"));
         var (window, view) = Show(new GalvimexHomeView { DataContext = vm });
@@ -32,7 +31,7 @@ public class GalvimexViewTests
     }
 
     [AvaloniaFact]
-    public async Task A_report_is_sent_from_its_sheet_and_escape_closes_the_logout_sheet()
+    public async Task AReportIsSentFromItsSheetAndEscapeClosesTheLogoutSheet()
     {
         var vm = await NewVm(Server("Амстердам"));
         var (window, view) = Show(new GalvimexHomeView { DataContext = vm });
@@ -52,7 +51,7 @@ public class GalvimexViewTests
     }
 
     [AvaloniaFact]
-    public async Task Popover_binds_the_home_view_model()
+    public async Task PopoverBindsTheHomeViewModel()
     {
         var vm = await NewVm(Server("Амстердам"));
         var popover = new GalvimexPopover { DataContext = vm };
@@ -71,7 +70,7 @@ public class GalvimexViewTests
     private static async Task<GalvimexHomeViewModel> NewVm(params ProfileItem[] servers)
     {
         // The kit waits on the store synchronously, which would block the UI thread's own continuations.
-        await Task.Run(() => GalvimexTestKit.NewVm(servers));
+        await Task.Run(() => GalvimexTestKit.NewConfig(servers));
         return new GalvimexHomeViewModel();
     }
 
@@ -86,23 +85,5 @@ public class GalvimexViewTests
         window.Show();
         Layout(window);
         return (window, view);
-    }
-
-    private static void Layout(Window window)
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-    }
-
-    /// <summary>Clicks the visible button showing this text, at its centre, through the window's input.</summary>
-    private static void Click(Window window, Visual root, string text)
-    {
-        Layout(window);
-        var button = root.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible
-            && (b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text)));
-        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Layout(window);
     }
 }

@@ -1,16 +1,14 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ServiceLib.Tests;
 using ServiceLib.Yak;
 using ServiceStub;
 using v2rayN.Desktop.Yak;
 using YakExample;
+using static Desktop.Tests.ViewTestKit;
 
 namespace Desktop.Tests;
 
@@ -18,7 +16,7 @@ namespace Desktop.Tests;
 public class YakViewTests
 {
     [AvaloniaFact]
-    public async Task A_new_user_registers_with_the_mailed_code_gets_the_trial_servers_and_searches_them()
+    public async Task ANewUserRegistersWithTheMailedCodeGetsTheTrialServersAndSearchesThem()
     {
         var window = NewHostWindow();
         var auth = window.View.FindControl<YakAuthPanel>("authPanel")!;
@@ -52,7 +50,7 @@ public class YakViewTests
     }
 
     [AvaloniaFact]
-    public async Task A_pasted_link_under_the_configured_subscription_address_is_added()
+    public async Task APastedLinkUnderTheConfiguredSubscriptionAddressIsAdded()
     {
         var window = NewHostWindow();
         await GalvimexTestKit.Until(() => window.View.FindControl<Control>("panelWelcome")!.IsVisible);
@@ -83,14 +81,5 @@ public class YakViewTests
     private static List<string?> Texts(Visual root)
     {
         return root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
-    }
-
-    private static void Click(Window window, Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
     }
 }

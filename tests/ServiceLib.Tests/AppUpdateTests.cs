@@ -24,10 +24,7 @@ public class AppUpdateTests
 
         // The check runs when the view model is made, as at the program's start.
         var profiles = new ProfilesViewModel();
-        for (var i = 0; i < 100 && profiles.UpdateStatus == null; i++)
-        {
-            await Task.Delay(50, TestContext.Current.CancellationToken);
-        }
+        await GalvimexTestKit.Until(() => profiles.UpdateStatus != null);
         Assert.Equal(("发现新版本 v99.1.0", "http://127.0.0.1/dl"), (profiles.UpdateStatus, profiles.AppDownload));
         Assert.Equal([true], notified);
 

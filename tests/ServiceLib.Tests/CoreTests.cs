@@ -60,17 +60,15 @@ public class CoreTests
         });
         async Task<ServerSpeedItem> NextAsync(Func<ServerSpeedItem, bool> match)
         {
-            for (var i = 0; i < 100; i++, await Task.Delay(100, ct))
+            ServerSpeedItem? found = null;
+            await GalvimexTestKit.Until(() =>
             {
                 lock (figures)
                 {
-                    if (figures.LastOrDefault(match) is { } found)
-                    {
-                        return found;
-                    }
+                    return (found = figures.LastOrDefault(match)) != null;
                 }
-            }
-            throw new TimeoutException();
+            });
+            return found!;
         }
 
         Assert.True(await CoreManager.Instance.LoadCore());

@@ -16,6 +16,13 @@ public static class GalvimexTestKit
     /// <summary>A fresh config with the given servers stored, then the view model.</summary>
     public static GalvimexHomeViewModel NewVm(params ProfileItem[] servers)
     {
+        NewConfig(servers);
+        return new GalvimexHomeViewModel();
+    }
+
+    /// <summary>A fresh config pointed at the stand-ins, with the given servers stored.</summary>
+    public static void NewConfig(params ProfileItem[] servers)
+    {
         TestEnv.Fresh();
         var config = AppManager.Instance.Config;
         config.Galvimex.TerUrl = StubServer.BaseUrl + "/ter";
@@ -33,7 +40,6 @@ public static class GalvimexTestKit
                 Task.Run(() => ConfigHandler.AddServerCommon(config, server)).GetAwaiter().GetResult();
             }
         }
-        return new GalvimexHomeViewModel();
     }
 
     /// <summary>A new view model signed in with a fresh trial.</summary>

@@ -42,7 +42,7 @@ public class VeloSettingTests
             vm.AutoDnsRules.Split(Environment.NewLine));
 
         // Save asked for a reload: the running core's config carries the settings.
-        await WaitFor(() => runs.Count == 1);
+        await GalvimexTestKit.Until(() => runs.Count == 1);
         Assert.Equal(node.IndexId, runs[0]?.IndexId);
         var dns = JsonUtils.Deserialize<CoreRootConfig>(File.ReadAllText(Utils.GetConfigPath(Global.CoreConfigFileName)))!.dns!;
         Assert.Equal(("dns-1", "1.0.0.1"), (dns.final, dns.servers[1].address));
@@ -50,16 +50,8 @@ public class VeloSettingTests
         Assert.Equal(("corp.lan", "10.0.0.53"), (dns.rules[1].domain_suffix!.Single(), dns.servers.Single(t => t.tag == "custom-1").address));
 
         new MainWindowViewModel().Reload();
-        await WaitFor(() => runs.Count == 2);
+        await GalvimexTestKit.Until(() => runs.Count == 2);
         Assert.Equal(node.IndexId, runs[1]?.IndexId);
         await CoreManager.Instance.CoreStop();
-    }
-
-    private static async Task WaitFor(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            await Task.Delay(50);
-        }
     }
 }
