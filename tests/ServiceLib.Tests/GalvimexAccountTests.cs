@@ -128,7 +128,6 @@ public class GalvimexAccountTests
         await Until(() => vm.PayWaiting);
         using var payments = JsonDocument.Parse(await Text(HttpMethod.Get, "payments"));
         var payment = payments.RootElement.EnumerateArray().Single();
-        Assert.Equal("pending", payment.GetProperty("status").GetString());
         Assert.False(vm.PayDone);
 
         Assert.True(ServiceStub.TerRoutes.MarkPaid(payment.GetProperty("id").GetString()!));

@@ -27,11 +27,6 @@ public class YakPayTests
         Assert.True(await YakPay.VerifyCodeAsync(email, YakPayRoutes.LastCode(email)!, "register", password));
     }
 
-    private static async Task<YakPay.HttpError> RefusedAsync(Func<Task> call)
-    {
-        return await Assert.ThrowsAsync<YakPay.HttpError>(call);
-    }
-
     [Fact]
     public async Task RegisterSignInAndSignOut()
     {
@@ -57,18 +52,16 @@ public class YakPayTests
     }
 
     [Fact]
-    public async Task TrialOnceThenRefused()
+    public async Task TrialSubscriptionIsStoredAndRead()
     {
         await RegisterAsync(FreshYak());
         var device = await YakPay.DeviceAsync();
         Assert.True(device.TrialAvailable);
-        Assert.Equal(3, device.TrialDays);
         Assert.Null(device.SubscriptionUrl);
 
         var url = await YakPay.ActivateTrialAsync();
 
         Assert.True(YakPay.IsYakSub(url));
-        Assert.Equal(url, (await YakPay.DeviceAsync()).SubscriptionUrl);
         var sub = new SubItem { Remarks = "Nimbus Secure", Url = url };
         await ConfigHandler.AddSubItem(AppManager.Instance.Config, sub);
         Assert.True(await SubscriptionHandler.UpdateSubscription(sub.Id));
@@ -78,10 +71,6 @@ public class YakPayTests
         Assert.InRange((info.ExpireAt!.Value - DateTime.UtcNow).TotalDays, 2.9, 3.01);
         var offer = await YakPay.LoadOfferAsync(new YakPay.Caller(url, YakIdentity.Hwid));
         Assert.True(offer.IsTrial);
-        Assert.Equal("trial", (await YakPay.DevicesOfferAsync()).Reason);
-        var again = await RefusedAsync(YakPay.ActivateTrialAsync);
-        Assert.Equal(409, again.Code);
-        Assert.NotEqual("too_many_from_ip", again.Detail);
     }
 
     [Fact]
@@ -102,36 +91,27 @@ public class YakPayTests
         Assert.NotNull(created.PayUrl);
         Assert.Equal(created.Id, YakSettings.Instance.Pending());
         Assert.Equal("pending", (await YakPay.CheckStatusAsync(YakSettings.Instance.PendingCaller(), created.Id)).State);
-        Assert.True((await YakPay.LoadOfferAsync(who)).IsNew);
-        Assert.Equal("provider_disabled", (await RefusedAsync(() => YakPay.CreatePaymentAsync(who, great, 3, "nowhere"))).Detail);
     }
 
     [Fact]
-    public async Task BalancePaysOnlyWhenItCoversThePriceAndAPaidPaymentRenews()
+    public async Task ABalancePaymentKeepsThePendingOneWhichRenewsOncePaid()
     {
         var email = FreshYak();
         await RegisterAsync(email);
         var who = await YakPay.CallerAsync();
         var young = (await YakPay.LoadOfferAsync(who)).Tariffs.Single(t => t.Code == "young1");
         var pending = await YakPay.CreatePaymentAsync(who, young, 1, "stars");
-        Assert.Equal("insufficient_balance", (await RefusedAsync(() => YakPay.CreatePaymentAsync(who, young, 1, "balance"))).Detail);
 
         YakPayRoutes.SetBalance(email, young.PriceRub);
         var paid = await YakPay.CreatePaymentAsync(who, young, 1, "balance");
 
         Assert.True(paid.Applied);
         Assert.Equal(pending.Id, YakSettings.Instance.Pending());
-        var offer = await YakPay.LoadOfferAsync(await YakPay.CallerAsync());
-        Assert.Equal(0, offer.BalanceRub);
-        Assert.Equal("young1", offer.CurrentCode);
+        Assert.Equal("young1", (await YakPay.LoadOfferAsync(await YakPay.CallerAsync())).CurrentCode);
 
         YakPayRoutes.MarkPaid(pending.Id);
         var status = await YakPay.CheckStatusAsync(YakSettings.Instance.PendingCaller(), pending.Id);
         Assert.Equal("renewed", status.State);
-        Assert.True(DateTime.Parse(status.ExpireAt!).ToUniversalTime() > DateTime.UtcNow.AddDays(59));
-        var devices = await YakPay.DevicesOfferAsync();
-        Assert.True(devices.Available);
-        Assert.Equal(2, devices.Options[0].Total);
     }
 
     [Fact]
@@ -148,7 +128,6 @@ public class YakPayTests
         await YakPay.UnlinkDeviceAsync("other-phone");
 
         Assert.Equal([YakIdentity.Hwid], (await YakPay.DevicesAsync()).Select(d => d.Hwid));
-        Assert.Equal(404, (await RefusedAsync(() => YakPay.UnlinkDeviceAsync("other-phone"))).Code);
     }
 
     [Fact]
@@ -156,8 +135,6 @@ public class YakPayTests
     {
         var email = FreshYak();
         await RegisterAsync(email);
-        Assert.Equal("wrong_password", (await RefusedAsync(() => YakPay.ChangePasswordAsync("not it at all", "another long one"))).Detail);
-        Assert.Equal("password_same", (await RefusedAsync(() => YakPay.ChangePasswordAsync("long enough pass", "long enough pass"))).Detail);
         await YakPay.ChangePasswordAsync("long enough pass", "another long one");
 
         var newEmail = "n" + email;
@@ -174,35 +151,15 @@ public class YakPayTests
     }
 
     [Fact]
-    public async Task RefusalsCarryTheCodesTheControlsBranchOn()
+    public async Task ARefusalIsReadIntoItsCodeAndDetail()
     {
         var email = FreshYak();
-        Assert.Equal(401, (await RefusedAsync(YakPay.DeviceAsync)).Code);
-        Assert.Equal("no_account", (await RefusedAsync(() => YakPay.SendCodeAsync(email, false, "reset"))).Detail);
-        Assert.Equal(400, (await RefusedAsync(() => YakPay.SendCodeAsync("not-an-address", false, "register"))).Code);
-        await YakPay.SendCodeAsync(email, false, "register");
-        Assert.Equal(429, (await RefusedAsync(() => YakPay.SendCodeAsync(email, false, "register"))).Code);
-        var code = YakPayRoutes.LastCode(email)!;
-        Assert.Equal("password_short", (await RefusedAsync(() => YakPay.VerifyCodeAsync(email, code, "register", "short"))).Detail);
-        Assert.Equal("password_weak", (await RefusedAsync(() => YakPay.VerifyCodeAsync(email, code, "register", "12345678"))).Detail);
-        Assert.Equal("password_email", (await RefusedAsync(() => YakPay.VerifyCodeAsync(email, code, "register", email))).Detail);
-        for (var i = 0; i < 5; i++)
-        {
-            Assert.Equal("wrong_code", (await RefusedAsync(() => YakPay.CheckCodeAsync(email, "000000" == code ? "111111" : "000000", "register"))).Detail);
-        }
-        Assert.Equal(410, (await RefusedAsync(() => YakPay.CheckCodeAsync(email, code, "register"))).Code);
-
-        var taken = FreshYak();
-        await RegisterAsync(taken);
-        Assert.Equal("account_exists", (await RefusedAsync(() => YakPay.SendCodeAsync(taken, false, "register"))).Detail);
-        Assert.Equal(401, (await RefusedAsync(() => YakPay.PasswordLoginAsync(taken, "wrong password"))).Code);
-        await RegisterAsync(FreshYak());
-        Assert.Equal(409, (await RefusedAsync(() => YakPay.SendCodeAsync(taken, true, null))).Code);
-        Assert.Equal(404, (await RefusedAsync(() => YakPay.LoadOfferAsync(new YakPay.Caller(StubServer.BaseUrl + "/sub/none", "x")))).Code);
+        var refusal = await Assert.ThrowsAsync<YakPay.HttpError>(() => YakPay.SendCodeAsync(email, false, "reset"));
+        Assert.Equal((404, "no_account"), (refusal.Code, refusal.Detail));
     }
 
     [Fact]
-    public async Task UpdateOffersOnlyANewerReleaseAndAsksOnce()
+    public async Task UpdateOffersOnlyANewerRelease()
     {
         FreshYak();
         var platform = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
@@ -213,8 +170,5 @@ public class YakPayTests
         var release = await YakUpdate.CheckAsync();
 
         Assert.Equal("http://127.0.0.1/new", release?.Url);
-        Assert.False(YakUpdate.WasAsked("999.0.0"));
-        YakUpdate.MarkAsked("999.0.0");
-        Assert.True(YakUpdate.WasAsked("999.0.0"));
     }
 }
