@@ -79,7 +79,6 @@ public static class YakPayRoutes
     private static readonly Dictionary<string, Account> _telegramLinks = [];
     private static readonly Dictionary<string, int> _trialsByAddress = [];
     private static readonly Dictionary<string, Release> _releases = [];
-    private static readonly List<string> _offline = [];
     private static readonly List<string> _providers = ["yookassa", "stars"];
     private static readonly Regex _emailRe = new(@"^[^@\s]+@[^@\s]+\.[^@\s]{2,}$");
     private static readonly string[] _weak = ["12345678", "123456789", "password", "qwertyui", "qwerty123", "87654321"];
@@ -252,13 +251,8 @@ public static class YakPayRoutes
             return Results.Json(new { token = OpenSession(account, body.Device, context) });
         }));
 
-        group.MapPost("/auth/link", (LinkBody body, HttpContext context) => Locked(() =>
+        group.MapPost("/auth/link", (LinkBody body, HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             var email = body.Email.Trim().ToLowerInvariant();
             var owner = FindAccount(email);
             if (owner != null && owner != account)
@@ -280,16 +274,10 @@ public static class YakPayRoutes
             return Results.NoContent();
         }));
 
-        group.MapGet("/session", (HttpContext context) => Locked(() =>
-            SessionAccount(context) == null ? Fail(401) : Results.NoContent()));
+        group.MapGet("/session", (HttpContext context) => WithAccount(context, _ => Results.NoContent()));
 
-        group.MapPost("/password", (PasswordBody body, HttpContext context) => Locked(() =>
+        group.MapPost("/password", (PasswordBody body, HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             if (account.Password != null && account.Password != body.OldPassword)
             {
                 return Fail(403, "wrong_password");
@@ -303,13 +291,8 @@ public static class YakPayRoutes
             return Results.NoContent();
         }));
 
-        group.MapGet("/device", (HttpContext context) => Locked(() =>
+        group.MapGet("/device", (HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             return Results.Json(new
             {
                 emailRequired = account.Email == null,
@@ -319,13 +302,8 @@ public static class YakPayRoutes
             });
         }));
 
-        group.MapPost("/trial", (HttpContext context) => Locked(() =>
+        group.MapPost("/trial", (HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             if (account.Email == null)
             {
                 return Fail(403, "email_required");
@@ -389,11 +367,7 @@ public static class YakPayRoutes
             });
         }));
 
-        group.MapGet("/devices/offer", (HttpContext context) => Locked(() =>
-        {
-            var account = SessionAccount(context);
-            return account == null ? Fail(401) : Results.Json(DevicesOffer(account));
-        }));
+        group.MapGet("/devices/offer", (HttpContext context) => WithAccount(context, account => Results.Json(DevicesOffer(account))));
 
         group.MapPost("/payments", (PaymentBody body, HttpContext context) => Locked(() =>
         {
@@ -413,13 +387,8 @@ public static class YakPayRoutes
                 price, body.Provider);
         }));
 
-        group.MapPost("/payments/devices", (DevicesPaymentBody body, HttpContext context) => Locked(() =>
+        group.MapPost("/payments/devices", (DevicesPaymentBody body, HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             var option = DevicesOffer(account).Options.FirstOrDefault(o => o.Total == body.Total);
             if (option == null)
             {
@@ -451,13 +420,8 @@ public static class YakPayRoutes
             ? Results.Text($"Платёж {id}: {payment.State}. Это стенд: оплата здесь не принимается.", "text/plain; charset=utf-8")
             : Results.NotFound()));
 
-        group.MapGet("/profile", (HttpContext context) => Locked(() =>
+        group.MapGet("/profile", (HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             return Results.Json(new
             {
                 referralLevels = new[] { 20, 10 },
@@ -472,19 +436,10 @@ public static class YakPayRoutes
             });
         }));
 
-        group.MapGet("/devices", (HttpContext context) => Locked(() =>
-        {
-            var account = SessionAccount(context);
-            return account == null ? Fail(401) : Results.Json(account.Devices.Values);
-        }));
+        group.MapGet("/devices", (HttpContext context) => WithAccount(context, account => Results.Json(account.Devices.Values)));
 
-        group.MapDelete("/devices/{hwid}", (string hwid, HttpContext context) => Locked(() =>
+        group.MapDelete("/devices/{hwid}", (string hwid, HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             if (!account.Devices.Remove(hwid))
             {
                 return Fail(404, "no_device");
@@ -497,13 +452,8 @@ public static class YakPayRoutes
             return Results.NoContent();
         }));
 
-        group.MapPost("/telegram/link", (HttpContext context) => Locked(() =>
+        group.MapPost("/telegram/link", (HttpContext context) => WithAccount(context, account =>
         {
-            var account = SessionAccount(context);
-            if (account == null)
-            {
-                return Fail(401);
-            }
             var nonce = NewId();
             _telegramLinks[nonce] = account;
             return Results.Json(new { url = $"{BaseUrl(context)}/vpnpay/telegram/{nonce}" });
@@ -520,7 +470,10 @@ public static class YakPayRoutes
             return Results.Text($"Telegram {account.Telegram} привязан. Вернитесь в приложение.", "text/plain; charset=utf-8");
         }));
 
-        group.MapGet("/servers/status", () => Locked(() => Results.Json(new { offline = _offline })));
+        // Its return type named: a Task-returning lambda of HttpContext alone would bind as a RequestDelegate
+        // and its answer would be dropped.
+        group.MapGet("/servers/status", async Task<IResult> (HttpContext context) =>
+            Results.Json(new { offline = await SubscriptionRoutes.OfflineAsync(context.Connection.LocalPort) }));
 
         group.MapGet("/release", (string? platform) => Locked(() =>
             _releases.TryGetValue(platform ?? "", out var release) ? Results.Json(release) : Results.NotFound()));
@@ -558,6 +511,12 @@ public static class YakPayRoutes
     private static Account? SessionAccount(HttpContext context)
     {
         return _sessions.TryGetValue(Token(context), out var session) ? session.Account : null;
+    }
+
+    /// <summary>Runs the handler for the signed-in account under the lock; 401 without a session.</summary>
+    private static IResult WithAccount(HttpContext context, Func<Account, IResult> handler)
+    {
+        return Locked(() => SessionAccount(context) is { } account ? handler(account) : Fail(401));
     }
 
     private static Account? FindAccount(string email)

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.Primitives.Concurrency;
@@ -8,6 +6,7 @@ using ServiceLib.Enums;
 using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -69,29 +68,9 @@ public static class TestEnv
         await ConfigHandler.SaveConfig(AppManager.Instance.Config);
     }
 
-    /// <summary>
-    /// A free port for Config.InItem.LocalPort whose next port, where the core's control API listens, is
-    /// free too. Taken below the range the system gives outgoing connections (as the default 10808 is):
-    /// a port from that range, even checked free, may go to a connection before the core listens on it.
-    /// </summary>
+    /// <summary>A free port for Config.InItem.LocalPort, its control API port free too.</summary>
     public static int FreeLocalPort()
     {
-        while (true)
-        {
-            var port = Random.Shared.Next(20000, 30000);
-            try
-            {
-                foreach (var p in new[] { port, port + 1 })
-                {
-                    var listener = new TcpListener(IPAddress.Loopback, p);
-                    listener.Start();
-                    listener.Stop();
-                }
-                return port;
-            }
-            catch (SocketException)
-            {
-            }
-        }
+        return EnvironmentCheckService.FreeLocalPort();
     }
 }

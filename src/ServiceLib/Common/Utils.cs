@@ -52,10 +52,10 @@ public static class Utils
         return OperatingSystem.IsMacOS();
     }
 
-    /// <summary>Bytes as a short human figure, e.g. 1.5 MB.</summary>
-    public static string HumanFy(long amount)
+    /// <summary>Bytes as a short human figure, e.g. 1.5 MB; in other unit names and number format where given.</summary>
+    public static string HumanFy(long amount, string[]? units = null, IFormatProvider? numbers = null)
     {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        units ??= ["B", "KB", "MB", "GB", "TB"];
         double value = amount;
         var unit = 0;
         while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
@@ -63,7 +63,7 @@ public static class Utils
             value /= 1024;
             unit++;
         }
-        return unit == 0 ? $"{amount} B" : $"{value:0.#} {units[unit]}";
+        return $"{value.ToString(unit == 0 ? "0" : "0.#", numbers)} {units[unit]}";
     }
 
     public static List<string>? String2List(string? strContent)

@@ -76,13 +76,7 @@ public static class EnvironmentCheckService
         switch (key)
         {
             case "port":
-                // The core's control API listens on the next port, so that one must be free too.
-                var port = Utils.GetFreePort();
-                while (!IsFree(port + (int)EInboundProtocol.api))
-                {
-                    port = Utils.GetFreePort();
-                }
-                cfg.InItem.LocalPort = port;
+                cfg.InItem.LocalPort = FreeLocalPort();
                 await ConfigHandler.SaveConfig(cfg);
                 // The running core still holds the old port until it is started again.
                 AppEvents.ReloadRequested.Publish();
@@ -161,6 +155,23 @@ public static class EnvironmentCheckService
         }
         return new(item.Key, item.Title, CheckLevel.Fail, $"系统代理指向 {Global.Loopback}:{port}，但没有程序在监听",
             ["此时浏览器等程序将无法上网"]) { FixLabel = "关闭系统代理" };
+    }
+
+    /// <summary>
+    /// A free port for Config.InItem.LocalPort whose next port, where the core's control API listens, is
+    /// free too. Taken below the range the system gives outgoing connections (as the default 10808 is):
+    /// a port from that range, even checked free, may go to a connection before the core listens on it.
+    /// </summary>
+    public static int FreeLocalPort()
+    {
+        while (true)
+        {
+            var port = Random.Shared.Next(20000, 30000);
+            if (IsFree(port) && IsFree(port + (int)EInboundProtocol.api))
+            {
+                return port;
+            }
+        }
     }
 
     private static bool IsFree(int port)

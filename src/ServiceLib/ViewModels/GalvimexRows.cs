@@ -3,7 +3,7 @@ using ReactiveUI.Primitives;
 
 namespace ServiceLib.ViewModels;
 
-/// <summary>A pickable entry: a plan, a payment method or a report topic.</summary>
+/// <summary>A pickable entry: a plan, a payment method, a report topic or (as GalvimexLocationRow) a server.</summary>
 public class GalvimexChoiceRow : ReactiveObject
 {
     private bool _isSelected;
@@ -18,7 +18,7 @@ public class GalvimexChoiceRow : ReactiveObject
 
     public string Key { get; }
 
-    /// <summary>Key under the name the self-test tour reads.</summary>
+    /// <summary>Key under the name the self-test tour reads; a server's profile IndexId.</summary>
     public string Id => Key;
 
     public string Label { get; }

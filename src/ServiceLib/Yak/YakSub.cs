@@ -66,15 +66,7 @@ public static class YakSub
     /// <summary>Bytes as a short Russian figure, e.g. "1,5 ГБ".</summary>
     public static string FormatBytes(long bytes)
     {
-        string[] units = ["Б", "КБ", "МБ", "ГБ", "ТБ"];
-        double value = bytes;
-        var unit = 0;
-        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return $"{value.ToString(unit == 0 ? "0" : "0.#", _ruNumbers)} {units[unit]}";
+        return Utils.HumanFy(bytes, ["Б", "КБ", "МБ", "ГБ", "ТБ"], _ruNumbers);
     }
 
     /// <summary>
