@@ -322,7 +322,6 @@ public static class TerRoutes
         return Results.Json(a.Chat);
     }
 
-    /// <summary>A paid payment extends the account from today or its paid date, and gives 5% back as a bonus.</summary>
     /// <summary>Marks a payment paid, as the payment provider would: only ever a test's own call.</summary>
     public static bool MarkPaid(string id)
     {
@@ -337,6 +336,7 @@ public static class TerRoutes
         }
     }
 
+    /// <summary>A paid payment extends the account from today or its paid date, and gives 5% back as a bonus.</summary>
     private static void MarkPaid(Payment p)
     {
         if (p.Status == "paid")

@@ -19,12 +19,10 @@ public sealed class ClashApiManager
 
     private static string ApiUrl => $"http://{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.api)}";
 
-    /// <summary>The core's outbounds and groups, and its providers; null parts when the core does not answer.</summary>
-    public async Task<Tuple<ClashProxies?, ClashProviders?>?> GetClashProxiesAsync()
+    /// <summary>The core's outbounds and groups; a null part when the core does not answer.</summary>
+    public async Task<Tuple<ClashProxies?>?> GetClashProxiesAsync()
     {
-        var proxies = JsonUtils.Deserialize<ClashProxies>(await GetAsync("/proxies"));
-        var providers = JsonUtils.Deserialize<ClashProviders>(await GetAsync("/providers/proxies"));
-        return new(proxies, providers);
+        return new(JsonUtils.Deserialize<ClashProxies>(await GetAsync("/proxies")));
     }
 
     /// <summary>The core's traffic totals; null when the core does not answer.</summary>

@@ -4,8 +4,9 @@ using ServiceLib.Manager;
 namespace ServiceLib.Services;
 
 /// <summary>
-/// The knobs of a test instance. Each TER_TEST_* value and the tour are read only when the process
-/// runs with TER_TEST_INSTANCE=1; elsewhere they are as if unset.
+/// The knobs of a test instance. Each TER_TEST_* value is read only when the process runs with
+/// TER_TEST_INSTANCE=1; elsewhere it is as if unset. The tour is read anywhere: its runner checks
+/// IsTestInstance and, elsewhere, logs that it ignored it.
 /// </summary>
 public static class GalvimexTestHooks
 {

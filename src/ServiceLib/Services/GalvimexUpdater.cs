@@ -23,7 +23,7 @@ public static class GalvimexUpdater
     }
 
     /// <summary>Keeps the package and opens it with the system's installer; the program then quits for it.</summary>
-    public static string Install(string version, string fileName, byte[] package)
+    public static void Install(string version, string fileName, byte[] package)
     {
         var dir = Path.Combine(Utils.GetConfigPath(), "update");
         Directory.CreateDirectory(dir);
@@ -31,7 +31,6 @@ public static class GalvimexUpdater
         File.WriteAllBytes(path, package);
         File.WriteAllText(Utils.GetConfigPath(PendingFileName), version);
         ProcUtils.ProcessStart(path);
-        return path;
     }
 
     /// <summary>After an update, logs whether the version that started is the one installed, once.</summary>

@@ -85,7 +85,7 @@ public static class TerService
     public static Task<TerResult<TerRelease>> GetReleaseAsync() =>
         SendAsync<TerRelease>(HttpMethod.Get, $"release?os={Uri.EscapeDataString(Environment.OSVersion.Platform.ToString())}");
 
-    /// <summary>An absolute address on the service (or any address) as a stream, for downloads.</summary>
+    /// <summary>The bytes at an absolute address on the service (or any address), for downloads; null when it fails.</summary>
     public static async Task<byte[]?> DownloadAsync(string url, CancellationToken ct = default)
     {
         try

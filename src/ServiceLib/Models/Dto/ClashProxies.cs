@@ -23,18 +23,6 @@ public class ClashConnections
     public long downloadTotal { get; set; }
 }
 
-/// <summary>The core's answer to GET /providers/proxies: outbounds that come from providers.</summary>
-public class ClashProviders
-{
-    public Dictionary<string, ProvidersItem>? providers { get; set; }
-}
-
-public class ProvidersItem
-{
-    public string? name { get; set; }
-    public List<ProxiesItem>? proxies { get; set; }
-}
-
 /// <summary>An outbound handed to a delay test.</summary>
 public class ClashProxyModel
 {
