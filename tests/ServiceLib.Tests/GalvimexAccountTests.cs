@@ -4,6 +4,7 @@ using ServiceLib.Common;
 using ServiceLib.Manager;
 using ServiceLib.Models.Entities;
 using ServiceLib.Services;
+using ServiceLib.ViewModels;
 using static ServiceLib.Tests.GalvimexTestKit;
 
 namespace ServiceLib.Tests;
@@ -162,15 +163,23 @@ public class GalvimexAccountTests
     [Fact]
     public async Task CheckListsAWorkingAndAFailingServer()
     {
-        var vm = NewVm(
-            new ProfileItem { Remarks = "Работает", Address = "127.0.0.1", Port = new Uri(StubServer.BaseUrl).Port },
-            new ProfileItem { Remarks = "Молчит", Address = "127.0.0.1", Port = 9 });
+        var port = new Uri(StubServer.BaseUrl).Port;
+        var chosen = new ProfileItem { Remarks = "Выбран", Address = "127.0.0.1", Port = port };
+        NewConfig(
+            new ProfileItem { Remarks = "Работает", Address = "127.0.0.1", Port = port },
+            new ProfileItem { Remarks = "Молчит", Address = "127.0.0.1", Port = 9 },
+            chosen);
+        AppManager.Instance.Config.IndexId = chosen.IndexId;
+        var vm = new GalvimexHomeViewModel();
         await vm.NavCmd.Execute("check").ToTask();
 
         Assert.True(vm.CheckHasResults);
         Assert.True(vm.CheckRows.Single(t => t.Title == "Работает").IsOk);
         Assert.True(vm.CheckRows.Single(t => t.Title == "Молчит").IsFail);
-        Assert.Contains(vm.CheckAdvice, t => t.ActionKey == "switch");
+        Assert.Contains("«Выбран»", vm.CheckAdvice.Single(t => t.ActionKey == "switch").Message);
+        // The advice's button acts on the server it names.
+        await vm.CheckAdviceCmd.Execute("switch").ToTask();
+        Assert.Equal(chosen.IndexId, AppManager.Instance.Config.IndexId);
     }
 
     [Fact]

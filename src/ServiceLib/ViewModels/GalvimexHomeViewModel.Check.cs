@@ -78,7 +78,7 @@ public partial class GalvimexHomeViewModel
             CheckRows.Add(CheckRow(profiles[i], pings[i]));
         }
         CheckAdvice.Clear();
-        var working = CheckRows.Where(t => t.IsOk).OrderBy(t => t.Id == _config!.IndexId ? 0 : 1).FirstOrDefault();
+        var working = WorkingRow();
         if (working != null && (!IsConnected || working.Id != _config!.IndexId))
         {
             CheckAdvice.Add(new GalvimexAdvice("switch", $"Сервер «{working.Title}» отвечает — подключитесь к нему.", "Подключить"));
@@ -91,6 +91,9 @@ public partial class GalvimexHomeViewModel
         this.RaisePropertyChanged(nameof(CheckHasResults));
         CheckRunning = false;
     }
+
+    /// <summary>The working server to offer: the chosen one when it works, else the first that does.</summary>
+    private GalvimexCheckRow? WorkingRow() => CheckRows.Where(t => t.IsOk).OrderBy(t => t.Id == _config!.IndexId ? 0 : 1).FirstOrDefault();
 
     private static GalvimexCheckRow CheckRow(ProfileItem p, int ms)
     {
@@ -105,7 +108,7 @@ public partial class GalvimexHomeViewModel
         switch (actionId)
         {
             case "switch":
-                if (CheckRows.FirstOrDefault(t => t.IsOk) is { } ok)
+                if (WorkingRow() is { } ok)
                 {
                     await SelectCountryAsync(ok.Id);
                     if (!IsConnected)
