@@ -208,6 +208,8 @@ public partial class EnvironmentCheckWindow
             var msg = await EnvironmentCheckService.FixAsync(row.Key);
             NoticeManager.Instance.Enqueue(msg);
             await RunAsync();
+            // The re-check may still offer the fix, so the button can be pressed again.
+            ((UIElement)sender).IsEnabled = true;
         }
     }
 

@@ -45,6 +45,8 @@ public class YakViewTests
         window.View.FindControl<TextBox>("txtSearch")!.Text = "фин";
         await GalvimexTestKit.Until(() => !Texts(list).Contains("Германия"));
         Assert.Contains("Финляндия", Texts(list));
+        window.View.FindControl<TextBox>("txtSearch")!.Text = "zzz";
+        await GalvimexTestKit.Until(() => Texts(list).Contains("Ничего не найдено"));
         // Closing stops the view's timers, which would otherwise keep polling during later tests.
         window.Close();
     }
@@ -66,16 +68,36 @@ public class YakViewTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task TheAddDevicesSheetTellsOfAFailedDeviceOffer()
+    {
+        // Signed out, the stand-in answers the offer but refuses the device offer.
+        PointAtTheStandIn();
+        var window = new Window { Content = new YakRenewSheet(addDevices: true) };
+        window.Show();
+
+        const string failed = "Не удалось связаться с сервером Yak VPN. Проверьте интернет и попробуйте ещё раз.";
+        const string noSubscription = "Сейчас добавить устройства нельзя: нет активной подписки.";
+        await GalvimexTestKit.Until(() => Texts(window).Intersect([failed, noSubscription]).Any());
+        Assert.Contains(failed, Texts(window));
+        window.Close();
+    }
+
     /// <summary>A fresh config pointed at the stand-in, and the example's window holding the view, shown.</summary>
     private static YakHostWindow NewHostWindow()
+    {
+        PointAtTheStandIn();
+        var window = new YakHostWindow();
+        window.Show();
+        return window;
+    }
+
+    private static void PointAtTheStandIn()
     {
         TestEnv.Fresh();
         YakSettings.Instance.PayUrl = StubServer.BaseUrl + "/vpnpay";
         YakSettings.Instance.SubUrl = StubServer.BaseUrl + "/sub/";
         YakExampleApp.AddYakResources(Application.Current!);
-        var window = new YakHostWindow();
-        window.Show();
-        return window;
     }
 
     private static List<string?> Texts(Visual root)

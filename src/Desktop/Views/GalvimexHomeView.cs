@@ -19,6 +19,7 @@ using Avalonia.VisualTree;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Disposables;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Common;
@@ -33,6 +34,8 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
     private bool _updateStartupConfirmationQueued;
     private bool _applyingWindowBounds;
     private readonly List<Visual> _watchedAncestors = new List<Visual>();
+    // The subscriptions to the hooked view model, released when it is unhooked.
+    private readonly MultipleDisposable _vmSubscriptions = new();
 
     // Preferred on macOS; Windows uses Segoe UI, other platforms keep the default font.
     private const string SystemFontName = "Helvetica Neue";
@@ -119,12 +122,19 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
 
         // Rehooks whenever the DataContext changes; a DataContext of another type unhooks to null.
         DataContextChanged += (_, _) => HookVm(DataContext as GalvimexHomeViewModel);
+        // Out of the visual tree the view lets go of its view model, which may live on, and hooks
+        // it again when it comes back.
         AttachedToVisualTree += (_, _) =>
         {
             HookWindow();
+            HookVm(DataContext as GalvimexHomeViewModel);
             GalvimexUiWatchdog.StartOnce();
         };
-        DetachedFromVisualTree += (_, _) => UnhookWindow();
+        DetachedFromVisualTree += (_, _) =>
+        {
+            UnhookWindow();
+            HookVm(null);
+        };
     }
 
     private void ApplySystemFont()
@@ -219,9 +229,10 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
 
     private void HookVm(GalvimexHomeViewModel? vm)
     {
-        // Detach from the previous view model's chat list first, or its messages would keep
-        // scrolling this view.
+        // Detach from the previous view model's chat list and requests first, or its messages
+        // would keep scrolling this view and its requests reach it.
         if (_vm != null) _vm.SupportMessages.CollectionChanged -= OnChatChanged;
+        _vmSubscriptions.Clear();
         _vm = vm;
         if (_vm != null)
         {
@@ -235,13 +246,13 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
                     // clipboard failures are caught and logged here.
                     try { await AvaUtils.SetClipboardData(this, text); }
                     catch (Exception ex) { ServiceLib.Common.Logging.SaveLog("TER: copy failed (" + ex.GetType().Name + ")"); }
-                });
+                }).DisposeWith(_vmSubscriptions);
             _vm.AcctCopyRequested.AsObservable().ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(async void (text) =>
                 {
                     try { await AvaUtils.SetClipboardData(this, text); }
                     catch (Exception ex) { ServiceLib.Common.Logging.SaveLog("TER: copy failed (" + ex.GetType().Name + ")"); }
-                });
+                }).DisposeWith(_vmSubscriptions);
             _vm.WhenAnyValue(x => x.AcctQrPng).ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(png =>
                 {
@@ -251,11 +262,11 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
                     // clears both.
                     try { var old = acctQr.Source as IDisposable; acctQr.Source = png == null ? null : new Bitmap(new MemoryStream(png)); old?.Dispose(); var old2 = friendQr.Source as IDisposable; friendQr.Source = png == null ? null : new Bitmap(new MemoryStream(png)); old2?.Dispose(); }
                     catch (Exception ex) { acctQr.Source = null; friendQr.Source = null; ServiceLib.Common.Logging.SaveLog("TER: QR image failed (" + ex.GetType().Name + ")"); }
-                });
+                }).DisposeWith(_vmSubscriptions);
             _vm.QuitForUpdateRequested.AsObservable().ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe(_ => GalvimexTray.QuitApp());
+                .Subscribe(_ => GalvimexTray.QuitApp()).DisposeWith(_vmSubscriptions);
             _vm.WhenAnyValue(x => x.ThemeChoice).ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe(t => { if (Application.Current is { } app) app.RequestedThemeVariant = t switch { "light" => ThemeVariant.Light, "dark" => ThemeVariant.Dark, _ => ThemeVariant.Default }; });
+                .Subscribe(t => { if (Application.Current is { } app) app.RequestedThemeVariant = t switch { "light" => ThemeVariant.Light, "dark" => ThemeVariant.Dark, _ => ThemeVariant.Default }; }).DisposeWith(_vmSubscriptions);
             UpdateUiActive();
             GalvimexSelfTest.StartOnce(this, _vm);
         }

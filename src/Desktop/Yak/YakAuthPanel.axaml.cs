@@ -333,8 +333,8 @@ public partial class YakAuthPanel : UserControl
             // The checked code is kept because VerifyCodeAsync needs it again together with the
             // new password.
             _code = txtCode.Text ?? "";
-            // The countdown stops once the code is accepted; the resend button is hidden from here
-            // on.
+            // The countdown stops once the code is accepted, as the resend button is hidden on the
+            // password step; SavePasswordAsync lets it go on if the code is refused there.
             _cooldown.Stop();
             Show(Step.NewPassword);
         }
@@ -390,10 +390,12 @@ public partial class YakAuthPanel : UserControl
                 return;
             }
             // A rejected or expired code at this point sends the user back to code entry; Show
-            // clears the box so a new code can be typed.
+            // clears the box so a new code can be typed, and the resend countdown that stopped
+            // when the code was accepted goes on from where it was.
             if (err?.Detail == "wrong_code" || err?.Code == 410)
             {
                 Show(Step.Code);
+                StartCooldown(_cooldownLeft);
                 Error(CodeError(err));
                 return;
             }

@@ -98,7 +98,8 @@ public class YakRenewSheet : UserControl
         catch (Exception e)
         {
             Logging.SaveLog("YakRenew load", e);
-            // _offer stays null when loading fails, and Render then shows only this text.
+            // Render shows only this text when the offer failed to load, and in place of the
+            // stepper when the device offer did.
             _error = "Не удалось связаться с сервером Yak VPN. Проверьте интернет и попробуйте ещё раз.";
         }
         Render();
@@ -143,7 +144,7 @@ public class YakRenewSheet : UserControl
             // Степпер: ступени — допустимые итоговые числа устройств из предложения.
             if (_dv is not { Available: true } || _dv.Options.Count == 0)
             {
-                content.Children.Add(YakUi.Muted(_dv?.Reason switch
+                content.Children.Add(_dv == null && _error != null ? Error(_error) : YakUi.Muted(_dv?.Reason switch
                 {
                     "trial" => "На пробном периоде добавить устройства нельзя — купите подписку сразу на нужное число устройств.",
                     "max_devices" => "В подписке уже максимум устройств.",
