@@ -123,11 +123,11 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         // Rehooks whenever the DataContext changes; a DataContext of another type unhooks to null.
         DataContextChanged += (_, _) => HookVm(DataContext as GalvimexHomeViewModel);
         // Out of the visual tree the view lets go of its view model, which may live on, and hooks
-        // it again when it comes back.
+        // it again when it comes back (unless a new DataContext hooked it meanwhile).
         AttachedToVisualTree += (_, _) =>
         {
             HookWindow();
-            HookVm(DataContext as GalvimexHomeViewModel);
+            if (_vm == null) HookVm(DataContext as GalvimexHomeViewModel);
             GalvimexUiWatchdog.StartOnce();
         };
         DetachedFromVisualTree += (_, _) =>
