@@ -111,13 +111,13 @@ public partial class ModernMainViewModel : MyReactiveObject
             .Skip(1)
             .Subscribe(on =>
             {
-                var on2 = on ? (int)ESysProxyType.ForcedChange : (int)ESysProxyType.ForcedClear;
+                var proxyType = on ? (int)ESysProxyType.ForcedChange : (int)ESysProxyType.ForcedClear;
                 // The equality check stops a feedback loop: UpdateConnectionState sets
                 // SystemProxyOn from SystemProxySelected, which fires this subscription again with
                 // the same value.
-                if (StatusBar.SystemProxySelected != on2)
+                if (StatusBar.SystemProxySelected != proxyType)
                 {
-                    StatusBar.SystemProxySelected = on2;
+                    StatusBar.SystemProxySelected = proxyType;
                 }
             });
 

@@ -55,19 +55,19 @@ public class GalvimexAccountTests
     public async Task DeviceIsRenamedAndRemoved()
     {
         var vm = await TrialVm();
-        await vm.DebugAcct2Async("load", "");
+        await vm.DebugAcctActionAsync("load", "");
         Assert.True(Assert.Single(vm.AcctDevices).IsCurrent);
 
-        await vm.DebugAcct2Async("rename-ask", "0");
+        await vm.DebugAcctActionAsync("rename-ask", "0");
         Assert.True(vm.AcctSheetRename);
         vm.AcctRenameText = " ";
         await vm.AcctActionCmd.Execute("rename").ToTask();
         Assert.Equal("Название не может быть пустым.", vm.AcctSheetStatus);
-        await vm.DebugAcct2Async("rename", "Рабочий ноутбук");
+        await vm.DebugAcctActionAsync("rename", "Рабочий ноутбук");
         Assert.Equal("Рабочий ноутбук", vm.AcctDevices[0].Name);
         Assert.False(vm.AcctShowSheet);
 
-        await vm.DebugAcct2Async("remove-ask", "0");
+        await vm.DebugAcctActionAsync("remove-ask", "0");
         Assert.True(vm.AcctSheetConfirm);
         await vm.AcctActionCmd.Execute("remove").ToTask();
         Assert.Empty(vm.AcctDevices);

@@ -299,12 +299,12 @@ internal static class GalvimexSelfTest
                     break;
 
                 case "dump2":
-                    Dump2(vm, arg);
+                    DumpCheckAndReport(vm, arg);
                     break;
 
                 // Account sheet debug snapshot.
                 case "dump3":
-                    Log($"dump3 {arg}: {vm.DebugAcct2State()}");
+                    Log($"dump3 {arg}: {vm.DebugAcctState()}");
                     break;
 
                 // Scroll the signed-in account sheet's scroll viewport to a 0..1 fraction.
@@ -317,7 +317,7 @@ internal static class GalvimexSelfTest
 
                 // The account sub-screens: devices load, friends and payments are reached by scrolling.
                 case "acc-devices":
-                    await vm.DebugAcct2Async("load", arg);
+                    await vm.DebugAcctActionAsync("load", arg);
                     await Task.Delay(600);
                     break;
 
@@ -349,7 +349,7 @@ internal static class GalvimexSelfTest
                 case "acc-payments-all":
                     // Strips the four-character "acc-" prefix, so "acc-rename-ask:x" calls the
                     // helper with "rename-ask" and "x".
-                    await vm.DebugAcct2Async(action[4..], arg);
+                    await vm.DebugAcctActionAsync(action[4..], arg);
                     await Task.Delay(900);
                     break;
 
@@ -485,14 +485,11 @@ internal static class GalvimexSelfTest
                     // Only "WIDTHxHEIGHT" with a lowercase x, e.g. "800x600", is applied. Any
                     // other shape is skipped without a log line, and non-numeric parts throw and
                     // end the tour.
-                    if (arg.Split('x') is { Length: 2 } stringSplit)
+                    if (arg.Split('x') is { Length: 2 } parts)
                     {
-                        string width = stringSplit[0];
-                        string height = stringSplit[1];
-
                         window.WindowState = Avalonia.Controls.WindowState.Normal; // a maximised window ignores Width/Height
-                        window.Width = double.Parse(width, CultureInfo.InvariantCulture);
-                        window.Height = double.Parse(height, CultureInfo.InvariantCulture);
+                        window.Width = double.Parse(parts[0], CultureInfo.InvariantCulture);
+                        window.Height = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
                         await Task.Delay(600);
                     }
@@ -585,7 +582,7 @@ internal static class GalvimexSelfTest
 
     // Checkpoints for the last-check rows, the connection-error advice window, the Report
     // screen (chips, text, attachment toggle, preview or error) and the update card.
-    private static void Dump2(GalvimexHomeViewModel vm, string label)
+    private static void DumpCheckAndReport(GalvimexHomeViewModel vm, string label)
     {
         Log($"dump2 {label}: check: running={vm.CheckRunning} results={vm.CheckHasResults} rows={vm.CheckRows.Count} [{string.Join(" | ", vm.CheckRows.Select(r => $"{r.Mark} {r.Title} {r.Protocol} {r.MsText}: {r.Explain}"))}] " +
             $"advice=[{string.Join(" | ", vm.CheckAdvice.Select(a => $"{a.ActionId}: {a.Text}"))}] | connError={vm.ShowConnError} '{vm.ConnErrTitle}' failed='{vm.ConnErrFailed}' works='{vm.ConnErrWorks}' | " +

@@ -363,11 +363,11 @@ internal static class GalvimexTray
                 int tag = _tagToId.Count + 1;
                 // A missing id maps to the empty string, which matches no command in Execute.
                 _tagToId[tag] = node.Id ?? string.Empty;
-                SendLong2(mi, Sel("setTag:"), tag);
+                SendLongArg(mi, Sel("setTag:"), tag);
                 Send(mi, Sel("setTarget:"), _handler);
                 SendPtr(mi, Sel("setAction:"), Sel("terMenu:"));
                 // NSMenuItem state is NSControlStateValueOn (1) / Off (0).
-                SendLong2(mi, Sel("setState:"), node.Checked != false ? NSControlStateValueOn : NSControlStateValueOff);
+                SendLongArg(mi, Sel("setState:"), node.Checked != false ? NSControlStateValueOn : NSControlStateValueOff);
             }
 
             Send(menu, Sel("addItem:"), mi);
@@ -702,7 +702,7 @@ internal static class GalvimexTray
     private static void SendSize(nint r, nint s, double w, double h) => objc_msgSend_dd(r, s, w, h);
     private static long SendLong(nint r, nint s) => objc_msgSend_ret_l(r, s);
     private static ulong SendULong(nint r, nint s) => objc_msgSend_ret_u(r, s);
-    private static void SendLong2(nint r, nint s, long v) => objc_msgSend_l(r, s, v);
+    private static void SendLongArg(nint r, nint s, long v) => objc_msgSend_l(r, s, v);
 
     private static Rect4 SendRect(nint r, nint s) => objc_msgSend_rect(r, s);
     private static nint AllocateClassPair(nint super, string name, nint extra) => objc_allocateClassPair(super, name, extra);

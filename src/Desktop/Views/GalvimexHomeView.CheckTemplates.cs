@@ -14,9 +14,9 @@ namespace v2rayN.Desktop.Views;
 
 public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewModel>
 {
-    private partial class XamlClosure_8
+    private partial class CheckTemplates
     {
-        public static object Build_2(System.IServiceProvider serviceProvider)
+        public static object BuildAdviceBanner(System.IServiceProvider serviceProvider)
         {
             var banner = new Border
             {
@@ -74,7 +74,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
             return banner;
         }
 
-        public static object Build_3(System.IServiceProvider serviceProvider)
+        public static object BuildCheckRow(System.IServiceProvider serviceProvider)
         {
             var row = new Grid
             {

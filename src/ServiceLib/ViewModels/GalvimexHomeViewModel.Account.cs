@@ -32,7 +32,7 @@ public partial class GalvimexHomeViewModel
 
     public ReactiveCommand<RxVoid, RxVoid> RetryAccountCmd { get; private set; } = null!;
 
-    /// <summary>Runs an account action by name, as DebugAcct2Async does (see AcctActAsync).</summary>
+    /// <summary>Runs an account action by name, as DebugAcctActionAsync does (see AcctActAsync).</summary>
     public ReactiveCommand<string, RxVoid> AcctActionCmd { get; private set; } = null!;
 
     public ReactiveCommand<RxVoid, RxVoid> AcctSheetCloseCmd { get; private set; } = null!;
@@ -106,15 +106,15 @@ public partial class GalvimexHomeViewModel
     public string AcctRenameText { get => _acctRenameText; set => this.RaiseAndSetIfChanged(ref _acctRenameText, value); }
     public string AcctInviteUrl { get => _acctInviteUrl; private set => this.RaiseAndSetIfChanged(ref _acctInviteUrl, value); }
 
-    public string DebugAcct2State()
+    public string DebugAcctState()
     {
         return $"signedIn={AccountSignedIn} offline={AccountOffline} sheet='{_acctSheet}' busy={AcctSheetBusy} device='{_acctDevice?.Name}' " +
             $"rename='{AcctRenameText}' status='{AcctSheetStatus}' devices=[{string.Join(",", AcctDevices.Select(t => t.Name))}] " +
             $"payments={AcctPayments.Count} invite='{AcctInviteUrl}' balance='{AccountBalance}' reward='{AccountReward}' link='{AccountSubUrl}'";
     }
 
-    /// <summary>The account sheet's actions, by the tour through DebugAcct2Async and by the view through AcctActionCmd.</summary>
-    public Task DebugAcct2Async(string action, string arg)
+    /// <summary>The account sheet's actions, by the tour through DebugAcctActionAsync and by the view through AcctActionCmd.</summary>
+    public Task DebugAcctActionAsync(string action, string arg)
     {
         return AcctActAsync(action, arg);
     }
