@@ -104,7 +104,7 @@ public partial class ModernGroupsViewModel : MyReactiveObject
                     IsDefault = item.IndexId == _config.IndexId,
                     IsExpanded = expanded.Contains(item.IndexId)
                 };
-                var children = (await GroupProfileManager.GetChildProfileItems(item)).Item1;
+                var children = (await GroupProfileManager.GetChildProfileItems(item)).Items;
                 // A child listed more than once shows as a single member; the first occurrence is
                 // kept.
                 foreach (var child in children.DistinctBy(c => c.IndexId))

@@ -196,8 +196,8 @@ public partial class YakAuthPanel : UserControl
         });
     }
 
-    private string Pw1 => txtPassword.Text ?? "";
-    private string Pw2 => txtPassword2.Text ?? "";
+    private string Password => txtPassword.Text ?? "";
+    private string RepeatedPassword => txtPassword2.Text ?? "";
 
     private void UpdateGo()
     {
@@ -207,10 +207,10 @@ public partial class YakAuthPanel : UserControl
         // SavePasswordAsync so the user gets a message.
         btnGo.IsEnabled = _step switch
         {
-            Step.SignIn => emailOk && Pw1.Length > 0,
+            Step.SignIn => emailOk && Password.Length > 0,
             Step.Register or Step.Reset => emailOk,
             Step.Code => (txtCode.Text ?? "").Length == 6,
-            _ => Pw1.Length > 0 && Pw2.Length > 0,
+            _ => Password.Length > 0 && RepeatedPassword.Length > 0,
         };
     }
 
@@ -245,7 +245,7 @@ public partial class YakAuthPanel : UserControl
         btnGo.IsEnabled = false;
         try
         {
-            await YakPay.PasswordLoginAsync(_email, Pw1);
+            await YakPay.PasswordLoginAsync(_email, Password);
             SignedIn?.Invoke(false);
         }
         catch (Exception ex)
@@ -354,14 +354,14 @@ public partial class YakAuthPanel : UserControl
 
     private async Task SavePasswordAsync()
     {
-        var password = Pw1;
+        var password = Password;
         // The 8-character minimum is also checked by the server, which answers password_short.
         if (password.Length < 8)
         {
             Error("Пароль должен быть не короче 8 символов.");
             return;
         }
-        if (password != Pw2)
+        if (password != RepeatedPassword)
         {
             txtPassword2.Text = "";
             txtPassword2.Focus();

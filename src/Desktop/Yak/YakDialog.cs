@@ -46,15 +46,12 @@ public static class YakDialog
 
     private static Window Build(string title, string text, out StackPanel buttons)
     {
-        var buttons0 = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
-        // A copy in a local is needed because an out parameter cannot be used before assignment
-        // and is added to the panel below.
-        buttons = buttons0;
+        buttons = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
 
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 20) };
         panel.Children.Add(new TextBlock { Text = title, Classes = { "head" }, FontSize = 18 });
         panel.Children.Add(new TextBlock { Text = text, Classes = { "lead" }, Margin = new Thickness(0, 10, 0, 0), Opacity = 0.85 });
-        panel.Children.Add(buttons0);
+        panel.Children.Add(buttons);
 
         // Fixed width with height sized to content, so long text wraps and grows the dialog
         // downward.

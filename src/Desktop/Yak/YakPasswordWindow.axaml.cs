@@ -63,7 +63,7 @@ public partial class YakPasswordWindow : Window
         Opened += (_, _) => (hasPassword ? txtOld : txtNew).Focus();
     }
 
-    private static string T(TextBox b)
+    private static string TextOf(TextBox b)
     {
         return b.Text ?? "";
     }
@@ -72,18 +72,18 @@ public partial class YakPasswordWindow : Window
     {
         // Only checks that fields are filled; length and match are checked on save so the user
         // gets a message.
-        btnSave.IsEnabled = T(txtNew).Length > 0 && T(txtNew2).Length > 0
-                            && (!_hasPassword || T(txtOld).Length > 0);
+        btnSave.IsEnabled = TextOf(txtNew).Length > 0 && TextOf(txtNew2).Length > 0
+                            && (!_hasPassword || TextOf(txtOld).Length > 0);
     }
 
     private async Task SaveAsync()
     {
-        if (T(txtNew).Length < 8)
+        if (TextOf(txtNew).Length < 8)
         {
             Error("Пароль должен быть не короче 8 символов.");
             return;
         }
-        if (T(txtNew) != T(txtNew2))
+        if (TextOf(txtNew) != TextOf(txtNew2))
         {
             txtNew2.Text = "";
             txtNew2.Focus();
@@ -95,7 +95,7 @@ public partial class YakPasswordWindow : Window
         try
         {
             // Old password is sent only when one is already set; a first-time set passes null.
-            await ServiceLib.Yak.YakPay.ChangePasswordAsync(_hasPassword ? T(txtOld) : null, T(txtNew));
+            await ServiceLib.Yak.YakPay.ChangePasswordAsync(_hasPassword ? TextOf(txtOld) : null, TextOf(txtNew));
             Saved = true;
             Close();
         }

@@ -313,7 +313,7 @@ public static class YakUi
     {
         // The auto group is tested first, on the second part of the split remarks. Next come
         // bypass entries, and only then the flag image.
-        if (YakFlags.IsAuto(YakFlags.Split(remarks).Item2))
+        if (YakFlags.IsAuto(YakFlags.Split(remarks).Name))
         {
             var auto = new Border
             {

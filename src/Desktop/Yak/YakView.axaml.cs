@@ -170,9 +170,10 @@ namespace v2rayN.Desktop.Yak
                 if (pill.Parent is StackPanel sp)
                 {
                     if (sp.Children.OfType<TextBlock>().FirstOrDefault() is { } label)
+                    {
                         YakUi.Dyn(label, TextBlock.ForegroundProperty, on ? "YakCreamBrush" : "YakDustBrush");
-                    if (sp.Children.OfType<TextBlock>().FirstOrDefault() is { } l2)
-                        l2.FontWeight = on ? FontWeight.Bold : FontWeight.Normal;
+                        label.FontWeight = on ? FontWeight.Bold : FontWeight.Normal;
+                    }
                 }
                 if (pill.Child is YakIcon icon)
                     YakUi.Dyn(icon, YakIcon.BrushProperty, on ? "YakCreamBrush" : "YakDustBrush");
@@ -309,7 +310,7 @@ namespace v2rayN.Desktop.Yak
             // list.
             if (servers.Count > 0 && servers.All(m => m.IndexId != _config.IndexId))
             {
-                var pick = servers.FirstOrDefault(m => YakFlags.IsAuto(YakFlags.Split(m.Remarks).Item2)) ?? servers[0];
+                var pick = servers.FirstOrDefault(m => YakFlags.IsAuto(YakFlags.Split(m.Remarks).Name)) ?? servers[0];
                 StatusBarViewModel.Instance.SetDefaultServerRequested.Publish(pick.IndexId);
             }
 
