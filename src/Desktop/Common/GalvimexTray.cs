@@ -274,10 +274,10 @@ internal static class GalvimexTray
     private static void ShowPopover(GalvimexPopover p)
     {
         // Live geometry of the status item, not a fixed position.
-        var (sx, by, sw, sh) = ItemFrameDips();
+        var (x, y, w, h) = ItemFrameDips();
         // The anchor is the horizontal centre of the icon and its bottom edge, in top-left
         // coordinates.
-        p.PlaceUnder(sx + sw / 2, by + sh);
+        p.PlaceUnder(x + w / 2, y + h);
         // Set before Show so the first paint of the supporting views already holds them.
         if (_vm != null)
         {
@@ -286,7 +286,7 @@ internal static class GalvimexTray
         p.Show();
         ActivateApp();
         p.Activate();
-        Logging.SaveLog($"TER tray: popover shown under the icon at x={sx:0},y={by:0},w={sw:0},h={sh:0}");
+        Logging.SaveLog($"TER tray: popover shown under the icon at x={x:0},y={y:0},w={w:0},h={h:0}");
     }
 
     /// <summary>
@@ -408,7 +408,7 @@ internal static class GalvimexTray
         // Country picks are logged only as "country", so the chosen location is not written to the
         // log.
         Logging.SaveLog($"TER tray: menu action '{(id.StartsWith("country:", StringComparison.Ordinal) ? "country" : id)}'");
-        var ss = StatusBarViewModel.Instance;
+        var statusBar = StatusBarViewModel.Instance;
         switch (id)
         {
             case "connect":
@@ -428,22 +428,22 @@ internal static class GalvimexTray
                 QuitApp();
                 break;
             case "adv:proxy-clear":
-                ss.SystemProxyClearCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.SystemProxyClearCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             case "adv:proxy-set":
-                ss.SystemProxySetCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.SystemProxySetCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             case "adv:proxy-none":
-                ss.SystemProxyNothingCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.SystemProxyNothingCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             case "adv:copy-proxy":
-                ss.CopyProxyCmdToClipboardCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.CopyProxyCmdToClipboardCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             case "adv:sub-update":
-                ss.SubUpdateCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.SubUpdateCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             case "adv:sub-update-proxy":
-                ss.SubUpdateViaProxyCmd.Execute().Subscribe(_ => { }, _ => { });
+                statusBar.SubUpdateViaProxyCmd.Execute().Subscribe(_ => { }, _ => { });
                 break;
             default:
                 if (id.StartsWith("country:", StringComparison.Ordinal))
@@ -509,7 +509,7 @@ internal static class GalvimexTray
         {
             var app = Send(GetClass("NSApplication"), Sel("sharedApplication"));
             // YES is passed as 1.
-            Send(app, Sel("activateIgnoringOtherApps:"), (nint)1);
+            Send(app, Sel("activateIgnoringOtherApps:"), 1);
         }
         catch { }
     }
@@ -553,8 +553,7 @@ internal static class GalvimexTray
                 continue;
             }
             var title = Marshal.PtrToStringUTF8(Send(Send(mi, Sel("title")), Sel("UTF8String"))) ?? string.Empty;
-            // A state of 1 is NSControlStateValueOn.
-            string tick = SendLong(mi, Sel("state")) == 1 ? "✓" : string.Empty;
+            string tick = SendLong(mi, Sel("state")) == NSControlStateValueOn ? "✓" : string.Empty;
             string off = SendBoolRet(mi, Sel("isEnabled")) ? string.Empty : "(off)";
             nint sub = Send(mi, Sel("submenu"));
             parts.Add(sub != 0 ? $"{title} ›[{ReadMenu(sub)}]" : title + tick + off);
@@ -603,8 +602,8 @@ internal static class GalvimexTray
         {
             // The type encoding "v@:@" means a void return with self, _cmd and one object
             // argument, which matches ActionImp.
-            AddMethod(cls, Sel("terClick:"), Marshal.GetFunctionPointerForDelegate((ActionImp)_clickImp!), "v@:@");
-            AddMethod(cls, Sel("terMenu:"), Marshal.GetFunctionPointerForDelegate((ActionImp)_menuImp!), "v@:@");
+            AddMethod(cls, Sel("terClick:"), Marshal.GetFunctionPointerForDelegate(_clickImp!), "v@:@");
+            AddMethod(cls, Sel("terMenu:"), Marshal.GetFunctionPointerForDelegate(_menuImp!), "v@:@");
             RegisterClassPair(cls);
         }
         // One handler instance is the target of the button and of every menu item.

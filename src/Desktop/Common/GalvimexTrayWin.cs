@@ -46,19 +46,19 @@ internal static class GalvimexTrayWin
 		{
 			// Takes over the first tray icon the application declared; without one, the tray stays
 			// inactive.
-			var c = TrayIcon.GetIcons(Application.Current)?.FirstOrDefault();
-			if (c is null)
+			var trayIcon = TrayIcon.GetIcons(Application.Current)?.FirstOrDefault();
+			if (trayIcon is null)
 			{
 				Logging.SaveLog("TER tray: no tray icon to take over");
 				return;
 			}
 
-			_icon = c;
+			_icon = trayIcon;
 			_vm = vm;
 
 			// Clicks are handled here, not by the icon's own command.
-			c.Command = null;
-			c.Clicked += (_, _) => OnLeftClick(window);
+			trayIcon.Command = null;
+			trayIcon.Clicked += (_, _) => OnLeftClick(window);
 
 			var bar = StatusBarViewModel.Instance;
 
@@ -153,7 +153,7 @@ internal static class GalvimexTrayWin
 				{
 					"off" => AvaUtils.GetAppIcon(ESysProxyType.ForcedClear),
 					"on" => AvaUtils.GetAppIcon(ESysProxyType.ForcedChange),
-					_ => RenderAmber(st),
+					_ => RenderTintedIcon(st),
 				};
 				_icons[st] = icon;
 			}
@@ -168,7 +168,7 @@ internal static class GalvimexTrayWin
 		}
 	}
 
-	private static WindowIcon RenderAmber(string state)
+	private static WindowIcon RenderTintedIcon(string state)
 	{
 		using var src = new MemoryStream(GalvimexTrayIcon.RenderPng(state));
 		using var bmp = new Bitmap(src);

@@ -65,7 +65,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         }
     }
 
-    private void OnFullScreenKeyDown(object? sender, KeyEventArgs e)
+    private void OnWindowShortcutKeyDown(object? sender, KeyEventArgs e)
     {
         // Modifiers must match exactly, so Cmd+M minimises but Cmd+Shift+M does not.
         if (System.OperatingSystem.IsMacOS() && e.Key == Key.M && e.KeyModifiers == KeyModifiers.Meta && _window is not null)
@@ -82,7 +82,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
     }
     private void UnhookWindow()
     {
-        _window?.RemoveHandler(KeyDownEvent, OnFullScreenKeyDown);
+        _window?.RemoveHandler(KeyDownEvent, OnWindowShortcutKeyDown);
         _window?.RemoveHandler(KeyDownEvent, OnPreviewKeyDown);
         if (OperatingSystem.IsWindows() && _window is not null)
         {

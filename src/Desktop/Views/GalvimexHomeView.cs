@@ -49,7 +49,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         GalvimexMotion.DetectOnce();
         ApplySystemFont();
         // Tabular figures on every countdown readout so digits don't jitter.
-        if (FontFeatureCollectionParse("+tnum") is { } tnum)
+        if (ParseFontFeatures("+tnum") is { } tnum)
         {
             txtSubStatus.FontFeatures = tnum;
             txtCountdown.FontFeatures = tnum;
@@ -169,7 +169,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         }
     }
 
-    private static FontFeatureCollection? FontFeatureCollectionParse(string s)
+    private static FontFeatureCollection? ParseFontFeatures(string s)
     {
         // A feature string that fails to parse yields null and the caller skips it.
         try { var c = new FontFeatureCollection(); c.Add(FontFeature.Parse(s)); return c; }
@@ -358,7 +358,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         // Unhooking first means a second attach never subscribes the same handlers twice.
         UnhookWindow();
         _window = TopLevel.GetTopLevel(this) as Window;
-        _window?.AddHandler(KeyDownEvent, OnFullScreenKeyDown, RoutingStrategies.Tunnel);
+        _window?.AddHandler(KeyDownEvent, OnWindowShortcutKeyDown, RoutingStrategies.Tunnel);
         // A key pressed while nothing inside the view has focus (its button just hid with its sheet)
         // starts at the window, so Escape is also watched there; the first handler marks it handled.
         _window?.AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
