@@ -372,8 +372,8 @@ public partial class YakAuthPanel : UserControl
         btnGo.IsEnabled = false;
         try
         {
-            var fresh = await YakPay.VerifyCodeAsync(_email, _code, _flow, password);
-            SignedIn?.Invoke(fresh);
+            var registered = await YakPay.VerifyCodeAsync(_email, _code, _flow, password);
+            SignedIn?.Invoke(registered);
         }
         catch (Exception ex)
         {

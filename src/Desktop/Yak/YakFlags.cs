@@ -20,10 +20,10 @@ namespace v2rayN.Desktop.Yak
         {
             // Null becomes empty; an empty or whitespace string gives (null, "").
             var t = (remarks ?? "").Trim();
-            var first = StringInfo.GetTextElementEnumerator(t);
-            if (first.MoveNext())
+            var elements = StringInfo.GetTextElementEnumerator(t);
+            if (elements.MoveNext())
             {
-                var te = (string) first.Current;
+                var te = (string) elements.Current;
                 // A regional-indicator flag is one text element of two astral code points, so four
                 // UTF-16 chars made of two surrogate pairs; anything else falls through as a name
                 // without a code.
@@ -71,8 +71,8 @@ namespace v2rayN.Desktop.Yak
             {
                 // For bypass entries only the part after the first "·" is kept, and it becomes the
                 // subtitle; an empty tail gives no subtitle.
-                var sep = name.Contains('·') ? name[(name.IndexOf('·') + 1)..].Trim() : "";
-                return ("Обход LTE", sep.Length == 0 ? null : IsAuto(sep) ? "Авто" : sep);
+                var tail = name.Contains('·') ? name[(name.IndexOf('·') + 1)..].Trim() : "";
+                return ("Обход LTE", tail.Length == 0 ? null : IsAuto(tail) ? "Авто" : tail);
             }
 
             var i = name.IndexOf('·');

@@ -47,9 +47,9 @@ public class YakLockup : Control
         var h = H;
         context.DrawEllipse(AccentBrush, null, new Rect(0, 0, h, h));
         // The mark's «Y» stays dark on the accent in both themes.
-        var y = new FormattedText("Y", CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+        var mark = new FormattedText("Y", CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.Black), h * 0.62, Brushes.Black);
-        context.DrawText(y, new Point((h - y.Width) / 2, (h - y.Height) / 2));
+        context.DrawText(mark, new Point((h - mark.Width) / 2, (h - mark.Height) / 2));
         var name = Label(TextBrush);
         context.DrawText(name, new Point(h * 1.3, (h - name.Height) / 2));
     }

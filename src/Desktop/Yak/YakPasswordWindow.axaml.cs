@@ -30,7 +30,7 @@ public partial class YakPasswordWindow : Window
         {
             box.TextChanged += (_, _) =>
             {
-                Update();
+                UpdateSaveButton();
                 if (!string.IsNullOrEmpty(box.Text))
                 {
                     txtError.IsVisible = false;
@@ -68,7 +68,7 @@ public partial class YakPasswordWindow : Window
         return b.Text ?? "";
     }
 
-    private void Update()
+    private void UpdateSaveButton()
     {
         // Only checks that fields are filled; length and match are checked on save so the user
         // gets a message.
@@ -111,7 +111,7 @@ public partial class YakPasswordWindow : Window
                 : YakAuthPanel.PasswordError(http) ?? "Не удалось связаться с сервером. Проверьте интернет и попробуйте ещё раз.");
             // Re-enables Save from the current fields instead of blindly, since it was disabled
             // for the request.
-            Update();
+            UpdateSaveButton();
         }
     }
 

@@ -19,11 +19,11 @@ public class YakRenewSheet : UserControl
     private readonly bool _addDevices;
     private readonly StackPanel _body = new() { Margin = new(20, 0, 20, 4) };
     private readonly StackPanel _footer = new() { Margin = new(20, 12, 20, 20) };
-    private YakPay.Caller? _who;
+    private YakPay.Caller? _caller;
     private YakPay.Offer? _offer;
-    private YakPay.DevicesOffer? _dv;
-    private int _dvTotal;          // выбранное итоговое число устройств
-    private int _selected = -1;    // id выбранного тарифа
+    private YakPay.DevicesOffer? _devicesOffer;
+    private int _devicesTotal;          // выбранное итоговое число устройств
+    private int _selectedTariffId = -1;    // id выбранного тарифа
     private int? _devices;         // число устройств для тарифов с configurable
     private string? _provider;
     private bool _paying;
@@ -72,14 +72,14 @@ public class YakRenewSheet : UserControl
     {
         try
         {
-            _who = await YakPay.CallerAsync();
-            _offer = await YakPay.LoadOfferAsync(_who);
+            _caller = await YakPay.CallerAsync();
+            _offer = await YakPay.LoadOfferAsync(_caller);
             if (_addDevices)
             {
-                _dv = await YakPay.DevicesOfferAsync();
+                _devicesOffer = await YakPay.DevicesOfferAsync();
                 // Starts at the first offered total. With no options it stays 0 and Render shows
                 // the reason instead of the stepper.
-                _dvTotal = _dv.Options.FirstOrDefault()?.Total ?? 0;
+                _devicesTotal = _devicesOffer.Options.FirstOrDefault()?.Total ?? 0;
             }
             else if (_offer.Tariffs.Count > 0)
             {
@@ -89,7 +89,7 @@ public class YakRenewSheet : UserControl
                 var want = _offer.CurrentCode?.StartsWith("big") == true ? "big1" : "great1";
                 var t = _offer.Tariffs.FirstOrDefault(t => t.Code == want)
                         ?? _offer.Tariffs.FirstOrDefault(t => t.Days == 30) ?? _offer.Tariffs[0];
-                _selected = t.Id;
+                _selectedTariffId = t.Id;
                 // The device count starts at the subscription's current limit, or at 1. Per tariff
                 // it is clamped later by ClampDevices.
                 _devices = _offer.DeviceLimit ?? 1;
@@ -105,7 +105,7 @@ public class YakRenewSheet : UserControl
         Render();
     }
 
-    private YakPay.Tariff? Chosen => _offer?.Tariffs.FirstOrDefault(t => t.Id == _selected);
+    private YakPay.Tariff? Chosen => _offer?.Tariffs.FirstOrDefault(t => t.Id == _selectedTariffId);
 
     private List<string> Methods(int price)
     {
@@ -142,9 +142,9 @@ public class YakRenewSheet : UserControl
         if (_addDevices)
         {
             // Степпер: ступени — допустимые итоговые числа устройств из предложения.
-            if (_dv is not { Available: true } || _dv.Options.Count == 0)
+            if (_devicesOffer is not { Available: true } || _devicesOffer.Options.Count == 0)
             {
-                content.Children.Add(_dv == null && _error != null ? Error(_error) : YakUi.Muted(_dv?.Reason switch
+                content.Children.Add(_devicesOffer == null && _error != null ? Error(_error) : YakUi.Muted(_devicesOffer?.Reason switch
                 {
                     "trial" => "На пробном периоде добавить устройства нельзя — купите подписку сразу на нужное число устройств.",
                     "max_devices" => "В подписке уже максимум устройств.",
@@ -154,22 +154,22 @@ public class YakRenewSheet : UserControl
                 return;
             }
             content.Children.Add(YakUi.Muted(
-                $"Доплата только за оставшиеся дни подписки ({_dv.DaysLeft} дн.) — срок не меняется. Сейчас устройств: {_dv.Current}.", 14));
-            // First never fails here: _dvTotal starts as the first option's total and the stepper
+                $"Доплата только за оставшиеся дни подписки ({_devicesOffer.DaysLeft} дн.) — срок не меняется. Сейчас устройств: {_devicesOffer.Current}.", 14));
+            // First never fails here: _devicesTotal starts as the first option's total and the stepper
             // only moves it to another value from the same option list, so it always matches an
             // option.
-            var opt = _dv.Options.First(o => o.Total == _dvTotal);
-            var totals = _dv.Options.Select(o => o.Total).ToList();
-            var row = Stepper("Всего устройств", _dvTotal,
-                canMinus: _dvTotal > totals.Min(),
-                canPlus: _dvTotal < totals.Max(),
+            var opt = _devicesOffer.Options.First(o => o.Total == _devicesTotal);
+            var totals = _devicesOffer.Options.Select(o => o.Total).ToList();
+            var row = Stepper("Всего устройств", _devicesTotal,
+                canMinus: _devicesTotal > totals.Min(),
+                canPlus: _devicesTotal < totals.Max(),
                 step: dir =>
                 {
                     // Moves to the nearest allowed total below or above, not by one: with totals
                     // 3, 5, 8 and current 5, minus gives 3 and plus gives 8. DefaultIfEmpty keeps
                     // the current value at either end.
-                    _dvTotal = dir < 0 ? totals.Where(x => x < _dvTotal).DefaultIfEmpty(_dvTotal).Max()
-                                       : totals.Where(x => x > _dvTotal).DefaultIfEmpty(_dvTotal).Min();
+                    _devicesTotal = dir < 0 ? totals.Where(x => x < _devicesTotal).DefaultIfEmpty(_devicesTotal).Max()
+                                       : totals.Where(x => x > _devicesTotal).DefaultIfEmpty(_devicesTotal).Min();
                     Render();
                 });
             row.Margin = new(0, 12, 0, 0);
@@ -294,24 +294,24 @@ public class YakRenewSheet : UserControl
         // the first plan.
         var cur = Chosen != null && PlanOf(Chosen).Length > 0 ? PlanOf(Chosen) : plans[0];
         var tabs = new UniformGrid { Columns = plans.Count + 1, Margin = new(0, 10, 0, 0) };
-        // Choosing the free tab keeps _selected, so switching back returns to the same term.
+        // Choosing the free tab keeps _selectedTariffId, so switching back returns to the same term.
         tabs.Children.Add(PlanChip("Little", "Бесплатно", _freeTab, () => { if (!_paying) { _freeTab = true; _error = null; Render(); } }));
         // Подпись таба — цена месячного срока плана.
         foreach (var p in plans)
         {
             // The tab caption uses the plan's monthly term; without one the caption stays empty
             // and the plan code becomes the name.
-            var big = tariffs.FirstOrDefault(t => PlanOf(t) == p && t.Days >= 28 && t.Days <= 31);
-            var name = (big?.Name ?? p).Replace("⭐ ", "").Replace(" Yak", "");
+            var monthly = tariffs.FirstOrDefault(t => PlanOf(t) == p && t.Days >= 28 && t.Days <= 31);
+            var name = (monthly?.Name ?? p).Replace("⭐ ", "").Replace(" Yak", "");
             tabs.Children.Add(PlanChip((p == "great" ? "⭐ " : "") + name,
-                big != null ? $"{big.PriceFor(_devices)} ₽" : "", !_freeTab && p == cur,
+                monthly != null ? $"{monthly.PriceFor(_devices)} ₽" : "", !_freeTab && p == cur,
                 () => { if (_paying) return; _freeTab = false;
                         // тот же срок, что был выбран; иначе первый тариф плана
                         var days = Chosen?.Days;
                         // Keeps the same number of days when switching plans; otherwise falls back
                         // to the plan's first tariff. First cannot throw because p came from these
                         // tariffs.
-                        _selected = (tariffs.FirstOrDefault(t => PlanOf(t) == p && t.Days == days)
+                        _selectedTariffId = (tariffs.FirstOrDefault(t => PlanOf(t) == p && t.Days == days)
                                      ?? tariffs.First(t => PlanOf(t) == p)).Id;
                         _error = null; Render(); }));
         }
@@ -368,15 +368,15 @@ public class YakRenewSheet : UserControl
             CornerRadius = new(12), Padding = new(6, 9), Margin = new(3, 0),
             BorderThickness = new(sel ? 1.5 : 0),
         };
-        var c = YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
-        if (sel) YakUi.Dyn(c, Border.BorderBrushProperty, "YakAmberBrush");
-        return YakUi.Clickable(c, onClick);
+        YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
+        if (sel) YakUi.Dyn(card, Border.BorderBrushProperty, "YakAmberBrush");
+        return YakUi.Clickable(card, onClick);
     }
 
     // Срок: подпись срока, цена за весь срок, «≈ цена/мес» и экономия −% на сроках от 2 месяцев.
     private Control TermTile(YakPay.Tariff t, int basePrice)
     {
-        var sel = t.Id == _selected;
+        var sel = t.Id == _selectedTariffId;
         var price = t.PriceFor(_devices);
         // Whole months by 30-day division, never below 1, so 7- or 14-day terms count as one month
         // and get no per-month line.
@@ -404,13 +404,13 @@ public class YakRenewSheet : UserControl
             Padding = new(14, 12),
             BorderThickness = new(sel ? 1.5 : 0),
         };
-        var c = YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
-        if (sel) YakUi.Dyn(c, Border.BorderBrushProperty, "YakAmberBrush");
-        return YakUi.Clickable(c, () =>
+        YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
+        if (sel) YakUi.Dyn(card, Border.BorderBrushProperty, "YakAmberBrush");
+        return YakUi.Clickable(card, () =>
         {
             if (_paying)
                 return;
-            _selected = t.Id;
+            _selectedTariffId = t.Id;
             _error = null;
             Render();
         });
@@ -438,7 +438,7 @@ public class YakRenewSheet : UserControl
             button.Click += (_, _) => step(dir);
             return button;
         }
-        var sig = new DockPanel { Margin = new(0, 0, 0, 2) };
+        var row = new DockPanel { Margin = new(0, 0, 0, 2) };
         var right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         right.Children.Add(roundButton("−", canMinus, -1));
         var number = YakUi.Text(value.ToString(), 20, FontWeight.Medium, "YakCreamBrush", false, null);
@@ -448,17 +448,17 @@ public class YakRenewSheet : UserControl
         right.Children.Add(number);
         right.Children.Add(roundButton("+", canPlus, 1));
         DockPanel.SetDock(right, Dock.Right);
-        sig.Children.Add(right);
+        row.Children.Add(right);
         var caption = YakUi.Text(label, 16, FontWeight.Normal, "YakCreamBrush", true, null);
         caption.VerticalAlignment = VerticalAlignment.Center;
-        sig.Children.Add(caption);
-        return sig;
+        row.Children.Add(caption);
+        return row;
     }
 
     // Плитка тарифа: срок, название (если есть), цена крупно.
     private Control TariffTile(YakPay.Tariff t)
     {
-        var sel = t.Id == _selected;
+        var sel = t.Id == _selectedTariffId;
         var inner = new StackPanel();
         inner.Children.Add(YakUi.Text(t.Period, 16, FontWeight.Medium, "YakCreamBrush", false, null));
         if (t.Name.IsNotEmpty())
@@ -473,47 +473,47 @@ public class YakRenewSheet : UserControl
             Padding = new(14, 12),
             BorderThickness = new(sel ? 1.5 : 0),
         };
-        var c = YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
-        if (sel) YakUi.Dyn(c, Border.BorderBrushProperty, "YakAmberBrush");
-        return YakUi.Clickable(c, () =>
+        YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
+        if (sel) YakUi.Dyn(card, Border.BorderBrushProperty, "YakAmberBrush");
+        return YakUi.Clickable(card, () =>
         {
             if (_paying)
                 return;
-            _selected = t.Id;
+            _selectedTariffId = t.Id;
             _error = null;
             Render();
         });
     }
 
     // Способ оплаты карточкой: название и, для Stars, цена в звёздах справа.
-    private Control ProviderRow(string m, int? stars)
+    private Control ProviderRow(string provider, int? stars)
     {
-        var sel = m == _provider;
-        var grid = new DockPanel();
-        if (m == "stars" && stars is { } sp)
+        var sel = provider == _provider;
+        var dock = new DockPanel();
+        if (provider == "stars" && stars is { } sp)
         {
             var price = YakUi.Muted($"{sp} ⭐", 14);
             price.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(price, Dock.Right);
-            grid.Children.Add(price);
+            dock.Children.Add(price);
         }
-        grid.Children.Add(YakUi.Text(ProviderTitles.GetValueOrDefault(m, m), 15,
+        dock.Children.Add(YakUi.Text(ProviderTitles.GetValueOrDefault(provider, provider), 15,
             FontWeight.Normal, "YakCreamBrush", true, null));
         var card = new Border
         {
-            Child = grid,
+            Child = dock,
             CornerRadius = new(12),
             Padding = new(14, 11),
             Margin = new(0, 0, 0, 6),
             BorderThickness = new(sel ? 1.5 : 0),
         };
-        var c = YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
-        if (sel) YakUi.Dyn(c, Border.BorderBrushProperty, "YakAmberBrush");
-        return YakUi.Clickable(c, () =>
+        YakUi.Dyn(card, Border.BackgroundProperty, sel ? "YakBrownBrush" : "YakCardBrush");
+        if (sel) YakUi.Dyn(card, Border.BorderBrushProperty, "YakAmberBrush");
+        return YakUi.Clickable(card, () =>
         {
             if (_paying)
                 return;
-            _provider = m;
+            _provider = provider;
             Render();
         });
     }
@@ -523,7 +523,7 @@ public class YakRenewSheet : UserControl
         var tariff = Chosen;
         // Device top-ups need no tariff; renewals need one. A repeated click while paying is
         // blocked by the disabled button.
-        if (tariff == null && !_addDevices || _who == null || _provider == null)
+        if (tariff == null && !_addDevices || _caller == null || _provider == null)
             return;
         _paying = true;
         _error = null;
@@ -533,8 +533,8 @@ public class YakRenewSheet : UserControl
         try
         {
             var created = _addDevices
-                ? await YakPay.CreateDevicesPaymentAsync(_who, _dvTotal, _provider)
-                : await YakPay.CreatePaymentAsync(_who, tariff!, tariff!.ClampDevices(_devices), _provider);
+                ? await YakPay.CreateDevicesPaymentAsync(_caller, _devicesTotal, _provider)
+                : await YakPay.CreatePaymentAsync(_caller, tariff!, tariff!.ClampDevices(_devices), _provider);
             // When Applied is true the payment went through directly, so no browser page is
             // opened. _paying stays true after success because the sheet reports Done and is
             // expected to close.

@@ -123,9 +123,9 @@ public class YakSettingsTab : UserControl
             var active = current == mode || (mode == "FollowSystem" && current is not "Dark" and not "Light");
             // Active label uses the on-amber brush because only the active swatch gets the amber
             // background below.
-            var swatchChild = new Border { Height = 36, CornerRadius = new CornerRadius(18), Child = YakUi.Dyn(new TextBlock { Text = label, FontSize = 14, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, active ? "YakOnAmberBrush" : "YakCreamBrush") };
+            var swatch = new Border { Height = 36, CornerRadius = new CornerRadius(18), Child = YakUi.Dyn(new TextBlock { Text = label, FontSize = 14, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, active ? "YakOnAmberBrush" : "YakCreamBrush") };
             // Inactive swatches keep no background so the brown segment shows through.
-            var swatch = active ? YakUi.Dyn(swatchChild, Border.BackgroundProperty, "YakAmberBrush") : swatchChild;
+            if (active) YakUi.Dyn(swatch, Border.BackgroundProperty, "YakAmberBrush");
             var btn = YakUi.Clickable(swatch, async () => await SetThemeAsync(mode));
             Grid.SetColumn(btn, i);
             grid.Children.Add(btn);

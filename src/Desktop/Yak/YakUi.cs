@@ -360,14 +360,14 @@ public static class YakUi
     public static string Plural(int n, string one, string few, string many)
     {
         // Negative n gives negative remainders, so it always falls through to the many form.
-        var mod = n % 10;
-        var tens = n % 100;
+        var lastDigit = n % 10;
+        var lastTwoDigits = n % 100;
         // A last digit of 1 takes the one form except for 11. For example, 21 gives one and 111
         // gives many.
-        if (mod == 1 && tens != 11) return one;
+        if (lastDigit == 1 && lastTwoDigits != 11) return one;
         // A last digit of 2 to 4 takes the few form unless the last two digits are 12 to 14. For
         // example, 22 gives few, 12 gives many and 0 gives many.
-        if (mod is >= 2 and <= 4 && tens is < 12 or > 14) return few;
+        if (lastDigit is >= 2 and <= 4 && lastTwoDigits is < 12 or > 14) return few;
         return many;
     }
 }

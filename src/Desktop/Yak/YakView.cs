@@ -79,7 +79,7 @@ public partial class YakView
         var mobile = servers.Where(m => m.Remarks.Contains(ServerCatalog.MobileTag)).ToList();
         // Auto servers are shown first above, bypass servers in their own grid, and all other
         // servers, including mobile ones, go under the restricted-internet heading.
-        var special = servers.Except(bypass).Except(mobile).Where(m => !m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
+        var others = servers.Except(bypass).Except(mobile).Where(m => !m.Remarks.Contains(ServerCatalog.AutoTag)).ToList();
 
         // Auto servers that are also bypass servers are left to the bypass grid so they do not
         // appear twice.
@@ -90,13 +90,13 @@ public partial class YakView
 
         AddTwoColumns(bypass, selected);
 
-        if (mobile.Count + special.Count > 0)
+        if (mobile.Count + others.Count > 0)
         {
             var section = YakUi.Text("Если мобильный интернет ограничен", 13, FontWeight.SemiBold, "YakCreamBrush", true, YakUi.Head);
             section.Margin = new Thickness(6, 14, 0, 6);
             section.Opacity = 0.7;
             serverList.Children.Add(section);
-            AddTwoColumns(special.Concat(mobile), selected);
+            AddTwoColumns(others.Concat(mobile), selected);
         }
 
         if (serverList.Children.Count == 0)
@@ -381,11 +381,11 @@ public partial class YakView
 
         if (_lastState == 2)
         {
-            // ph runs 0..1 every 1.8 s: the halo grows to 1.12 while fading from 0.7 opacity to 0,
+            // phase runs 0..1 every 1.8 s: the halo grows to 1.12 while fading from 0.7 opacity to 0,
             // then restarts.
-            var ph = (t % 1800) / 1800.0;
-            halo.RenderTransform = TransformOperations.Parse($"scale({(1.0 + 0.12 * ph).ToString(System.Globalization.CultureInfo.InvariantCulture)})");
-            halo.Opacity = 0.7 * (1 - ph);
+            var phase = (t % 1800) / 1800.0;
+            halo.RenderTransform = TransformOperations.Parse($"scale({(1.0 + 0.12 * phase).ToString(System.Globalization.CultureInfo.InvariantCulture)})");
+            halo.Opacity = 0.7 * (1 - phase);
         }
     }
 
