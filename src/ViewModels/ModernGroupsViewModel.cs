@@ -83,7 +83,7 @@ public partial class ModernGroupsViewModel : MyReactiveObject
             // Captures which cards are expanded before the list is rebuilt, so expansion survives
             // a refresh by IndexId.
             var expanded = Groups.Where(g => g.IsExpanded).Select(g => g.IndexId).ToHashSet();
-            var exs = (await ProfileExManager.Instance.GetProfileExs()).ToDictionary(e => e.IndexId, e => e);
+            var profileExs = (await ProfileExManager.Instance.GetProfileExs()).ToDictionary(e => e.IndexId, e => e);
             var models = await AppManager.Instance.ProfileModels(string.Empty, string.Empty) ?? new List<ProfileItemModel>();
             var cards = new List<PolicyGroupCard>();
             foreach (var model in models.Where(m => m.ConfigType == EConfigType.PolicyGroup).OrderBy(m => m.Sort))
@@ -111,7 +111,7 @@ public partial class ModernGroupsViewModel : MyReactiveObject
                 {
                     // Members without a stored latency record get 0, which renders as empty text,
                     // not a number.
-                    var delay = exs.TryGetValue(child.IndexId, out var ex) ? ex.Delay : 0;
+                    var delay = profileExs.TryGetValue(child.IndexId, out var profileEx) ? profileEx.Delay : 0;
                     card.Members.Add(new PolicyMemberItem
                     {
                         IndexId = child.IndexId,
@@ -157,7 +157,7 @@ public partial class ModernGroupsViewModel : MyReactiveObject
         var proxies = (await ClashApiManager.Instance.GetClashProxiesAsync())?.Item1?.proxies;
         // The selector named "proxy" holds, in now, the tag of the member the core is currently
         // using.
-        if (proxies == null || !proxies.TryGetValue("proxy", out var selector))
+        if (proxies == null || !proxies.TryGetValue(CoreConfigService.ProxyTag, out var selector))
         {
             return;
         }
@@ -215,7 +215,7 @@ public partial class ModernGroupsViewModel : MyReactiveObject
             return;
         }
         // Local selection state changes only when the API reports the switch succeeded.
-        if (!await ClashApiManager.Instance.ClashSetActiveProxy("proxy", member.Tag))
+        if (!await ClashApiManager.Instance.ClashSetActiveProxy(CoreConfigService.ProxyTag, member.Tag))
         {
             return;
         }

@@ -251,20 +251,20 @@ public partial class ModernMainViewModel : MyReactiveObject
             return;
         }
 
-        var group = _config == null ? null : await AppManager.Instance.GetProfileItem(_config.IndexId);
-        if (group == null)
+        var current = _config == null ? null : await AppManager.Instance.GetProfileItem(_config.IndexId);
+        if (current == null)
         {
             CurrentServerName = "-";
             CurrentServerDetail = string.Empty;
             return;
         }
 
-        CurrentServerName = group.Remarks;
-        CurrentServerDetail = group.ConfigType switch
+        CurrentServerName = current.Remarks;
+        CurrentServerDetail = current.ConfigType switch
         {
-            EConfigType.PolicyGroup => $"策略组 · {ModernGroupsViewModel.TypeName(group.GetProtocolExtra().MultipleLoad ?? EMultipleLoad.LeastPing)}",
+            EConfigType.PolicyGroup => $"策略组 · {ModernGroupsViewModel.TypeName(current.GetProtocolExtra().MultipleLoad ?? EMultipleLoad.LeastPing)}",
             EConfigType.ProxyChain => "代理链",
-            _ => group.ConfigType.ToString(),
+            _ => current.ConfigType.ToString(),
         };
     }
 
@@ -272,7 +272,7 @@ public partial class ModernMainViewModel : MyReactiveObject
     {
         // The direct routing entry is kept out of the selectable modes; if it is the current
         // routing, SyncSelectedRoutingMode leaves SelectedRoutingMode null.
-        var items = StatusBar.RoutingItems.Where(t => t.Id != "lannovik:direct").ToList();
+        var items = StatusBar.RoutingItems.Where(t => t.Id != ServiceLib.Global.RoutingDirectId).ToList();
         RoutingModes.Clear();
         RoutingModes.AddRange(items);
         // Rebuilding clears RoutingModes, so the selection is re-resolved against the new list.

@@ -22,9 +22,9 @@ public partial class LoginWindow
         ViewModel = new LoginViewModel(UpdateViewHandler);
         // ItemsSource is filled before SelectedItem is set and before the bindings start; a
         // selection that is not in the list would be lost.
-        cmbCoreType.ItemsSource = ViewModel.UrlNames;
+        cmbUrlName.ItemsSource = ViewModel.UrlNames;
         cmbSubType.ItemsSource = ViewModel.SubNames;
-        cmbCoreType.SelectedItem = ViewModel.SelectUrlName;
+        cmbUrlName.SelectedItem = ViewModel.SelectUrlName;
         cmbSubType.SelectedItem = ViewModel.SelectSub;
 
         // PasswordBox.Password is not a dependency property and cannot take a binding, so it is
@@ -46,7 +46,7 @@ public partial class LoginWindow
             }
         };
 
-        btnRema.Click += async (_, _) =>
+        btnReset.Click += async (_, _) =>
         {
             if (ViewModel is not null)
             {
@@ -60,7 +60,7 @@ public partial class LoginWindow
                 .DisposeWith(disposables);
             this.Bind(ViewModel, vm => vm.MsgStatus, v => v.txtStatus.Text)
                 .DisposeWith(disposables);
-            this.Bind(ViewModel, vm => vm.SelectUrlName, v => v.cmbCoreType.SelectedItem)
+            this.Bind(ViewModel, vm => vm.SelectUrlName, v => v.cmbUrlName.SelectedItem)
                 .DisposeWith(disposables);
             this.Bind(ViewModel, vm => vm.SelectSub, v => v.cmbSubType.SelectedItem)
                 .DisposeWith(disposables);

@@ -120,8 +120,7 @@ public partial class ModernMainWindow
     {
         var vm = new PolicyGroupEditViewModel(card?.Item);
         await vm.LoadAsync();
-        var context = new PolicyGroupEditView(vm);
-        var dialogResult = await DialogHost.Show(context, "ModernDialog");
+        var dialogResult = await DialogHost.Show(new PolicyGroupEditView(vm), "ModernDialog");
         // Any result that is not a string means the dialog was cancelled or closed, and nothing is
         // refreshed.
         if (dialogResult is not string)
