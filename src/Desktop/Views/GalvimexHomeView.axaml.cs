@@ -105,7 +105,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         try
         {
             // These defaults apply off Windows, and on Windows when no screen can be found.
-            GalvimexWindowLimits limits = new(780, 600, 1100, 800);
+            GalvimexWindowLimits limits = GalvimexWindowBounds.Preferred;
             if (OperatingSystem.IsWindows())
             {
                 Screen? screen = _window.Screens.ScreenFromWindow(_window) ?? _window.Screens.Primary;

@@ -114,9 +114,9 @@ public static class ConfigHandler
     }
 
     /// <summary>Removes the profiles; the default server is forgotten when it is one of them.</summary>
-    public static async Task<int> RemoveServers(Config config, List<ProfileItem> indexes)
+    public static async Task<int> RemoveServers(Config config, List<ProfileItem> profiles)
     {
-        var ids = indexes.Select(t => t.IndexId).ToHashSet();
+        var ids = profiles.Select(t => t.IndexId).ToHashSet();
         AppManager.Instance.Profiles.RemoveAll(t => ids.Contains(t.IndexId));
         AppManager.Instance.ProfileExs.RemoveAll(t => ids.Contains(t.IndexId));
         var ret = 0;

@@ -17,7 +17,7 @@ public sealed class ClashApiManager
     /// <summary>Loopback calls never go through a proxy: the system proxy may point at the core itself.</summary>
     private readonly HttpClient _http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static string ApiUrl => $"http://{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.api)}";
+    private static string ApiUrl => $"{Global.HttpProtocol}{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.api)}";
 
     /// <summary>The core's outbounds and groups; a null part when the core does not answer.</summary>
     public async Task<Tuple<ClashProxies?>?> GetClashProxiesAsync()

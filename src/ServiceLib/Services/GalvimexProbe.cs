@@ -35,7 +35,7 @@ public static class GalvimexProbe
     /// </summary>
     public static async Task<(long Down, long Up)?> TransferAsync(int localPort, int bytes = 64 * 1024)
     {
-        using var handler = new HttpClientHandler { Proxy = new WebProxy($"http://{Global.Loopback}:{localPort}"), UseProxy = true };
+        using var handler = new HttpClientHandler { Proxy = new WebProxy($"{Global.HttpProtocol}{Global.Loopback}:{localPort}"), UseProxy = true };
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
         try
         {

@@ -6,7 +6,8 @@ public readonly record struct GalvimexWindowLimits(double MinWidth, double MinHe
 /// <summary>Fits the main window's preferred size range into a screen's working area.</summary>
 public static class GalvimexWindowBounds
 {
-    private static readonly GalvimexWindowLimits Preferred = new(780, 600, 1100, 800);
+    /// <summary>The preferred size range, used as it is where no screen is known.</summary>
+    public static readonly GalvimexWindowLimits Preferred = new(780, 600, 1100, 800);
 
     /// <summary>
     /// The working area comes in pixels; divided by the scaling and less the window chrome it is the

@@ -217,7 +217,7 @@ public static class NodeDiagnosticService
     /// <summary>An HTTP client that goes through the core's mixed inbound as SOCKS5.</summary>
     private static HttpClient ProxyClient(int port)
     {
-        var handler = new SocketsHttpHandler { Proxy = new WebProxy($"socks5://{Global.Loopback}:{port}"), UseProxy = true };
+        var handler = new SocketsHttpHandler { Proxy = new WebProxy($"{Global.Socks5Protocol}{Global.Loopback}:{port}"), UseProxy = true };
         return new HttpClient(handler) { Timeout = SpeedTime + Timeout };
     }
 
