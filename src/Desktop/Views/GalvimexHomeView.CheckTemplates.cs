@@ -14,9 +14,9 @@ namespace v2rayN.Desktop.Views;
 
 public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewModel>
 {
-    private partial class CheckTemplates
+    private static class CheckTemplates
     {
-        public static object BuildAdviceBanner(System.IServiceProvider serviceProvider)
+        public static Control BuildAdviceBanner()
         {
             var banner = new Border
             {
@@ -74,7 +74,7 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
             return banner;
         }
 
-        public static object BuildCheckRow(System.IServiceProvider serviceProvider)
+        public static Control BuildCheckRow()
         {
             var row = new Grid
             {

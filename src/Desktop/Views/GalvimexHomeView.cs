@@ -95,8 +95,8 @@ public partial class GalvimexHomeView : ReactiveUserControl<GalvimexHomeViewMode
         txtSupportInput.KeyDown += OnSupportInputKeyDown;
 
         // The check rows, its advice banners and the report topics take the view's own item builders.
-        checkRows.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CheckTemplates.BuildCheckRow(null!));
-        checkAdvice.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CheckTemplates.BuildAdviceBanner(null!));
+        checkRows.ItemTemplate = new FuncDataTemplate<object>((_, _) => CheckTemplates.BuildCheckRow());
+        checkAdvice.ItemTemplate = new FuncDataTemplate<object>((_, _) => CheckTemplates.BuildAdviceBanner());
         reportChips.ItemTemplate = ChipTemplate;
 
         // Escape inside an open sheet closes it; the tunnel stage sees the key
