@@ -22,13 +22,13 @@ public class YakRenewSheet : UserControl
     private YakPay.Caller? _caller;
     private YakPay.Offer? _offer;
     private YakPay.DevicesOffer? _devicesOffer;
-    private int _devicesTotal;          // выбранное итоговое число устройств
-    private int _selectedTariffId = -1;    // id выбранного тарифа
-    private int? _devices;         // число устройств для тарифов с configurable
+    private int _devicesTotal;            // выбранное итоговое число устройств
+    private int _selectedTariffId = -1;   // id выбранного тарифа
+    private int? _devices;                // число устройств для тарифов с configurable
     private string? _provider;
     private bool _paying;
     private string? _error;
-    private bool _freeTab;         // таб «Little» (бесплатный) выбран в строке планов
+    private bool _freeTab;                // таб «Little» (бесплатный) выбран в строке планов
 
     private static readonly Dictionary<string, string> ProviderTitles = new()
     {
@@ -155,9 +155,9 @@ public class YakRenewSheet : UserControl
             }
             content.Children.Add(YakUi.Muted(
                 $"Доплата только за оставшиеся дни подписки ({_devicesOffer.DaysLeft} дн.) — срок не меняется. Сейчас устройств: {_devicesOffer.Current}.", 14));
-            // First never fails here: _devicesTotal starts as the first option's total and the stepper
-            // only moves it to another value from the same option list, so it always matches an
-            // option.
+            // First never fails here: _devicesTotal starts as the first option's total and the
+            // stepper only moves it to another value from the same option list, so it always
+            // matches an option.
             var opt = _devicesOffer.Options.First(o => o.Total == _devicesTotal);
             var totals = _devicesOffer.Options.Select(o => o.Total).ToList();
             var row = Stepper("Всего устройств", _devicesTotal,
@@ -169,7 +169,7 @@ public class YakRenewSheet : UserControl
                     // 3, 5, 8 and current 5, minus gives 3 and plus gives 8. DefaultIfEmpty keeps
                     // the current value at either end.
                     _devicesTotal = dir < 0 ? totals.Where(x => x < _devicesTotal).DefaultIfEmpty(_devicesTotal).Max()
-                                       : totals.Where(x => x > _devicesTotal).DefaultIfEmpty(_devicesTotal).Min();
+                                            : totals.Where(x => x > _devicesTotal).DefaultIfEmpty(_devicesTotal).Min();
                     Render();
                 });
             row.Margin = new(0, 12, 0, 0);
@@ -294,7 +294,8 @@ public class YakRenewSheet : UserControl
         // the first plan.
         var cur = Chosen != null && PlanOf(Chosen).Length > 0 ? PlanOf(Chosen) : plans[0];
         var tabs = new UniformGrid { Columns = plans.Count + 1, Margin = new(0, 10, 0, 0) };
-        // Choosing the free tab keeps _selectedTariffId, so switching back returns to the same term.
+        // Choosing the free tab keeps _selectedTariffId, so switching back returns to the same
+        // term.
         tabs.Children.Add(PlanChip("Little", "Бесплатно", _freeTab, () => { if (!_paying) { _freeTab = true; _error = null; Render(); } }));
         // Подпись таба — цена месячного срока плана.
         foreach (var p in plans)

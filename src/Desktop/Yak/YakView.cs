@@ -381,8 +381,8 @@ public partial class YakView
 
         if (_lastState == 2)
         {
-            // phase runs 0..1 every 1.8 s: the halo grows to 1.12 while fading from 0.7 opacity to 0,
-            // then restarts.
+            // phase runs 0..1 every 1.8 s: the halo grows to 1.12 while fading from 0.7 opacity to
+            // 0, then restarts.
             var phase = (t % 1800) / 1800.0;
             halo.RenderTransform = TransformOperations.Parse($"scale({(1.0 + 0.12 * phase).ToString(System.Globalization.CultureInfo.InvariantCulture)})");
             halo.Opacity = 0.7 * (1 - phase);
